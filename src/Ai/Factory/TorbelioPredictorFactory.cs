@@ -1,0 +1,25 @@
+using Torbelio.Baselib.Config.Ai;
+using Torbelio.Baselib.Enums.Inspect;
+
+using ObveTor.Core.Ai.Postprocess;
+using ObveTor.Core.Ai.Predictor;
+using ObveTor.Core.Ai.Preprocess.factory;
+
+namespace ObveTor.Core.Ai.Factory
+{
+	/// <summary>
+	/// Builds a predictor per model type, sharing one settings object, detection filter and
+	/// preprocessor provider across all of them.
+	/// </summary>
+	public class TorbelioPredictorFactory(AiSettings settings, DetectionFilter detectionFilter, YoloPreprocessorProvider preprocessorProvider) : ITorbelioPredictorFactory
+	{
+		private readonly AiSettings settings = settings;
+		private readonly DetectionFilter detectionFilter = detectionFilter;
+		private readonly YoloPreprocessorProvider preprocessorProvider = preprocessorProvider;
+
+		public TorbelioPredictor Create(AiModelType modelType)
+		{
+			return new TorbelioPredictor(settings, modelType, detectionFilter, preprocessorProvider);
+		}
+	}
+}

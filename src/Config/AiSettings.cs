@@ -3,7 +3,7 @@ using Raynova.Baselib.Config.Ai;
 using Raynova.Baselib.Enums.Inspect;
 using System.Collections.Generic;
 
-namespace ObveTor.Core.Config
+namespace Raynova.Baselib.Config.Ai
 {
     /// <summary>
     /// AI 系统配置类，继承自配置基类，负责 AI 相关的参数管理。

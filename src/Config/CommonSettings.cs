@@ -4,7 +4,7 @@ using Raynova.Baselib.Model.UserInfo;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace ObveTor.Core.Config
+namespace Raynova.Baselib.Config.Common
 {
     /// <summary>
     /// 通用配置类，继承自 ConfigBase，负责系统通用参数的管理。

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
 
-namespace ObveTor.Core.Config
+namespace Raynova.Baselib.Config.Motion
 {
     /// <summary>
     /// 运动控制配置类，继承自配置基类，负责运动控制相关的参数管理。

@@ -5,7 +5,7 @@ using Raynova.Baselib.Model.RecipeInfo;
 using System;
 using System.Collections.Generic;
 
-namespace ObveTor.Core.Config
+namespace Raynova.Baselib.Config.Optics
 {
     /// <summary>
     /// 光学系统配置类，继承自配置基类，负责光学系统相关的参数管理。

@@ -1,4 +1,4 @@
-using Torbelio.Baselib.Model.Camera;
+using Raynova.Baselib.Model.Camera;
 using System.Collections.Generic;
 
 namespace ObveTor.Core.Factory

@@ -1,7 +1,7 @@
 using OpenCvSharp;
-using Torbelio.Baselib.Extensions.Images;
-using Torbelio.Baselib.Model.Optics;
-using Torbelio.Baselib.Optics.Analysis;
+using Raynova.Baselib.Extensions.Images;
+using Raynova.Baselib.Model.Optics;
+using Raynova.Baselib.Optics.Analysis;
 
 namespace ObveTor.Core.Optics
 {
@@ -55,7 +55,7 @@ namespace ObveTor.Core.Optics
 
                 var metrics = ImageQualityAnalyzer.Analyze(
                     roiData, roiSize, roiSize,
-                    Torbelio.Baselib.Enums.Optics.PixelType.Mono8,
+                    Raynova.Baselib.Enums.Optics.PixelType.Mono8,
                     targetMean,
                     null);
 
@@ -131,7 +131,7 @@ namespace ObveTor.Core.Optics
         /// </summary>
         private static byte[] CutRoi(byte[] pixels, int width, int height, int roiSize)
         {
-            using var fullMat = pixels.ToMat(Torbelio.Baselib.Enums.Optics.PixelType.Mono8, width, height);
+            using var fullMat = pixels.ToMat(Raynova.Baselib.Enums.Optics.PixelType.Mono8, width, height);
             // The ROI is clamped to the shorter image side and centred; with 1920x1080 and roiSize
             // 2000, size = 1080 and the left edge is at x = 420.
             var size = Math.Min(roiSize, Math.Min(width, height));

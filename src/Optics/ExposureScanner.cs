@@ -1,8 +1,8 @@
-using Torbelio.Baselib.Config.Optics;
-using Torbelio.Baselib.Logs;
-using Torbelio.Baselib.Model.Camera;
-using Torbelio.Baselib.Model.Optics;
-using Torbelio.Baselib.Utils.Optics;
+using Raynova.Baselib.Config.Optics;
+using Raynova.Baselib.Logs;
+using Raynova.Baselib.Model.Camera;
+using Raynova.Baselib.Model.Optics;
+using Raynova.Baselib.Utils.Optics;
 
 namespace ObveTor.Core.Optics;
 

@@ -1,9 +1,9 @@
 using ObveTor.Core.manager;
-using Torbelio.Baselib.Config.Optics;
-using Torbelio.Baselib.Logs;
-using Torbelio.Baselib.Model.Motion;
-using Torbelio.Baselib.Model.Optics;
-using Torbelio.Baselib.Utils.Optics;
+using Raynova.Baselib.Config.Optics;
+using Raynova.Baselib.Logs;
+using Raynova.Baselib.Model.Motion;
+using Raynova.Baselib.Model.Optics;
+using Raynova.Baselib.Utils.Optics;
 
 namespace ObveTor.Core.Optics;
 

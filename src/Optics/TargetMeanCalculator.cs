@@ -1,11 +1,11 @@
 using OpenCvSharp;
-using Torbelio.Baselib.Config.Optics;
-using Torbelio.Baselib.Enums.Optics;
-using Torbelio.Baselib.Extensions.Images;
-using Torbelio.Baselib.Logs;
-using Torbelio.Baselib.Model.Camera;
-using Torbelio.Baselib.Model.Optics;
-using Torbelio.Baselib.Utils.Optics;
+using Raynova.Baselib.Config.Optics;
+using Raynova.Baselib.Enums.Optics;
+using Raynova.Baselib.Extensions.Images;
+using Raynova.Baselib.Logs;
+using Raynova.Baselib.Model.Camera;
+using Raynova.Baselib.Model.Optics;
+using Raynova.Baselib.Utils.Optics;
 
 namespace ObveTor.Core.Optics;
 

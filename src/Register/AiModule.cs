@@ -7,11 +7,11 @@ using ObveTor.Core.Ai.Preprocess.factory;
 using ObveTor.Core.Ai.Service;
 using ObveTor.Core.manager;
 using Microsoft.Extensions.DependencyInjection;
-using Torbelio.Baselib.Config.Ai;
-using Torbelio.Baselib.Config.Common;
-using Torbelio.Baselib.Messaging.Core;
-using Torbelio.Baselib.Module;
-using Torbelio.Baselib.Utils.Optics;
+using Raynova.Baselib.Config.Ai;
+using Raynova.Baselib.Config.Common;
+using Raynova.Baselib.Messaging.Core;
+using Raynova.Baselib.Module;
+using Raynova.Baselib.Utils.Optics;
 using System;
 using System.Reflection;
 using System.Threading.Tasks;
@@ -55,7 +55,7 @@ public class AiModule : IModule
         services.AddSingleton<YoloPreprocessorProvider>();
 
         // ---- Factory -----------------------------------
-        services.AddSingleton<ITorbelioPredictorFactory, TorbelioPredictorFactory>();
+        services.AddSingleton<IRaynovaPredictorFactory, RaynovaPredictorFactory>();
 
         // ---- MessageHandler -----------------------------------
         // 扫描当前程序集注册消息处理器

@@ -5,18 +5,18 @@ using ObveTor.Core.manager;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using OpenCvSharp;
-using Torbelio.Baselib.Calibration.Core;
-using Torbelio.Baselib.Config.Ai;
-using Torbelio.Baselib.Config.Common;
-using Torbelio.Baselib.Config.Motion;
-using Torbelio.Baselib.Dll;
-using Torbelio.Baselib.Enums.Motion;
-using Torbelio.Baselib.Messaging.Core;
-using Torbelio.Baselib.Module;
-using Torbelio.Baselib.Service;
-using Torbelio.Baselib.Utils.Optics;
+using Raynova.Baselib.Calibration.Core;
+using Raynova.Baselib.Config.Ai;
+using Raynova.Baselib.Config.Common;
+using Raynova.Baselib.Config.Motion;
+using Raynova.Baselib.Dll;
+using Raynova.Baselib.Enums.Motion;
+using Raynova.Baselib.Messaging.Core;
+using Raynova.Baselib.Module;
+using Raynova.Baselib.Service;
+using Raynova.Baselib.Utils.Optics;
 using Serilog;
-using OpticsSettings = Torbelio.Baselib.Config.Optics.OpticsSettings;
+using OpticsSettings = Raynova.Baselib.Config.Optics.OpticsSettings;
 
 namespace ObveTor.Core.Register
 {

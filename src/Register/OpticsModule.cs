@@ -2,13 +2,13 @@ using ObveTor.Core.Cameras.Hik;
 using ObveTor.Core.manager;
 using ObveTor.Core.Optics;
 using Microsoft.Extensions.DependencyInjection;
-using Torbelio.Baselib.Config.Optics;
-using Torbelio.Baselib.Enums.Motion;
-using Torbelio.Baselib.Enums.Optics;
-using Torbelio.Baselib.Model.Camera;
-using Torbelio.Baselib.Model.Devices;
-using Torbelio.Baselib.Model.Optics;
-using Torbelio.Baselib.Module;
+using Raynova.Baselib.Config.Optics;
+using Raynova.Baselib.Enums.Motion;
+using Raynova.Baselib.Enums.Optics;
+using Raynova.Baselib.Model.Camera;
+using Raynova.Baselib.Model.Devices;
+using Raynova.Baselib.Model.Optics;
+using Raynova.Baselib.Module;
 
 namespace ObveTor.Core.Register;
 
@@ -69,6 +69,7 @@ public class OpticsModule:IModule
         
       
        
+        services.AddSingleton<CaptureSequenceManager>();
         services.AddSingleton<CameraManager>();
         services.AddSingleton<TargetMeanCalculator>();
         services.AddSingleton<ExposureEvaluator>();

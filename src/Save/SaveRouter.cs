@@ -1,15 +1,15 @@
 using ObveTor.Core.manager;
-using Torbelio.Baselib.Config.Common;
-using Torbelio.Baselib.Config.Optics;
-using Torbelio.Baselib.Enums;
-using Torbelio.Baselib.Enums.Common;
-using Torbelio.Baselib.Enums.Optics;
-using Torbelio.Baselib.Enums.Tray;
-using Torbelio.Baselib.Logs;
-using Torbelio.Baselib.Messaging.Messages.Inspect;
-using Torbelio.Baselib.Model.Optics;
-using Torbelio.Baselib.Model.Save;
-using Torbelio.Baselib.Module;
+using Raynova.Baselib.Config.Common;
+using Raynova.Baselib.Config.Optics;
+using Raynova.Baselib.Enums;
+using Raynova.Baselib.Enums.Common;
+using Raynova.Baselib.Enums.Optics;
+using Raynova.Baselib.Enums.Tray;
+using Raynova.Baselib.Logs;
+using Raynova.Baselib.Messaging.Messages.Inspect;
+using Raynova.Baselib.Model.Optics;
+using Raynova.Baselib.Model.Save;
+using Raynova.Baselib.Module;
 using System;
 using System.Threading;
 

@@ -47,6 +47,12 @@ public class CameraManager : IDisposable
     private readonly ISdkSystem _sdk;
 
     /// <summary>
+    /// Shared with the detection side; StartInspectAsync resets its numbering before any camera
+    /// starts capturing.
+    /// </summary>
+    private readonly CaptureSequenceManager _captureSequenceManager;
+
+    /// <summary>
     /// 是否初始化
     /// </summary>
     private bool IsInitialized { get; set; } = false;
@@ -75,12 +81,14 @@ public class CameraManager : IDisposable
     public CameraManager(OpticsSettings opticsSettings,
         RecipeManage recipeManage,
         ICameraFactory factory,
-        ISdkSystem sdk) // 注入工厂
+        ISdkSystem sdk, // 注入工厂
+        CaptureSequenceManager captureSequenceManager)
     {
         _opticsSettings = opticsSettings;
         _factory = factory ?? throw new ArgumentNullException(nameof(factory));
         _recipeManage = recipeManage ?? throw new ArgumentNullException(nameof(recipeManage));
         _sdk = sdk ?? throw new ArgumentNullException(nameof(sdk));
+        _captureSequenceManager = captureSequenceManager ?? throw new ArgumentNullException(nameof(captureSequenceManager));
     }
 
     /// <summary>
@@ -186,6 +194,10 @@ public class CameraManager : IDisposable
     /// </summary>
     public async Task StartInspectAsync()
     {
+        // Sequence numbers are reset for every camera key, including cameras that later fail to
+        // start, so capture numbers begin at zero for this run.
+        _captureSequenceManager.Initialize(_cameras.Keys);
+
         foreach (var camera in _cameras.Values)
         {
             try

@@ -1,4 +1,4 @@
-namespace ObveTor.Core.Manager;
+namespace ObveTor.Core.manager;
 
 /// <summary>
 /// 维护并分配相机抓拍编号，保证工位检测按拍照顺序处理图像。

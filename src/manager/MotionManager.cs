@@ -20,7 +20,7 @@ public class MotionManager
     public bool Initialize(MotionSettings settings)
     {
         // Each call creates a new card wrapper; the previous one is not disposed here.
-        _motionCard = new MCC_CppWrapper();
+        _motionCard = new MCC_CSharp();
         return _motionCard.Initialize(settings);
     }
 

@@ -1,12 +1,12 @@
 using Compunet.YoloSharp.Data;
 
-using Torbelio.Baselib.Config.Ai;
-using Torbelio.Baselib.Enums.Core;
-using Torbelio.Baselib.Enums.Inspect;
-using Torbelio.Baselib.Enums.Optics;
-using Torbelio.Baselib.Logs;
-using Torbelio.Baselib.Utils.Images;
-using Torbelio.Baselib.Utils.Inspection;
+using Raynova.Baselib.Config.Ai;
+using Raynova.Baselib.Enums.Core;
+using Raynova.Baselib.Enums.Inspect;
+using Raynova.Baselib.Enums.Optics;
+using Raynova.Baselib.Logs;
+using Raynova.Baselib.Utils.Images;
+using Raynova.Baselib.Utils.Inspection;
 
 using SixLabors.ImageSharp;
 
@@ -23,10 +23,10 @@ namespace ObveTor.Core.Ai.ModelProcess
 	{
 		private readonly AiSettings _aiSettings;
 		private readonly ObveTor.Core.manager.RecipeManage _recipeManage;
-		private readonly Torbelio.Baselib.Utils.Optics.TelecentricLensCalibrator _calibrator;
+		private readonly Raynova.Baselib.Utils.Optics.TelecentricLensCalibrator _calibrator;
 		public CircleCutProcessor(AiSettings aiSettings,
 			ObveTor.Core.manager.RecipeManage recipeManage,
-			Torbelio.Baselib.Utils.Optics.TelecentricLensCalibrator calibrator)
+			Raynova.Baselib.Utils.Optics.TelecentricLensCalibrator calibrator)
 		{
 			this._aiSettings = aiSettings;
 			this._recipeManage = recipeManage;

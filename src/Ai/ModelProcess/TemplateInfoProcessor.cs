@@ -1,11 +1,11 @@
 using Compunet.YoloSharp.Data;
 
-using Torbelio.Baselib.Config.Ai;
-using Torbelio.Baselib.Config.Common;
-using Torbelio.Baselib.Model.TrayInfo;
-using Torbelio.Baselib.Utils.Images;
-using Torbelio.Baselib.Utils.Inspection;
-using Torbelio.Baselib.Utils.Optics;
+using Raynova.Baselib.Config.Ai;
+using Raynova.Baselib.Config.Common;
+using Raynova.Baselib.Model.TrayInfo;
+using Raynova.Baselib.Utils.Images;
+using Raynova.Baselib.Utils.Inspection;
+using Raynova.Baselib.Utils.Optics;
 
 
 namespace ObveTor.Core.Ai.ModelProcess

@@ -1,4 +1,4 @@
-using Torbelio.Baselib.Enums.Optics;
+using Raynova.Baselib.Enums.Optics;
 
 using Compunet.YoloSharp;
 using Compunet.YoloSharp.Data;

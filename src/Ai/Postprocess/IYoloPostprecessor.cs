@@ -1,6 +1,6 @@
 using Compunet.YoloSharp.Data;
 
-using Torbelio.Baselib.Model.Inspect;
+using Raynova.Baselib.Model.Inspect;
 
 using System.Collections.Generic;
 

@@ -1,6 +1,6 @@
 using Compunet.YoloSharp.Data;
 
-using Torbelio.Baselib.Enums.Optics;
+using Raynova.Baselib.Enums.Optics;
 
 namespace ObveTor.Core.Ai.Predictor
 {

@@ -1,5 +1,5 @@
-using Torbelio.Baselib.Enums.Inspect;
-using Torbelio.Baselib.Model.Inspect;
+using Raynova.Baselib.Enums.Inspect;
+using Raynova.Baselib.Model.Inspect;
 
 namespace ObveTor.Core.Ai.Preprocess
 {

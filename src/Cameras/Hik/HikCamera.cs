@@ -1,13 +1,13 @@
 using ObveTor.Core.Enums.Hik;
 using ObveTor.Core.Extensions.Hik;
 using MvCameraControl;
-using Torbelio.Baselib.Config.Optics;
-using Torbelio.Baselib.Enums.Optics;
-using Torbelio.Baselib.Extensions;
-using Torbelio.Baselib.Logs;
-using Torbelio.Baselib.Model.Camera;
-using Torbelio.Baselib.Model.Devices;
-using Torbelio.Baselib.Model.RecipeInfo;
+using Raynova.Baselib.Config.Optics;
+using Raynova.Baselib.Enums.Optics;
+using Raynova.Baselib.Extensions;
+using Raynova.Baselib.Logs;
+using Raynova.Baselib.Model.Camera;
+using Raynova.Baselib.Model.Devices;
+using Raynova.Baselib.Model.RecipeInfo;
 
 namespace ObveTor.Core.Cameras.Hik;
 

@@ -1,11 +1,11 @@
 using ObveTor.Core.Enums.Hik;
 using ObveTor.Core.Extensions.Hik;
 using MvCameraControl;
-using Torbelio.Baselib.Enums.Core;
-using Torbelio.Baselib.Enums.Optics;
-using Torbelio.Baselib.Logs;
-using Torbelio.Baselib.Model.Camera;
-using Torbelio.Baselib.Model.Devices;
+using Raynova.Baselib.Enums.Core;
+using Raynova.Baselib.Enums.Optics;
+using Raynova.Baselib.Logs;
+using Raynova.Baselib.Model.Camera;
+using Raynova.Baselib.Model.Devices;
 
 namespace ObveTor.Core.Cameras.Hik;
 
@@ -82,7 +82,7 @@ public class HikCameraEnumerator : ICameraEnumerator
                        modelName.StartsWith("MV-CS") ||
                        modelName.StartsWith("MV-GL");
             })
-            .Select(dev => dev.ToTorbelio())
+            .Select(dev => dev.ToRaynova())
             .ToList();
     }
 

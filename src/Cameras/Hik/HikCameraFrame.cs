@@ -1,5 +1,5 @@
 using ObveTor.Core.Project;
-using Torbelio.Baselib.Model.Camera;
+using Raynova.Baselib.Model.Camera;
 using MvCameraControl;
 using ObveTor.Core.Cameras.Hik;
 using OpenCvSharp;

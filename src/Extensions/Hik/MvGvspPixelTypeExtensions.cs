@@ -1,12 +1,12 @@
 using MvCameraControl;
-using Torbelio.Baselib.Enums.Optics;
+using Raynova.Baselib.Enums.Optics;
 
 namespace ObveTor.Core.Extensions.Hik;
 
 /// <summary>
 /// Converts pixel formats between the camera SDK's MvGvspPixelType and the catalogue's PixelType,
 /// in both directions. A format is fully supported only when it has an arm in both ToMv and
-/// ToTorbelio. If a format is added to just one method, the other direction silently returns
+/// ToRaynova. If a format is added to just one method, the other direction silently returns
 /// Undefined for it instead of failing. Anything either method does not recognise comes back as
 /// Undefined rather than throwing, so callers cannot tell an explicit Undefined from an unknown
 /// format.
@@ -167,10 +167,10 @@ public static class MvGvspPixelTypeExtensions
 
     /// <summary>
     /// Maps an SDK pixel type, as reported by a camera or its frames, to the catalogue entry of the
-    /// same format. A round trip x.ToTorbelio().ToMv() returns x only if that catalogue entry's
+    /// same format. A round trip x.ToRaynova().ToMv() returns x only if that catalogue entry's
     /// Code equals nameof of x. Otherwise the trip ends at Undefined even though both arms exist.
     /// </summary>
-    public static PixelType ToTorbelio(this MvGvspPixelType mvMvGvspPixelType)
+    public static PixelType ToRaynova(this MvGvspPixelType mvMvGvspPixelType)
     {
         // This switches on the enum value itself. Any value without an arm maps to Undefined. That
         // covers SDK members not listed here and raw numbers cast to MvGvspPixelType. The listed

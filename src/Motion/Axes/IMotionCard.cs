@@ -1,5 +1,5 @@
-using Torbelio.Baselib.Config.Motion;
-using Torbelio.Baselib.Model.Motion;
+using Raynova.Baselib.Config.Motion;
+using Raynova.Baselib.Model.Motion;
 
 namespace ObveTor.Core.Motion.Axes
 {

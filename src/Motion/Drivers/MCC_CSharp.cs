@@ -1,5 +1,6 @@
 using ObveTor.Core.Motion.Axes;
-using Torbelio.Baselib.Config.Motion;
+using Raynova.Baselib.Config.Motion;
+using Raynova.Baselib.Model.Motion;
 
 namespace ObveTor.Core.Motion.Drivers;
 
@@ -42,6 +43,23 @@ public partial class MCC_CSharp : IMotionCard
     public double GetPosition(int axisNo)
     {
         return _sdk.GetPosition(axisNo);
+    }
+
+    public AxisStatus GetAxisStatus(int axisNo)
+    {
+        return new AxisStatus
+        {
+            AxisId = axisNo,
+            Position = _sdk.GetPosition(axisNo),
+            Speed = _sdk.GetSpeed(axisNo),
+            IsMoving = _sdk.IsMoving(axisNo),
+            IsHomed = _sdk.IsHomed(axisNo),
+            IsPositiveLimit = _sdk.IsPositiveLimit(axisNo),
+            IsNegativeLimit = _sdk.IsNegativeLimit(axisNo),
+            IsOrigin = _sdk.IsOrigin(axisNo),
+            IsAlarm = _sdk.IsAlarm(axisNo),
+            IsServoOn = _sdk.IsServoOn(axisNo)
+        };
     }
 
     public void Dispose()

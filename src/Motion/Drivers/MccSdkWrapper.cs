@@ -1,4 +1,4 @@
-using Torbelio.Baselib.Config.Motion;
+using Raynova.Baselib.Config.Motion;
 
 namespace ObveTor.Core.Motion.Drivers;
 

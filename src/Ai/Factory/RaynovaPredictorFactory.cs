@@ -1,5 +1,5 @@
-using Torbelio.Baselib.Config.Ai;
-using Torbelio.Baselib.Enums.Inspect;
+using Raynova.Baselib.Config.Ai;
+using Raynova.Baselib.Enums.Inspect;
 
 using ObveTor.Core.Ai.Postprocess;
 using ObveTor.Core.Ai.Predictor;
@@ -11,15 +11,15 @@ namespace ObveTor.Core.Ai.Factory
 	/// Builds a predictor per model type, sharing one settings object, detection filter and
 	/// preprocessor provider across all of them.
 	/// </summary>
-	public class TorbelioPredictorFactory(AiSettings settings, DetectionFilter detectionFilter, YoloPreprocessorProvider preprocessorProvider) : ITorbelioPredictorFactory
+	public class RaynovaPredictorFactory(AiSettings settings, DetectionFilter detectionFilter, YoloPreprocessorProvider preprocessorProvider) : IRaynovaPredictorFactory
 	{
 		private readonly AiSettings settings = settings;
 		private readonly DetectionFilter detectionFilter = detectionFilter;
 		private readonly YoloPreprocessorProvider preprocessorProvider = preprocessorProvider;
 
-		public TorbelioPredictor Create(AiModelType modelType)
+		public RaynovaPredictor Create(AiModelType modelType)
 		{
-			return new TorbelioPredictor(settings, modelType, detectionFilter, preprocessorProvider);
+			return new RaynovaPredictor(settings, modelType, detectionFilter, preprocessorProvider);
 		}
 	}
 }

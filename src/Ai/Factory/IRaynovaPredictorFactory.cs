@@ -1,14 +1,14 @@
-using Torbelio.Baselib.Enums.Inspect;
+using Raynova.Baselib.Enums.Inspect;
 
 using ObveTor.Core.Ai.Predictor;
 
 namespace ObveTor.Core.Ai.Factory
 {
-	public interface ITorbelioPredictorFactory
+	public interface IRaynovaPredictorFactory
 	{
 		/// <summary>
 		/// Returns a new predictor on every call.
 		/// </summary>
-		TorbelioPredictor Create(AiModelType modelType);
+		RaynovaPredictor Create(AiModelType modelType);
 	}
 }

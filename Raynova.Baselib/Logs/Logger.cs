@@ -1,0 +1,28 @@
+using Serilog;
+
+namespace Raynova.Baselib.Logs;
+
+/// <summary>
+/// 日志静态入口，写入 Serilog 的全局 Log.Logger。
+/// </summary>
+public static class Logger
+{
+    public static void Debug(string message) => Log.Logger.Debug(message);
+
+    /// <summary>
+    /// 带前缀的调试日志，前缀为空时与 Debug(message) 相同。
+    /// </summary>
+    public static void Debug(string message, string prefix) =>
+        Log.Logger.Debug(string.IsNullOrEmpty(prefix) ? message : $"{prefix} {message}");
+
+    public static void Information(string message) => Log.Logger.Information(message);
+
+    public static void Warning(string message) => Log.Logger.Warning(message);
+
+    public static void Error(string message) => Log.Logger.Error(message);
+
+    public static void Error(string messageTemplate, object? propertyValue) =>
+        Log.Logger.Error(messageTemplate, propertyValue);
+
+    public static void Error(Exception exception, string message) => Log.Logger.Error(exception, message);
+}

@@ -1,3 +1,5 @@
+using Raynova.Baselib.Enums.Common;
+
 namespace Raynova.Baselib.Module;
 
 /// <summary>
@@ -39,5 +41,41 @@ public class PathManager
             ImageRoot = Path.Combine(RootFolder, imageRoot);
         if (!string.IsNullOrWhiteSpace(imageFormat))
             ImageFormat = imageFormat.TrimStart('.').ToLowerInvariant();
+    }
+
+    /// <summary>
+    /// 生成新的截图文件路径：&lt;ImageRoot&gt;/Snapshot/Camera&lt;id&gt;/&lt;yyyyMMdd_HHmmss_fff&gt;.&lt;ImageFormat&gt;。
+    /// 以空文件占住该名字（同一毫秒的下一张加序号），不会覆盖之前的截图。
+    /// </summary>
+    public string GenerateSnapshotPath(int cameraId)
+    {
+        var folder = Path.Combine(ImageRoot, "Snapshot", $"Camera{cameraId}");
+        Directory.CreateDirectory(folder);
+        var name = DateTime.Now.ToString("yyyyMMdd_HHmmss_fff");
+        for (var n = 0; ; n++)
+        {
+            var path = Path.Combine(folder, $"{(n == 0 ? name : $"{name}_{n}")}.{ImageFormat}");
+            try
+            {
+                using (new FileStream(path, FileMode.CreateNew)) { }
+                return path;
+            }
+            catch (IOException) when (File.Exists(path))
+            {
+                // 已有同名截图，换下一个序号
+            }
+        }
+    }
+
+    /// <summary>
+    /// 检测图保存路径：&lt;ImageRoot&gt;/SavingImage/&lt;yyyyMMdd&gt;/&lt;产品(托盘号)&gt;/&lt;工位&gt;/&lt;检测面&gt;/&lt;穴位&gt;[_d].&lt;ImageFormat&gt;，
+    /// 标注图以 _d 结尾。只拼路径，不建目录。
+    /// </summary>
+    public string GetSavingImagePath(int workstation, string trayId, int index, SurfaceType surface, bool needLabel)
+    {
+        var product = string.IsNullOrEmpty(trayId) ? "NoTray" : trayId;
+        var file = needLabel ? $"{index}_d.{ImageFormat}" : $"{index}.{ImageFormat}";
+        return Path.Combine(ImageRoot, "SavingImage", DateTime.Now.ToString("yyyyMMdd"), product,
+            workstation.ToString(), surface.Code, file);
     }
 }

@@ -1,6 +1,5 @@
 using OpenCvSharp;
 using Raynova.Baselib.Messaging.Core;
-using Raynova.Baselib.Messaging.Interfaces;
 
 namespace ObveTor.Core.Messages;
 /// <summary>

@@ -1,6 +1,7 @@
 using ObveTor.Core.manager;
 using Raynova.Baselib.Config.Optics;
 using Raynova.Baselib.Logs;
+using Raynova.Baselib.Model.Camera;
 using Raynova.Baselib.Model.Motion;
 using Raynova.Baselib.Model.Optics;
 using Raynova.Baselib.Utils.Optics;
@@ -18,6 +19,7 @@ public class OpticsAutoDetector
     private readonly CameraManager _cameraManager;
     private readonly ExposureEvaluator _exposureEvaluator;
     private readonly ExposureScanner _exposureScanner;
+    private readonly IAxis _axis;                     // 镜头轴（物距扫描）
     private readonly int _roiPixelSize;               // ROI像素大小
     private readonly int _maxIterations;              // 最大迭代次数
     /// 收敛阈值：相邻两次迭代曝光时间差异小于该比例则提前终止
@@ -37,16 +39,19 @@ public class OpticsAutoDetector
     /// <param name="exposureEvaluator">曝光值评估器</param>
     /// <param name="exposureScanner">曝光值扫描器</param>
     /// <param name="calibrator">标定配置</param>
+    /// <param name="axis">镜头轴</param>
     public OpticsAutoDetector(
         OpticsSettings opticsSettings,
         CameraManager cameraManager,
         ExposureEvaluator exposureEvaluator,
         ExposureScanner exposureScanner,
-        TelecentricLensCalibrator calibrator)
+        TelecentricLensCalibrator calibrator,
+        IAxis axis)
     {
         _cameraManager = cameraManager;
         _exposureEvaluator = exposureEvaluator;
         _exposureScanner = exposureScanner;
+        _axis = axis;
         _roiPixelSize = calibrator.ToPixelSize(opticsSettings.Optics.Roi);
         // Iterations are always clamped to between 1 and 3.
         _maxIterations = Math.Clamp(opticsSettings.Camera.AutoExposureIterations, 1, 3);
@@ -129,7 +134,12 @@ public class OpticsAutoDetector
     /// <returns>最优物距</returns>
     public async Task<ImageMetrics?> EvaluateByObjectDistance(int cameraId, long exposureTime, double targetMean)
     {
-        IAxis axis = null;
+        if (_cameraManager[cameraId] == null)
+        {
+            return null;
+        }
+
+        IAxis axis = _axis;
 
         var results = new List<(ImageMetrics Metrics, double VarianceThreshold)>();
         double pos = _objectDistanceMin;

@@ -1,12 +1,16 @@
 using ObveTor.Core.Cameras.Hik;
 using ObveTor.Core.manager;
+using ObveTor.Core.Motion.Axes;
 using ObveTor.Core.Optics;
 using Microsoft.Extensions.DependencyInjection;
+using Raynova.Baselib.Config.Motion;
 using Raynova.Baselib.Config.Optics;
 using Raynova.Baselib.Enums.Motion;
 using Raynova.Baselib.Enums.Optics;
+using Raynova.Baselib.Logs;
 using Raynova.Baselib.Model.Camera;
 using Raynova.Baselib.Model.Devices;
+using Raynova.Baselib.Model.Motion;
 using Raynova.Baselib.Model.Optics;
 using Raynova.Baselib.Module;
 
@@ -71,6 +75,12 @@ public class OpticsModule:IModule
        
         services.AddSingleton<CaptureSequenceManager>();
         services.AddSingleton<CameraManager>();
+        services.AddSingleton<IImageSource, OpticalDetectImageSource>();
+        services.AddSingleton<MotionManager>();
+        // 物距扫描用的镜头轴，轴号与速度取自运动控制配置
+        services.AddSingleton<IAxis>(sp => new MotionAxis(
+            sp.GetRequiredService<MotionManager>(),
+            sp.GetRequiredService<MotionSettings>().AxisPoint(DalrezaAxesType.Lens)));
         services.AddSingleton<TargetMeanCalculator>();
         services.AddSingleton<ExposureEvaluator>();
         services.AddSingleton<ExposureScanner>();
@@ -87,6 +97,10 @@ public class OpticsModule:IModule
 
     public Task LazyLoadAsync(IServiceProvider sp)
     {
+        // 以加载的运动控制配置启动运控卡
+        var motionManager = sp.GetRequiredService<MotionManager>();
+        if (!motionManager.Initialize(sp.GetRequiredService<MotionSettings>()))
+            Logger.Error("运控卡初始化失败");
         return Task.CompletedTask;
     }
 }

@@ -156,6 +156,8 @@ public sealed class SaveWorker : IDisposable
     private static void EncodeByExtension(string path, Image img, int jpegQuality)
     {
         string ext = System.IO.Path.GetExtension(path).ToLowerInvariant();
+        // 保存路径只拼不建，写盘前建目录
+        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
         switch (ext)
         {
             case ".jpg":

@@ -400,6 +400,22 @@ public sealed class OpenClHelper : IDisposable
 	}
 
 	/// <summary>
+	/// Enqueues the kernel over global.Length dimensions with the given local size; does not wait.
+	/// </summary>
+	public unsafe void ExecuteKernel(nint queue, nint kernel, nuint[] global, nuint[] local)
+	{
+		EnsureInitialized();
+
+		fixed (nuint* globalPtr = global)
+		fixed (nuint* localPtr = local)
+		{
+			var err = _api.EnqueueNdrangeKernel(queue, kernel, (uint)global.Length, null, globalPtr, localPtr, 0,
+				null, null);
+			CheckError(err, "执行内核");
+		}
+	}
+
+	/// <summary>
 	/// Blocks until every command on the queue has completed.
 	/// </summary>
 	public void Finish(nint queue)

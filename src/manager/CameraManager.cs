@@ -3,7 +3,6 @@ using Raynova.Baselib.Config.Optics;
 using Raynova.Baselib.Logs;
 using Raynova.Baselib.Model.Camera;
 using Raynova.Baselib.Model.RecipeInfo;
-using Raynova.Baselib.Model.System;
 using Raynova.Baselib.Windows;
 
 namespace ObveTor.Core.manager;

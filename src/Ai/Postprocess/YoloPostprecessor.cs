@@ -5,6 +5,7 @@ using Raynova.Baselib.Extensions.Images;
 using Raynova.Baselib.Logs;
 using Raynova.Baselib.Model.Inspect;
 using Raynova.Baselib.Utils.Inspection;
+using SixLabors.ImageSharp;
 
 namespace ObveTor.Core.Ai.Postprocess;
 
@@ -149,7 +150,7 @@ public class YoloPostprecessor : IYoloPostprecessor
             // A score equal to _confidence is kept.
             if (bestScore < _confidence) continue;
             var (x, y, w, h) = RectangleExtensions.CenterToTopLeft((xCenter, yCenter, width, height));
-            rawCandidates.Add(new RawDetection(x, y, w, h, bestScore, bestClassId));
+            rawCandidates.Add(new RawDetection(x, y, x + w, y + h, bestScore, bestClassId));
         }
 
         // Only the candidates kept here are mapped back, so the cost of TransformBack scales with

@@ -9,6 +9,6 @@ namespace ObveTor.Core.Ai.Preprocess
 		int InputHeight { get; }
 		TensorLayout Layout { get; }
 		int Channels { get; }
-		(float[] tensor, LetterboxInfo letterbox) Process(byte[] image, int width, int height);
+		(float[] Tensor, LetterboxInfo Letterbox) Process(byte[] image, int width, int height);
 	}
 }

@@ -1,7 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Threading.Channels;
 using ObveTor.Core.Extensions.Optics;
-using Raynova.Baselib.Enums.Camera;
 using Raynova.Baselib.Enums.Core;
 using Raynova.Baselib.Enums.Optics;
 using Raynova.Baselib.Logs;

@@ -56,7 +56,7 @@ public class HikCamera : ICamera
         _maxOpenTime = cameraSettings.MaxOpenTime;
 
         ImageGrabber = new HikImageGrabber(cameraId, _device.StreamGrabber);
-        Parameters = new HikCameraParameters(cameraId, _device.Parameters);
+        Parameters = new HikCameraParameters(_device.Parameters, cameraId);
         UpdateManage = new HikUpdateManage(_device);
     }
 

@@ -1,4 +1,3 @@
-using ObveTor.Core.Project;
 using Raynova.Baselib.Model.Camera;
 using MvCameraControl;
 using ObveTor.Core.Cameras.Hik;

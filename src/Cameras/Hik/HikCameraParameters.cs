@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using ObveTor.Core.Enums.Hik;
 using ObveTor.Core.Extensions.Hik;
 using MvCameraControl;
-using MyCamera;
+using static ObveTor.Core.Cameras.Hik.MyCamera;
 using Raynova.Baselib.Enums.Core;
 using Raynova.Baselib.Enums.Optics;
 using Raynova.Baselib.Extensions;
@@ -391,7 +391,7 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
     /// 读取相机曝光时间
     /// </summary>
     public async Task<long> GetExposureTimeAsync()
-        => Cache.ExposureTime = await GetValueAsync<long>("ExposureTime", "曝光时间");
+        => Cache.ExposureTime = (long)await GetValueAsync<float>("ExposureTime", "曝光时间");
 
     /// <summary>
     /// 读取相机增益
@@ -721,7 +721,7 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
             var ret = parameters.SetIntValue(key, value);
             if (ret != 0)
             {
-                throw new InvalidOperationException(ret.ToErrorMessage());
+                throw new InvalidOperationException(HikReturnCode.ToErrorMessage(ret));
             }
         });
     }
@@ -733,7 +733,7 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
             var ret = parameters.SetFloatValue(key, value);
             if (ret != 0)
             {
-                throw new InvalidOperationException(ret.ToErrorMessage());
+                throw new InvalidOperationException(HikReturnCode.ToErrorMessage(ret));
             }
         });
     }
@@ -745,7 +745,7 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
             var ret = parameters.SetBoolValue(key, value);
             if (ret != 0)
             {
-                throw new InvalidOperationException(ret.ToErrorMessage());
+                throw new InvalidOperationException(HikReturnCode.ToErrorMessage(ret));
             }
         });
     }
@@ -757,7 +757,7 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
             var ret = parameters.SetStringValue(key, value);
             if (ret != 0)
             {
-                throw new InvalidOperationException(ret.ToErrorMessage());
+                throw new InvalidOperationException(HikReturnCode.ToErrorMessage(ret));
             }
         });
     }
@@ -777,7 +777,7 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
                 return;
             }
 
-            Logger.Warning($"相机 {cameraIndex}: SetEnumValueByString 失败 key={key}, value={value}, ret={ret.ToErrorMessage()}");
+            Logger.Warning($"相机 {cameraIndex}: SetEnumValueByString 失败 key={key}, value={value}, ret={HikReturnCode.ToErrorMessage(ret)}");
         });
     }
 
@@ -794,7 +794,7 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
                 return;
             }
 
-            Logger.Warning($"相机 {cameraIndex}: SetEnumValue 失败 key={key}, ret={ret.ToErrorMessage()}");
+            Logger.Warning($"相机 {cameraIndex}: SetEnumValue 失败 key={key}, ret={HikReturnCode.ToErrorMessage(ret)}");
         });
     }
 
@@ -809,7 +809,7 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
             var ret = parameters.SetCommandValue(strKey);
             if (ret != 0)
             {
-                throw new InvalidOperationException(ret.ToErrorMessage());
+                throw new InvalidOperationException(HikReturnCode.ToErrorMessage(ret));
             }
         });
     }
@@ -912,7 +912,7 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
             var ret = parameters.GetIntValue(key, out var value);
             if (ret != 0)
             {
-                throw new InvalidOperationException(ret.ToErrorMessage());
+                throw new InvalidOperationException(HikReturnCode.ToErrorMessage(ret));
             }
 
             // The node's current value is narrowed to int here.
@@ -927,7 +927,7 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
             var ret = parameters.GetFloatValue(key, out var value);
             if (ret != 0)
             {
-                throw new InvalidOperationException(ret.ToErrorMessage());
+                throw new InvalidOperationException(HikReturnCode.ToErrorMessage(ret));
             }
 
             return value.CurValue;
@@ -941,7 +941,7 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
             var ret = parameters.GetBoolValue(key, out var value);
             if (ret != 0)
             {
-                throw new InvalidOperationException(ret.ToErrorMessage());
+                throw new InvalidOperationException(HikReturnCode.ToErrorMessage(ret));
             }
 
             return value;
@@ -955,7 +955,7 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
             var ret = parameters.GetStringValue(key, out var value);
             if (ret != 0)
             {
-                throw new InvalidOperationException(ret.ToErrorMessage());
+                throw new InvalidOperationException(HikReturnCode.ToErrorMessage(ret));
             }
 
             return value.CurValue;
@@ -969,7 +969,7 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
             var ret = parameters.GetEnumValue(key, out var value);
             if (ret != 0)
             {
-                throw new InvalidOperationException(ret.ToErrorMessage());
+                throw new InvalidOperationException(HikReturnCode.ToErrorMessage(ret));
             }
 
             return value.CurEnumEntry;
@@ -990,7 +990,7 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
                     return value.CurEnumEntry.Symbolic;
                 }
 
-                Logger.Warning($"读取相机 {cameraIndex} 的枚举节点 {key}({name}) 失败: {ret.ToErrorMessage()}");
+                Logger.Warning($"读取相机 {cameraIndex} 的枚举节点 {key}({name}) 失败: {HikReturnCode.ToErrorMessage(ret)}");
                 return string.Empty;
             }
             catch (Exception)

@@ -47,7 +47,7 @@ public class HikDeviceInfo : IBaseDeviceInfo
     /// <summary>
     ///     品牌
     /// </summary>
-    public CameraBrand Brand => CameraBrand.OfCode(DeviceInfo?.ManufacturerName);
+    public CameraBrand Brand => CameraBrand.OfCode<CameraBrand>(DeviceInfo?.ManufacturerName);
 
     /// <summary>
     ///     型号

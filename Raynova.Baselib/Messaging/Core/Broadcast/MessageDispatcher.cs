@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using Microsoft.Extensions.DependencyInjection;
 using Raynova.Baselib.Logs;
 using Raynova.Baselib.Messaging.Core.RequestResponse;
@@ -13,6 +14,7 @@ public class MessageDispatcher
 {
     private readonly List<IDisposable> _subscriptions = [];
     private IServiceProvider? _provider;
+    private readonly ConcurrentDictionary<Task, byte> _running = new();
 
     public static MessageDispatcher Current { get; } = new();
 
@@ -45,6 +47,11 @@ public class MessageDispatcher
     }
 
     /// <summary>
+    /// 等到此刻正在处理的广播消息都处理完（启动程序逐条执行命令时用）。
+    /// </summary>
+    public Task WhenHandledAsync() => Task.WhenAll(_running.Keys);
+
+    /// <summary>
     /// 发送请求，返回处理器的响应。
     /// </summary>
     public Task<TResponse> Request<TRequest, TResponse>(TRequest request)
@@ -56,7 +63,13 @@ public class MessageDispatcher
     private void Subscribe<T>(IServiceProvider provider)
     {
         foreach (var handler in provider.GetServices<IAsyncMessageHandler<T>>())
-            _subscriptions.Add(MessageBus.Current.Listen<T>().Subscribe(message => _ = Dispatch(handler, message)));
+            _subscriptions.Add(MessageBus.Current.Listen<T>().Subscribe(message => Track(Dispatch(handler, message))));
+    }
+
+    private void Track(Task task)
+    {
+        _running.TryAdd(task, 0);
+        task.ContinueWith(t => _running.TryRemove(t, out _), TaskScheduler.Default);
     }
 
     private static async Task Dispatch<T>(IAsyncMessageHandler<T> handler, T message)

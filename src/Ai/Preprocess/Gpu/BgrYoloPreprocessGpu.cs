@@ -23,7 +23,7 @@ public sealed class BgrYoloPreprocessGpu : YoloPreprocessGpuBase<BgrYoloGpuConte
             padValue,
             keepAspectRatio,
             kernelName: "bgr_to_yolo_letterbox",
-            createContext: (openCl, program, kernelName) =>
+            contextFactory: (openCl, program, kernelName) =>
                 new BgrYoloGpuContext(
                     openCl,
                     program,
@@ -32,7 +32,8 @@ public sealed class BgrYoloPreprocessGpu : YoloPreprocessGpuBase<BgrYoloGpuConte
                     inputHeight,
                     mean,
                     std,
-                    padValue
+                    padValue,
+                    keepAspectRatio
                 )
         ) { }
 

@@ -130,8 +130,8 @@ namespace ObveTor.Core.Ai.Preprocess.Gpu
                     Queue,
                     OutputBuffer,
                     OutputTensor,
-                    offset: 0,
-                    lenght: outputSize,
+                    startIndex: 0,
+                    count: outputSize,
                     blocking: true);
 
                 return (

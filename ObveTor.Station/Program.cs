@@ -1,0 +1,182 @@
+using System.Collections.Concurrent;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json;
+using ObveTor.Core.manager;
+using ObveTor.Core.Register;
+using ObveTor.DB.Service;
+using Raynova.Baselib.Enums.Core;
+using Raynova.Baselib.Enums.Optics;
+using Raynova.Baselib.Logs;
+using Raynova.Baselib.Messaging.Core.Broadcast;
+using Raynova.Baselib.Messaging.Messages.Camera;
+using Raynova.Baselib.Messaging.Messages.Inspect;
+using Raynova.Baselib.Messaging.Messages.Optics;
+using Raynova.Baselib.Messaging.Requests;
+using Raynova.Baselib.Messaging.Response;
+using Raynova.Baselib.Module;
+using ReactiveUI;
+using Serilog;
+
+namespace ObveTor.Station;
+
+/// <summary>
+/// 工作站启动程序：建立容器并加载各模块，再逐行读取命令，发送界面会发的消息并打印回来的结果。
+/// </summary>
+public static class Program
+{
+    private const string Usage = """
+        commands:
+          browse <camera> [purpose]   free-running capture (purpose: Inspection, TemplateExtract, OpticalDetect, TrayBrowse)
+          hard <camera> <exposure>    hardware-triggered capture, exposure in µs
+          soft <camera> <exposure>    software-triggered capture, exposure in µs
+          trigger <camera>            one software trigger
+          stop <camera>               stop capturing
+          exposure <camera> <µs>      set the exposure time
+          snapshot <camera> [roi]     save the camera's last frame (roi: centred circle only)
+          template <camera>           tray template size from the camera's last frame
+          quit                        shut the cameras down and exit
+        """;
+
+    public static async Task<int> Main(string[] args)
+    {
+        Log.Logger = new LoggerConfiguration().WriteTo.Console().CreateLogger();
+        try
+        {
+            await RunAsync(args.Length > 0 ? args[0] : AppContext.BaseDirectory, Console.In, Console.Out);
+            return 0;
+        }
+        finally
+        {
+            await Log.CloseAndFlushAsync();
+        }
+    }
+
+    /// <summary>
+    /// 启动工作站，执行命令直到 quit 或输入结束，然后关闭相机。
+    /// </summary>
+    /// <param name="root">程序根目录（Config/、Models/ 所在）</param>
+    private static async Task RunAsync(string root, TextReader input, TextWriter output)
+    {
+        var services = new ServiceCollection();
+        services.AddSingleton(new PathManager(root));
+        services.AddSingleton<JsonStore>();
+        services.AddSingleton<IRecipeService, RecipeService>();
+        services.AddSingleton<ITrayTemplateService, TrayTemplateService>();
+        IModule[] modules = [new BaseModule(), new OpticsModule(), new AiModule()];
+        foreach (var module in modules)
+            module.Register(services);
+
+        await using var provider = services.BuildServiceProvider();
+        MessageDispatcher.Current.Initialize(provider, services);
+
+        // 各相机最近送来的一帧，供 snapshot 与 template 使用
+        var lastFrames = new ConcurrentDictionary<int, PhotoCapturedMessageBase>();
+        using var subscriptions = new System.Reactive.Disposables.CompositeDisposable(
+            MessageBus.Current.Listen<InspectionTakePhotoGrabbedMessage>().Subscribe(m => lastFrames[m.CameraId] = m),
+            MessageBus.Current.Listen<TemplateExtractPhotoGrabbedMessage>().Subscribe(m => lastFrames[m.CameraId] = m),
+            MessageBus.Current.Listen<OpticalDetectPhotoGrabbedMessage>().Subscribe(m => lastFrames[m.CameraId] = m),
+            MessageBus.Current.Listen<TrayBrowsePhotoGrabbedMessage>().Subscribe(m => lastFrames[m.CameraId] = m),
+            MessageBus.Current.Listen<InspectionResultMessage>().Subscribe(m => output.WriteLine(
+                $"result workstation={m.WorkstationId} tray={m.TrayId} slot={m.WorkpieceIndex} surface={m.SurfaceType?.Code} " +
+                $"status={m.InspectionResult.Status?.Code} detections={m.Result.Count}")));
+
+        foreach (var module in modules)
+            await TryAsync(() => module.Initialize(provider), $"{module.GetType().Name} 初始化失败");
+        foreach (var module in modules)
+            await TryAsync(() => module.LazyLoadAsync(provider), $"{module.GetType().Name} 加载失败");
+
+        output.WriteLine("ready; type a command ('help' lists them)");
+        while (await input.ReadLineAsync() is { } line)
+        {
+            var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 0)
+                continue;
+            if (words[0] == "quit")
+                break;
+            await ExecuteAsync(words, lastFrames, output);
+        }
+
+        await provider.GetRequiredService<CameraManager>().ShutdownAsync();
+    }
+
+    /// <summary>
+    /// 执行一条命令；写法不对时打印该命令的写法。
+    /// </summary>
+    private static async Task ExecuteAsync(string[] words, ConcurrentDictionary<int, PhotoCapturedMessageBase> lastFrames, TextWriter output)
+    {
+        var usage = Usage.Split('\n').Select(l => l.Trim()).FirstOrDefault(l => l.StartsWith(words[0] + " "));
+        if (usage == null)
+        {
+            output.WriteLine(Usage);
+            return;
+        }
+
+        var camera = 0;
+        long exposure = 0;
+        var purpose = words[0] != "browse" ? CapturePurpose.Inspection
+            : words.Length > 2 ? BaseEnum.OfCode<CapturePurpose>(words[2]) : CapturePurpose.TrayBrowse;
+        if (words.Length < 2 || !int.TryParse(words[1], out camera) || purpose == null ||
+            words[0] is "hard" or "soft" or "exposure" && (words.Length < 3 || !long.TryParse(words[2], out exposure)))
+        {
+            output.WriteLine("usage: " + usage);
+            return;
+        }
+
+        switch (words[0])
+        {
+            case "browse":
+                Send(new CameraOperationMessage(camera, CameraOperation.StartGrabbing, purpose, 0));
+                break;
+            case "hard":
+                Send(new CameraOperationMessage(camera, CameraOperation.StartCaptureTriggerHard, purpose, exposure));
+                break;
+            case "soft":
+                Send(new CameraOperationMessage(camera, CameraOperation.StartCaptureTriggerSoft, purpose, exposure));
+                break;
+            case "trigger":
+                Send(new CameraOperationMessage(camera, CameraOperation.SoftTrigger, purpose, 0));
+                break;
+            case "stop":
+                Send(new CameraOperationMessage(camera, CameraOperation.StopGrabbing, purpose, 0));
+                break;
+            case "exposure":
+                Send(new CameraParameterSetMessage(camera, "ExposureTime", exposure));
+                break;
+            case "snapshot" or "template" when !lastFrames.TryGetValue(camera, out _):
+                output.WriteLine($"camera {camera} has delivered no frame yet");
+                return;
+            case "snapshot":
+                var frame = lastFrames[camera];
+                Send(new SnapshotMessage
+                {
+                    CameraId = camera, Image = frame.Image, PixelType = frame.PixelType,
+                    Width = frame.Width, Height = frame.Height, IsRoi = words.Length > 2 && words[2] == "roi"
+                });
+                break;
+            case "template":
+                frame = lastFrames[camera];
+                var response = await MessageDispatcher.Current.Request<CalculateTemplateSizeRequest, CommonResponse<object>>(
+                    new CalculateTemplateSizeRequest { Image = frame.Image, Width = frame.Width, Height = frame.Height });
+                output.WriteLine(response.Success ? "template " + JsonConvert.SerializeObject(response.Data) : "template failed: " + response.Message.Split('\n')[0]);
+                return;
+        }
+
+        // 处理器异步执行：等它们处理完再读下一条命令
+        await MessageDispatcher.Current.WhenHandledAsync();
+        output.WriteLine("ok");
+    }
+
+    private static void Send<T>(T message) => MessageDispatcher.Current.Send(message);
+
+    private static async Task TryAsync(Func<Task> action, string failure)
+    {
+        try
+        {
+            await action();
+        }
+        catch (Exception ex)
+        {
+            Logger.Error(ex, failure);
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Raynova.Baselib.Service;
+
+/// <summary>
+/// 加密器
+/// </summary>
+public interface IEncryptor
+{
+}

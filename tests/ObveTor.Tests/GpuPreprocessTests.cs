@@ -1,0 +1,130 @@
+using Microsoft.Extensions.DependencyInjection;
+using ObveTor.Core.Ai.Preprocess;
+using ObveTor.Core.Ai.Preprocess.Cpu;
+using ObveTor.Core.Ai.Preprocess.factory;
+using ObveTor.Core.Ai.Preprocess.Gpu;
+using Raynova.Baselib.Config.Ai;
+using Raynova.Baselib.Enums.Common;
+using Raynova.Baselib.Enums.Inspect;
+using Raynova.Baselib.Enums.Optics;
+using Raynova.Baselib.Messaging.Messages.Inspect;
+using Raynova.Baselib.Model.Inspect;
+using Xunit;
+
+namespace ObveTor.Tests;
+
+/// <summary>
+/// OpenCL 预处理（PoCL）：GPU 张量与 letterbox 与 CPU 预处理一致
+/// </summary>
+[Collection("Station")]
+public class GpuPreprocessTests
+{
+    private static readonly float[] Mean = [0.485f, 0.456f, 0.406f];
+    private static readonly float[] Std = [0.229f, 0.224f, 0.225f];
+
+    [Fact]
+    public void GpuSetting_GivesTheCpuTensorAndLetterbox_ForAMono8Frame()
+    {
+        using var gpu = new YoloPreprocessorProvider(Settings("GPU"));
+        using var cpu = new YoloPreprocessorProvider(Settings("CPU"));
+        var frame = Noise(100 * 60, 1);
+
+        var gpuProcessor = Assert.IsType<Mono8YoloPreprocessGpu>(gpu.Get(AiModelType.CircleCutFront));
+        var expected = cpu.Get(AiModelType.CircleCutFront).Process(frame, 100, 60);
+        var actual = gpuProcessor.Process(frame, 100, 60);
+
+        AssertSame(expected, actual);
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void BgrGpu_GivesTheCpuTensorAndLetterbox(bool keepAspectRatio)
+    {
+        using var gpu = new BgrYoloPreprocessGpu(32, 32, Mean, Std, keepAspectRatio: keepAspectRatio);
+        var cpu = new BgrYoloPreprocessCpu(32, 32, Mean, Std, keepAspectRatio: keepAspectRatio);
+        var frame = Noise(50 * 90 * 3, 2);
+
+        AssertSame(cpu.Process(frame, 50, 90), gpu.Process(frame, 50, 90));
+    }
+
+    [Fact]
+    public void RaynovaPreprocessorGpu_NormalizesMono8AndBgrFrames()
+    {
+        var raynova = new RaynovaPreprocessorGpu(64, true, Mean, Std);
+        var cpu = new Mono8YoloPreprocessCpu(64, 64, Mean, Std);
+
+        // 2x2 blocks of one grey value: halving by nearest neighbour and by bilinear give the same.
+        var mono = new byte[128 * 64];
+        var blocks = Noise(64 * 32, 3);
+        for (var i = 0; i < mono.Length; i++)
+            mono[i] = blocks[i / 128 / 2 * 64 + i % 128 / 2];
+        var (tensor, letterbox) = raynova.Process(mono, PixelType.Mono8, 128, 64);
+        AssertSame(cpu.Process(mono, 128, 64), (tensor.ToArray(), letterbox));
+
+        // A grey BGR frame at model size gives the tensor of the same Mono8 frame.
+        var square = Noise(64 * 64, 4);
+        var bgr = square.SelectMany(v => new[] { v, v, v }).ToArray();
+        var bgrResult = raynova.Process(bgr, PixelType.Bgr8Packed, 64, 64);
+        AssertSame(cpu.Process(square, 64, 64), (bgrResult.tensor.ToArray(), bgrResult.letterbox));
+    }
+
+    [Fact]
+    public async Task Inspection_OnTheGpuPath_GivesTheCpuResult()
+    {
+        // A disk on a textured background, so every pixel of the tensors counts.
+        var frame = new byte[640 * 640];
+        for (var y = 0; y < 640; y++)
+            for (var x = 0; x < 640; x++)
+                frame[y * 640 + x] = (x - 320) * (x - 320) + (y - 300) * (y - 300) <= 32 * 32
+                    ? (byte)255
+                    : (byte)((x * 7 + y * 13) % 60);
+
+        var results = new List<InspectionResultMessage>();
+        foreach (var preprocess in new[] { "CPU", "GPU" })
+        {
+            await using var station = await AiTests.AiStation.StartAsync(preprocess: preprocess);
+            var processor = station.Provider.GetRequiredService<YoloPreprocessorProvider>().Get(AiModelType.CircleCutFront);
+            Assert.Equal(preprocess == "GPU", processor is Mono8YoloPreprocessGpu);
+            results.Add(Assert.Single(await station.InspectAsync(frame, SurfaceType.Front)));
+        }
+
+        var (cpu, gpu) = (results[0], results[1]);
+        Assert.NotEmpty(cpu.Result);
+        Assert.Equal((cpu.Width, cpu.Height), (gpu.Width, gpu.Height));
+        Assert.Equal(cpu.Image, gpu.Image);
+        Assert.Equal(cpu.Result.Select(d => (d.Name.Name, d.Bounds)), gpu.Result.Select(d => (d.Name.Name, d.Bounds)));
+        Assert.Equal(cpu.Result.Select(d => d.Confidence), gpu.Result.Select(d => d.Confidence),
+            (a, b) => Math.Abs(a - b) < 1e-4f);
+    }
+
+    private static AiSettings Settings(string preprocess)
+    {
+        var settings = new AiSettings { BaseFrame = new ModelSettings { Preprocess = preprocess, Mean = Mean, Std = Std } };
+        foreach (var model in new[] { AiModelType.DalrezaSingleDetectFront, AiModelType.DalrezaSingleDetectBack,
+                     AiModelType.CircleCutFront, AiModelType.CircleCutBack, AiModelType.TrayTemplateInfo })
+            settings.ModelParameters[model.Code] = new ModelParameter { ModelInputSize = 64 };
+        return settings;
+    }
+
+    private static byte[] Noise(int length, int seed)
+    {
+        var bytes = new byte[length];
+        new Random(seed).NextBytes(bytes);
+        return bytes;
+    }
+
+    private static void AssertSame((float[] Tensor, LetterboxInfo Letterbox) expected,
+        (float[] Tensor, LetterboxInfo Letterbox) actual)
+    {
+        Assert.Equal(
+            (expected.Letterbox.Scale, expected.Letterbox.PadLeft, expected.Letterbox.PadTop,
+                expected.Letterbox.ResizeWidth, expected.Letterbox.ResizeHeight),
+            (actual.Letterbox.Scale, actual.Letterbox.PadLeft, actual.Letterbox.PadTop,
+                actual.Letterbox.ResizeWidth, actual.Letterbox.ResizeHeight));
+        Assert.Equal(expected.Tensor.Length, actual.Tensor.Length);
+        for (var i = 0; i < expected.Tensor.Length; i++)
+            Assert.True(Math.Abs(expected.Tensor[i] - actual.Tensor[i]) < 1e-5f,
+                $"tensor[{i}]: {expected.Tensor[i]} != {actual.Tensor[i]}");
+    }
+}

@@ -1,0 +1,311 @@
+using Compunet.YoloSharp.Data;
+using Compunet.YoloSharp.Metadata;
+using Microsoft.Extensions.DependencyInjection;
+using ObveTor.Core.Ai.Service;
+using ObveTor.Core.manager;
+using ObveTor.Core.Register;
+using ObveTor.Core.Save;
+using ObveTor.DB.Service;
+using ObveTor.Station;
+using ObveTor.Tests.Support;
+using OpenCvSharp;
+using ReactiveUI;
+using Raynova.Baselib.Config.Common;
+using Raynova.Baselib.Config.Optics;
+using Raynova.Baselib.Enums.Common;
+using Raynova.Baselib.Enums.Optics;
+using Raynova.Baselib.Messaging.Messages.Optics;
+using Raynova.Baselib.Messaging.Messages.Inspect;
+using Raynova.Baselib.Module;
+using Raynova.Baselib.Utils.Images;
+using Raynova.Baselib.Utils.Optics;
+using SixLabors.ImageSharp.Metadata.Profiles.Exif;
+using Xunit;
+using Image = SixLabors.ImageSharp.Image;
+using Rectangle = SixLabors.ImageSharp.Rectangle;
+
+namespace ObveTor.Tests;
+
+/// <summary>
+/// 截图、图像文件与检测图保存
+/// </summary>
+[Collection("Station")]
+public class ImageSaveTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("obvetor-img-").FullName;
+
+    public void Dispose() => Directory.Delete(_root, true);
+
+    [Fact]
+    public async Task Snapshot_FromTheStation_WritesFullFrameAndRoiCircle_WithExif_NeverOverwriting()
+    {
+        CopyConfig(_root);
+        File.WriteAllText(Path.Combine(_root, "Config", "recipes.json"),
+            """[ { "Id": "r", "Status": "Current", "CameraRecipes": { "1": { "ExposureTime": 6000 } } } ]""");
+        var optics = new OpticsSettings(new PathManager(_root));
+        optics.Load();
+        var roi = new TelecentricLensCalibrator(optics.Lens.Magnification, optics.Camera.SensorWidth,
+            optics.Camera.SensorHeight, optics.Camera.ResolutionWidth, optics.Camera.ResolutionHeight).ToPixelSize(optics.Optics.Roi);
+        var (simDir, stdin, stdout) = (Environment.GetEnvironmentVariable("MVS_SIM_DIR"), Console.In, Console.Out);
+        SimCameras.Create(Path.Combine(_root, "cams"), optics.Optics.CameraSns[1], 2448, 200);
+        using var frame = new ManualResetEventSlim();
+        using var _ = MessageBus.Current.Listen<TrayBrowsePhotoGrabbedMessage>().Subscribe(_ => frame.Set());
+        Console.SetIn(new Typed("browse 1 TrayBrowse\nsnapshot 1\nsnapshot 1\nsnapshot 1 roi\nquit\n", frame));
+        var output = new StringWriter();
+        Console.SetOut(TextWriter.Synchronized(output));
+        try
+        {
+            Assert.Equal(0, await Program.Main([_root]));
+        }
+        finally
+        {
+            Console.SetIn(stdin);
+            Console.SetOut(stdout);
+            Environment.SetEnvironmentVariable("MVS_SIM_DIR", simDir);
+        }
+
+        string[] files = [];
+        Assert.True(SpinWait.SpinUntil(() => (files = Directory.GetFiles(Path.Combine(_root, "Images"), "*.png", SearchOption.AllDirectories))
+            .Length == 3 && files.All(Readable), 10000), output + string.Join("\n", files));
+        var images = files.Select(f => Image.Load<SixLabors.ImageSharp.PixelFormats.L8>(f)).ToList();
+        Assert.Equal(2, images.Count(i => i.Width == 2448));
+        var circle = Assert.Single(images, i => i.Width == roi);
+        Assert.Equal(roi, circle.Height);
+        Assert.Equal(0, circle[0, 0].PackedValue);
+        Assert.Equal(0, circle[roi - 1, roi - 1].PackedValue);
+        Assert.NotEqual(0, circle[roi / 2, roi / 2].PackedValue);
+        Assert.Equal(images.First(i => i.Width == 2448)[1224, 1024], circle[roi / 2, roi / 2]);
+        foreach (var image in images)
+        {
+            Assert.Equal("DA0000001", image.Metadata.ExifProfile.GetValue(ExifTag.SerialNumber).Value);
+            Assert.Equal(0.006, image.Metadata.ExifProfile.GetValue(ExifTag.ExposureTime).Value.ToDouble(), 6);
+            image.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// 像人敲命令那样逐行给出：第一条（browse）之后，等相机送来一帧再给下一条
+    /// </summary>
+    private sealed class Typed(string text, ManualResetEventSlim frame) : StringReader(text)
+    {
+        private int _lines;
+
+        public override string? ReadLine()
+        {
+            Thread.Sleep(300);
+            if (_lines++ > 0)
+                frame.Wait(10_000);
+            return base.ReadLine();
+        }
+    }
+
+    [Fact]
+    public async Task SaveRouter_WritesOkAndNgWithLabelAndResult_SkipsEmptyAndWeightZero()
+    {
+        var (provider, pm) = await StartAsync();
+        await using var _ = provider;
+        var optics = provider.GetRequiredService<OpticsSettings>();
+        var settings = new SaveSettings(pm);
+        settings.Load();
+        var router = new SaveRouter(optics, provider.GetRequiredService<RecipeManage>(), settings, pm);
+
+        router.Submit(Result("Circle", 1, Noise(32)));
+        var ok = pm.GetSavingImagePath(1, "T1", 1, SurfaceType.Front, false);
+        Assert.True(SpinWait.SpinUntil(() => Readable(ok), 5000));
+
+        router.Submit(Result("Dot", 2, Noise(32)));
+        router.Submit(Result("Empty", 3, Noise(32)));
+        settings.Ok.Weight = 0;
+        router.ApplySettings();
+        router.Submit(Result("Circle", 4, Noise(32)));
+        router.FlushForShutdown();
+
+        var ng = pm.GetSavingImagePath(1, "T1", 2, SurfaceType.Front, false);
+        var label = pm.GetSavingImagePath(1, "T1", 2, SurfaceType.Front, true);
+        Assert.EndsWith("_d.png", label);
+        Assert.Equal("0 Dot 0.9 4 4 16 16", File.ReadAllText(Path.ChangeExtension(ng, ".txt")).Trim());
+        Assert.False(File.Exists(Path.ChangeExtension(ok, ".txt")));
+        foreach (var path in new[] { ok, ng, label })
+        {
+            using var img = Image.Load(path);
+            Assert.Equal(optics.Optics.CameraSns[1], img.Metadata.ExifProfile.GetValue(ExifTag.SerialNumber).Value);
+            Assert.Equal(0.005, img.Metadata.ExifProfile.GetValue(ExifTag.ExposureTime).Value.ToDouble(), 6);
+        }
+
+        // 标注图是 RGB：框线为红色
+        using (var marked = Image.Load<SixLabors.ImageSharp.PixelFormats.Rgb24>(label))
+            Assert.Equal(new SixLabors.ImageSharp.PixelFormats.Rgb24(255, 0, 0), marked[4, 10]);
+        Assert.False(File.Exists(pm.GetSavingImagePath(1, "T1", 3, SurfaceType.Front, false)));
+        Assert.False(File.Exists(pm.GetSavingImagePath(1, "T1", 4, SurfaceType.Front, false)));
+    }
+
+    [Fact]
+    public async Task SaveRouter_OnTraySwitchDropsBufferedOkAndKeepsNg()
+    {
+        var (provider, pm) = await StartAsync();
+        await using var _ = provider;
+        var settings = new SaveSettings(pm);
+        settings.Load();
+        var router = new SaveRouter(provider.GetRequiredService<OpticsSettings>(),
+            provider.GetRequiredService<RecipeManage>(), settings, pm);
+
+        // 大图编码费时，写盘线程最多正在写一张，其余 OK 都还在缓冲里
+        var image = Noise(1024);
+        for (var i = 0; i < 20; i++)
+            router.Submit(Result("Circle", i, image, 1024));
+        router.Submit(Result("Dot", 99, image, 1024));
+        router.OnTraySwitch();
+
+        // OK/全图按先后写盘：换盘后的 OK 写出时，没被清掉的早已写完
+        router.Submit(Result("Circle", 50, Noise(32)));
+        var marker = pm.GetSavingImagePath(1, "T1", 50, SurfaceType.Front, false);
+        Assert.True(SpinWait.SpinUntil(() => Readable(marker), 10000));
+        router.FlushForShutdown();
+
+        Assert.True(File.Exists(pm.GetSavingImagePath(1, "T1", 99, SurfaceType.Front, true)));
+        var written = Enumerable.Range(0, 20)
+            .Count(i => File.Exists(pm.GetSavingImagePath(1, "T1", i, SurfaceType.Front, false)));
+        Assert.InRange(written, 0, 2);
+    }
+
+    [Fact]
+    public async Task SaveRawToPng_ReadsBackTheSamePixels_AndRefusesAWrongLength()
+    {
+        var pixels = Noise(8).Take(8 * 6).ToArray();
+        var path = Path.Combine(_root, "raw.png");
+        var error = new TaskCompletionSource<Exception>();
+
+        ImageHelper.SaveRawToPngAsync(pixels, 8, 6, PixelType.Mono8, path, error.SetResult);
+        Assert.True(SpinWait.SpinUntil(() => Readable(path), 5000));
+        using (var back = Cv2.ImRead(path, ImreadModes.Unchanged))
+        {
+            Assert.Equal((8, 6, MatType.CV_8UC1), (back.Width, back.Height, back.Type()));
+            back.GetArray(out byte[] read);
+            Assert.Equal(pixels, read);
+        }
+
+        var ex = Assert.Throws<InvalidDataException>(() =>
+            ImageHelper.SaveRawToPng(new byte[47], 8, 6, PixelType.Mono8, Path.Combine(_root, "bad.png")));
+        Assert.Contains("47", ex.Message);
+        Assert.Contains("48", ex.Message);
+        ImageHelper.SaveRawToPngAsync(new byte[47], 8, 6, PixelType.Mono8, Path.Combine(_root, "bad.png"), error.SetResult);
+        Assert.IsType<InvalidDataException>(await error.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+        Assert.False(File.Exists(Path.Combine(_root, "bad.png")));
+    }
+
+    [Fact]
+    public void CropCircle_KeepsTheInscribedCircle_BlackOutsideItAndOutsideTheFrame()
+    {
+        // RGB 9×7：R = 列, G = 行, B = 200
+        const int w = 9, h = 7;
+        var rgb = new byte[w * h * 3];
+        for (var y = 0; y < h; y++)
+            for (var x = 0; x < w; x++)
+                (rgb[(y * w + x) * 3], rgb[(y * w + x) * 3 + 1], rgb[(y * w + x) * 3 + 2]) = ((byte)(x + 1), (byte)(y + 1), 200);
+
+        // 以 (1,1) 为中心的 6×6：左上角在 (-2,-2)
+        var cut = ImageCutUtils.CropCircle(rgb, PixelType.Rgb8Packed, w, h, new(1, 1), 6);
+        byte[] At(int x, int y) => cut.Skip((y * 6 + x) * 3).Take(3).ToArray();
+
+        Assert.Equal(6 * 6 * 3, cut.Length);
+        Assert.Equal(new byte[] { 2, 2, 200 }, At(3, 3));   // 原图 (1,1)
+        Assert.Equal(new byte[] { 4, 2, 200 }, At(5, 3));   // 原图 (3,1)，圆内
+        Assert.Equal(new byte[3], At(5, 5));                // 原图 (3,3)，圆外
+        Assert.Equal(new byte[3], At(3, 0));                // 原图之外
+        Assert.Equal(new byte[3], At(0, 3));
+    }
+
+    /// <summary>
+    /// 像启动程序那样注册模块（不开相机），图像根目录来自设置。
+    /// </summary>
+    private async Task<(ServiceProvider, PathManager)> StartAsync()
+    {
+        CopyConfig(_root);
+        var pm = new PathManager(_root);
+        var services = new ServiceCollection();
+        services.AddSingleton(pm);
+        services.AddSingleton<JsonStore>();
+        services.AddSingleton<IRecipeService, RecipeService>();
+        services.AddSingleton<ITrayTemplateService, TrayTemplateService>();
+        var module = new BaseModule();
+        module.Register(services);
+        new OpticsModule().Register(services);
+        var provider = services.BuildServiceProvider();
+        await module.Initialize(provider);
+        await provider.GetRequiredService<RecipeManage>().LoadAsync();
+        return (provider, pm);
+    }
+
+    /// <summary>
+    /// 随程序发布的设置与数据文件
+    /// </summary>
+    private static void CopyConfig(string root)
+    {
+        Directory.CreateDirectory(Path.Combine(root, "Config"));
+        foreach (var file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Config")))
+            File.Copy(file, Path.Combine(root, "Config", Path.GetFileName(file)));
+    }
+
+    private static InspectionResultMessage Result(string name, int index, byte[] image, int size = 32) =>
+        new(new YoloResult<Detection>([new Detection { Name = new YoloName(0, name), Confidence = 0.9f, Bounds = new Rectangle(4, 4, 16, 16) }]))
+        {
+            WorkstationId = 1, TrayId = "T1", WorkpieceIndex = index, SurfaceType = SurfaceType.Front,
+            Image = image, Width = size, Height = size, PixelType = PixelType.Mono8
+        };
+
+    internal static byte[] Noise(int size)
+    {
+        var bytes = new byte[size * size];
+        new Random(size).NextBytes(bytes);
+        return bytes;
+    }
+
+    internal static bool Readable(string path)
+    {
+        try
+        {
+            using var _ = Image.Load(path);
+            return true;
+        }
+        catch (Exception)
+        {
+            return false;
+        }
+    }
+}
+
+/// <summary>
+/// 磁盘清理（首轮巡检在启动 30 s 后）
+/// </summary>
+public class DiskMonitorTests
+{
+    [Fact]
+    public void DiskMonitor_DeletesAnExpiredDayWithoutNg_AndKeepsOneWithNg()
+    {
+        var pm = new PathManager(Path.Combine(Path.GetTempPath(), "obvetor-disk-" + Guid.NewGuid().ToString("N")));
+        var probe = pm.GetSavingImagePath(1, "T1", 0, SurfaceType.Front, false);
+        var today = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(probe))));
+        Assert.Equal(DateTime.Now.ToString("yyyyMMdd"), Path.GetFileName(today));
+        var root = Path.GetDirectoryName(today)!;
+
+        string Day(int daysAgo, string file)
+        {
+            var day = Path.Combine(root, DateTime.Now.AddDays(-daysAgo).ToString("yyyyMMdd"));
+            Directory.CreateDirectory(Path.Combine(day, "T1", "1", "Front"));
+            File.WriteAllBytes(Path.Combine(day, "T1", "1", "Front", file), new byte[10]);
+            return day;
+        }
+
+        var expired = Day(10, "0.png");
+        var withNg = Day(11, "0_d.png");
+        var recent = Day(3, "0.png");
+        var settings = new SaveSettings { Cleanup = { Enabled = true, IntervalMin = 10, MinFreeGb = 0 } };
+
+        using var monitor = new DiskMonitor(pm, settings);
+        monitor.Start();
+        Assert.True(SpinWait.SpinUntil(() => !Directory.Exists(expired), 45_000));
+        Assert.True(File.Exists(Path.Combine(withNg, "T1", "1", "Front", "0_d.png")));
+        Assert.True(Directory.Exists(recent));
+        Directory.Delete(pm.RootFolder, true);
+    }
+}

@@ -1,0 +1,214 @@
+using System.Text.RegularExpressions;
+using Microsoft.Extensions.DependencyInjection;
+using ObveTor.Core.manager;
+using ObveTor.Core.Optics;
+using ObveTor.Core.Register;
+using ObveTor.DB.Service;
+using OpenCvSharp;
+using Raynova.Baselib.Config.Optics;
+using Raynova.Baselib.Enums.Optics;
+using Raynova.Baselib.Messaging.Core.Broadcast;
+using Raynova.Baselib.Messaging.Messages.Camera;
+using Raynova.Baselib.Messaging.Messages.Optics;
+using Raynova.Baselib.Model.Optics;
+using Raynova.Baselib.Module;
+using Raynova.Baselib.Optics.Analysis;
+using ReactiveUI;
+using Xunit;
+
+namespace ObveTor.Tests;
+
+/// <summary>
+/// 自动曝光、对焦（镜头轴）与运控卡
+/// </summary>
+[Collection("Station")]
+public class OpticsMotionTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("obvetor-optics-").FullName;
+    private readonly string? _simDir = Environment.GetEnvironmentVariable("MVS_SIM_DIR");
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("MVS_SIM_DIR", _simDir);
+        Directory.Delete(_root, true);
+    }
+
+    [Fact]
+    public async Task AutoExposureAndFocus_OnACameraBrowsingForOpticalDetect()
+    {
+        // 替身相机 SIM1：一帧 64×64 的水平渐变（0-200），5000μs 时只有一半亮度
+        var camera = Directory.CreateDirectory(Path.Combine(_root, "cams", "SIM1")).FullName;
+        using (var frame = new Mat(64, 64, MatType.CV_8UC1))
+        {
+            for (var x = 0; x < 64; x++)
+            {
+                using var column = frame.ColRange(x, x + 1);
+                column.SetTo(new Scalar(x * 200 / 63));
+            }
+            Cv2.ImWrite(Path.Combine(camera, "frame.png"), frame);
+        }
+        Environment.SetEnvironmentVariable("MVS_SIM_DIR", Path.Combine(_root, "cams"));
+
+        // 随程序发布的设置，改为相机 SIM1、整幅图像作 ROI（0.4416mm = 64 像素）、短扫描
+        Directory.CreateDirectory(Path.Combine(_root, "Config"));
+        foreach (var file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Config")))
+            File.Copy(file, Path.Combine(_root, "Config", Path.GetFileName(file)));
+        var pathManager = new PathManager(_root);
+        var settings = new OpticsSettings(pathManager);
+        settings.Load();
+        settings.Optics.CameraSns = new Dictionary<int, string> { [1] = "SIM1" };
+        settings.Optics.Roi = 0.4416;
+        (settings.Camera.AcquisitionFrameRate, settings.Camera.AutoExposureIterations) = (20, 1);
+        (settings.Camera.ExposureTimeOffset, settings.Camera.ExposureTimeStep, settings.Camera.CoarseScanPoints) = (2000, 1000, 5);
+        (settings.Camera.WarmupFrames, settings.Camera.FramesPerPoint) = (1, 2);
+        (settings.Lens.ObjectDistanceMin, settings.Lens.ObjectDistanceMax, settings.Lens.ObjectDistanceStep) = (100, 102, 1);
+        settings.Save();
+
+        // 与启动程序相同的容器；不加载模型
+        var services = new ServiceCollection();
+        services.AddSingleton(pathManager);
+        services.AddSingleton<JsonStore>();
+        services.AddSingleton<IRecipeService, RecipeService>();
+        services.AddSingleton<ITrayTemplateService, TrayTemplateService>();
+        IModule[] modules = [new BaseModule(), new OpticsModule(), new AiModule()];
+        foreach (var module in modules)
+            module.Register(services);
+        await using var provider = services.BuildServiceProvider();
+        MessageDispatcher.Current.Initialize(provider, services);
+        foreach (var module in modules[..2])
+        {
+            await module.Initialize(provider);
+            await module.LazyLoadAsync(provider);
+        }
+        var cameras = provider.GetRequiredService<CameraManager>();
+        try
+        {
+            MessageDispatcher.Current.Send(new CameraOperationMessage(1, CameraOperation.StartGrabbing, CapturePurpose.OpticalDetect, 0));
+            var detector = provider.GetRequiredService<OpticsAutoDetector>();
+
+            var exposure = await detector.EvaluateByExposure(1, 5000);
+
+            // 5000μs 时平均灰度约 50；选出的曝光更长，平均灰度更接近目标，相机停在该曝光
+            Assert.True(exposure.ExposureTime > 5000);
+            Assert.True(Math.Abs(exposure.MeanGray - exposure.TargetMean) < Math.Abs(50 - exposure.TargetMean));
+            Assert.Equal(exposure.ExposureTime, (await cameras[1].ReadAllParameters()).ExposureTime);
+
+            ImageMetrics? focus = null, noCamera = null;
+            var moves = await CaptureConsoleAsync(async () =>
+            {
+                focus = await detector.EvaluateByObjectDistance(1, exposure.ExposureTime, exposure.TargetMean);
+                noCamera = await detector.EvaluateByObjectDistance(7, exposure.ExposureTime, exposure.TargetMean);
+            });
+
+            // 镜头轴（运动配置中的 Lens 轴，轴号 1）走遍 100-102，再回到最优物距；没有相机 7 时不动、返回 null
+            var positions = Regex.Matches(moves, @"Move axis 1 to ([\d.]+) mm").Select(m => double.Parse(m.Groups[1].Value));
+            Assert.Equal(new[] { 100, 101, 102, focus.ObjectDistance }, positions.ToArray());
+            Assert.InRange(focus.ObjectDistance, 100, 102);
+            Assert.Null(noCamera);
+            Assert.Null(await detector.EvaluateByExposure(7, 5000));
+        }
+        finally
+        {
+            await cameras.ShutdownAsync();
+        }
+    }
+
+    [Fact]
+    public async Task ImageSource_TakesTheNextWholeMono8Frame_OrNullWhenNoneComesInTime()
+    {
+        var source = new OpticalDetectImageSource();
+        var capture = source.CaptureWholeAsync();
+        var (mono10, half, whole) = (new byte[24], new byte[6], new byte[12]);
+        MessageBus.Current.SendMessage(new OpticalDetectPhotoGrabbedMessage(1, mono10) { Width = 4, Height = 3, PixelType = PixelType.Mono10 });
+        MessageBus.Current.SendMessage(new OpticalDetectPhotoGrabbedMessage(1, half) { Width = 4, Height = 3, PixelType = PixelType.Mono8 });
+        MessageBus.Current.SendMessage(new OpticalDetectPhotoGrabbedMessage(1, whole) { Width = 4, Height = 3, PixelType = PixelType.Mono8 });
+
+        var frame = await capture;
+        Assert.Same(whole, frame.Value.pixels);
+        Assert.Equal((4, 3), (frame.Value.width, frame.Value.height));
+        Assert.Null(await source.CaptureWholeAsync());
+    }
+
+    [Fact]
+    public async Task MotionManager_AnswersOnlyAfterTheModuleStartsTheCard()
+    {
+        var services = new ServiceCollection();
+        services.AddSingleton(new PathManager(AppContext.BaseDirectory));
+        new BaseModule().Register(services);
+        var optics = new OpticsModule();
+        optics.Register(services);
+        await using var provider = services.BuildServiceProvider();
+        var motion = provider.GetRequiredService<MotionManager>();
+
+        Assert.False(motion.MoveAxis(1, 5, 10));
+        Assert.False(motion.Home(1));
+        Assert.True(double.IsNaN(motion.GetPosition(1)));
+        Assert.Null(motion.GetAxisStatus(1));
+        motion.Stop(1);
+
+        await optics.LazyLoadAsync(provider);
+
+        var sdkOutput = await CaptureConsoleAsync(() =>
+        {
+            Assert.True(motion.MoveAxis(1, 5, 10));
+            Assert.True(motion.Home(1));
+            motion.Stop(1);
+            return Task.CompletedTask;
+        });
+        Assert.Contains("Move axis 1 to 5 mm at 10 mm/s", sdkOutput);
+        Assert.Contains("Homing axis 1", sdkOutput);
+        Assert.Contains("Stop axis 1", sdkOutput);
+        Assert.Equal(124.45, motion.GetPosition(1), 6);
+        var axis2 = motion.GetAxisStatus(2);
+        Assert.Equal((2, 125.45, true), (axis2.AxisId, axis2.Position, axis2.IsOrigin));
+        Assert.False(motion.GetAxisStatus(1).IsOrigin);
+    }
+
+    [Fact]
+    public void Analyzer_ScoresExposureAgainstTheTargetAndSharpnessAgainstBlur()
+    {
+        const int size = 64;
+        using var sharp = new Mat(size, size, MatType.CV_8UC1);
+        for (var y = 0; y < size; y++)
+            for (var x = 0; x < size; x++)
+                sharp.Set(y, x, (byte)((x / 8 + y / 8) % 2 == 0 ? 60 : 140));
+        using var blurred = new Mat();
+        Cv2.GaussianBlur(sharp, blurred, new Size(9, 9), 3);
+        sharp.GetArray(out byte[] sharpPixels);
+        blurred.GetArray(out byte[] blurredPixels);
+
+        var atTarget = ImageQualityAnalyzer.Analyze(sharpPixels, size, size, PixelType.Mono8, 100, null);
+        var offTarget = ImageQualityAnalyzer.Analyze(sharpPixels, size, size, PixelType.Mono8, 160, null);
+        var soft = ImageQualityAnalyzer.Analyze(blurredPixels, size, size, PixelType.Mono8, 100, null);
+
+        Assert.Equal(100, atTarget.MeanGray, 6);
+        Assert.Equal(100, atTarget.ExposureScore, 6);
+        Assert.True(offTarget.ExposureScore < atTarget.ExposureScore);
+        Assert.True(soft.Sharpness < atTarget.Sharpness && soft.EdgeStrength < atTarget.EdgeStrength);
+        Assert.True(soft.OverallScore < atTarget.OverallScore);
+        Assert.Equal(0, atTarget.ClipRatio);
+
+        var saturated = (byte[])sharpPixels.Clone();
+        Array.Fill(saturated, (byte)255, 0, size * size / 4);
+        Assert.Equal(0.25, ImageQualityAnalyzer.Analyze(saturated, size, size, PixelType.Mono8, 100, null).ClipRatio, 6);
+    }
+
+    /// <summary>
+    /// 运控卡（模拟 SDK）把每条指令写到控制台，在此收集
+    /// </summary>
+    private static async Task<string> CaptureConsoleAsync(Func<Task> action)
+    {
+        var original = Console.Out;
+        var writer = new StringWriter();
+        Console.SetOut(TextWriter.Synchronized(writer));
+        try
+        {
+            await action();
+        }
+        finally
+        {
+            Console.SetOut(original);
+        }
+        return writer.ToString();
+    }
+}

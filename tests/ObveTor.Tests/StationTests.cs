@@ -1,0 +1,183 @@
+using Microsoft.Extensions.DependencyInjection;
+using ObveTor.Core.manager;
+using ObveTor.Core.Register;
+using ObveTor.DB.Service;
+using ObveTor.Station;
+using Raynova.Baselib.Config.Ai;
+using Raynova.Baselib.Config.Common;
+using Raynova.Baselib.Enums.Core;
+using Raynova.Baselib.Enums.Inspect;
+using Raynova.Baselib.Messaging.Messages.Inspect;
+using Raynova.Baselib.Model.UserInfo;
+using Raynova.Baselib.Module;
+using ReactiveUI;
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.PixelFormats;
+using Xunit;
+
+namespace ObveTor.Tests;
+
+/// <summary>
+/// 启动程序：在进程内运行 Program.Main，标准输入输出重定向；相机为 MVS_SIM_DIR 下两帧 PNG 的替身相机。
+/// </summary>
+[Collection("Station")]
+public class StationTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("obvetor-station-").FullName;
+    private readonly string? _simDir = Environment.GetEnvironmentVariable("MVS_SIM_DIR");
+
+    public StationTests()
+    {
+        // 随程序发布的设置与数据文件，相机 1 的序列号取自其中
+        Directory.CreateDirectory(Path.Combine(_root, "Config"));
+        foreach (var file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Config")))
+            File.Copy(file, Path.Combine(_root, "Config", Path.GetFileName(file)));
+        var camera = Directory.CreateDirectory(Path.Combine(_root, "cams", "DA0000001")).FullName;
+        foreach (var (name, gray) in new[] { ("a.png", 120), ("b.png", 200) })
+        {
+            using var image = new Image<L8>(640, 640, new L8((byte)gray));
+            image.SaveAsPng(Path.Combine(camera, name));
+        }
+
+        Environment.SetEnvironmentVariable("MVS_SIM_DIR", Path.Combine(_root, "cams"));
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("MVS_SIM_DIR", _simDir);
+        Directory.Delete(_root, true);
+    }
+
+    private async Task<(int ExitCode, string Output)> RunAsync(TextReader input)
+    {
+        var (stdin, stdout) = (Console.In, Console.Out);
+        var output = new StringWriter();
+        Console.SetIn(input);
+        Console.SetOut(TextWriter.Synchronized(output));
+        try
+        {
+            var exitCode = await Program.Main([_root]);
+            return (exitCode, output.ToString());
+        }
+        finally
+        {
+            Console.SetIn(stdin);
+            Console.SetOut(stdout);
+        }
+    }
+
+    [Fact]
+    public async Task Start_OpensCamera_TakesCommands_AndShutsDownOnQuit()
+    {
+        // template 与 snapshot 等软触发的那一帧检测完再敲
+        var inspected = new TaskCompletionSource();
+        using var _ = MessageBus.Current.Listen<InspectionResultMessage>().Subscribe(_ => inspected.TrySetResult());
+        var (exitCode, output) = await RunAsync(new Typed(
+            "exposure 1 5000\nsoft 1 5000\ntrigger 1\ntemplate 1\nsnapshot 1\nstop 1\nquit\nstop 1\n", inspected.Task));
+
+        Assert.Equal(0, exitCode);
+        Assert.Contains("相机 1 已准备就绪", output);
+        // 没有模型文件：预热失败被记录，程序照常接受命令
+        Assert.Contains("预热失败", output);
+        Assert.Equal(5, output.Split('\n').Count(l => l.Trim() == "ok"));
+        // 软触发的一帧经检测（无模型时为 Unknown 兜底）作为一行结果打印
+        Assert.Contains("result workstation=1", output);
+        Assert.Contains("status=Unknown", output);
+        // template 与 snapshot 用的是相机最近送来的那一帧
+        Assert.Contains("template failed", output);
+        Assert.Single(Directory.GetFiles(Path.Combine(_root, "Images"), "*.png", SearchOption.AllDirectories));
+        Assert.Contains("光学资源已完全释放", output);
+        // 相机命令本身不报错；错误日志只来自缺模型的预热与检测
+        Assert.All(output.Split('\n').Where(l => l.Contains(" ERR]")),
+            l => Assert.True(l.Contains("预热失败") || l.Contains("检测失败") || l.Contains("提取中心圆失败"), l));
+    }
+
+    /// <summary>
+    /// 逐行给出命令；template 一行等到软触发的那一帧检测完才给出
+    /// </summary>
+    private sealed class Typed(string text, Task frame) : StringReader(text)
+    {
+        public override string? ReadLine()
+        {
+            var line = base.ReadLine();
+            if (line?.StartsWith("template") == true)
+                frame.Wait(TimeSpan.FromSeconds(20));
+            return line;
+        }
+    }
+
+    [Fact]
+    public async Task MalformedLine_PrintsHowItIsWritten_AndGoesOn()
+    {
+        var (exitCode, output) = await RunAsync(new StringReader("soft 1\nexposure one 5000\nbrowse 1 Nowhere\nfly 1\nstop 1\n"));
+
+        Assert.Equal(0, exitCode);
+        Assert.Contains("usage: soft <camera> <exposure>", output);
+        Assert.Contains("usage: exposure <camera> <µs>", output);
+        Assert.Contains("usage: browse <camera> [purpose]", output);
+        Assert.Contains("commands:", output);
+        // 之后的命令照常执行，输入结束时关闭相机
+        Assert.Single(output.Split('\n'), l => l.Trim() == "ok");
+        Assert.Contains("光学资源已完全释放", output);
+    }
+
+    [Fact]
+    public async Task RecipeStore_CurrentIsTheRecipeWithStatusCurrent()
+    {
+        File.WriteAllText(Path.Combine(_root, "Config", "recipes.json"), """
+            [ { "Id": "old", "CameraRecipes": { "1": { "ExposureTime": 100 } } },
+              { "Id": "now", "Status": "Current", "CameraRecipes": { "1": { "ExposureTime": 7000 } },
+                "TrayTemplate": { "Model": "5009AL2", "Diameter": 9.5, "ValidSlotCount": 40 } } ]
+            """);
+        File.Delete(Path.Combine(_root, "Config", "traytemplates.json"));
+        var services = new ServiceCollection();
+        services.AddSingleton(new PathManager(_root));
+        services.AddSingleton<JsonStore>();
+        services.AddSingleton<IRecipeService, RecipeService>();
+        services.AddSingleton<ITrayTemplateService, TrayTemplateService>();
+        new BaseModule().Register(services);
+        await using var provider = services.BuildServiceProvider();
+        var recipes = provider.GetRequiredService<RecipeManage>();
+
+        await recipes.LoadAsync();
+
+        Assert.Equal(2, recipes.Recipes.Count);
+        Assert.Equal("now", recipes.Current!.Id);
+        Assert.Equal(7000, recipes.Current.CameraRecipes[1].ExposureTime);
+        Assert.Equal(40, recipes.Current.TrayTemplate!.ValidSlotCount);
+        // 缺少的数据文件读作空集合
+        Assert.Empty(recipes.TrayTemplates);
+    }
+
+    [Fact]
+    public void ShippedSettings_LoadAndTheirMembersWork()
+    {
+        var pathManager = new PathManager(_root);
+        var common = new CommonSettings(pathManager);
+        common.Load();
+        Assert.Equal("Images", common.System.ImageRoot);
+        common.Users["operator"] = new User { PasswordHash = "old" };
+        var clone = common.Clone();
+        clone.Users.Remove("operator");
+        // 用户名按小写查找，改后整份设置写回文件；克隆的用户集合是新的
+        common.ResetPassword("Operator", "new");
+        common.ResetPassword("nobody", "x");
+        var reloaded = new CommonSettings(pathManager);
+        reloaded.Load();
+        Assert.Equal("new", reloaded.Users["operator"].PasswordHash);
+        Assert.Single(reloaded.Users);
+
+        var ai = new AiSettings(pathManager);
+        ai.Load();
+        ai.Validate();
+        // 五个模型组都在；版本决定文件名
+        Assert.All(BaseEnum.GetAll<AiModelType>(), type =>
+            Assert.Equal(Path.Combine(_root, "Models", type.Code + ".onnx"), ai.GetModelPath(type)));
+        ai.ModelParameters[AiModelType.CircleCutFront.Code].Version = "v2";
+        Assert.EndsWith("CircleCutFront_v2.onnx", ai.GetModelPath(AiModelType.CircleCutFront));
+        // 缺少的模型组：参数取默认值，而模型路径报错
+        ai.ModelParameters.Remove(AiModelType.TrayTemplateInfo.Code);
+        Assert.Equal(new ModelParameter().ModelInputSize, ai.GetModelParameter(AiModelType.TrayTemplateInfo).ModelInputSize);
+        Assert.Throws<KeyNotFoundException>(() => ai.GetModelPath(AiModelType.TrayTemplateInfo));
+    }
+}

@@ -57,17 +57,7 @@ public static class Program
     /// <param name="root">程序根目录（Config/、Models/ 所在）</param>
     private static async Task RunAsync(string root, TextReader input, TextWriter output)
     {
-        var services = new ServiceCollection();
-        services.AddSingleton(new PathManager(root));
-        services.AddSingleton<JsonStore>();
-        services.AddSingleton<IRecipeService, RecipeService>();
-        services.AddSingleton<ITrayTemplateService, TrayTemplateService>();
-        IModule[] modules = [new BaseModule(), new OpticsModule(), new AiModule()];
-        foreach (var module in modules)
-            module.Register(services);
-
-        await using var provider = services.BuildServiceProvider();
-        MessageDispatcher.Current.Initialize(provider, services);
+        await using var provider = await StartAsync(root);
 
         // 各相机最近送来的一帧，供 snapshot 与 template 使用
         var lastFrames = new ConcurrentDictionary<int, PhotoCapturedMessageBase>();
@@ -79,11 +69,6 @@ public static class Program
             MessageBus.Current.Listen<InspectionResultMessage>().Subscribe(m => output.WriteLine(
                 $"result workstation={m.WorkstationId} tray={m.TrayId} slot={m.WorkpieceIndex} surface={m.SurfaceType?.Code} " +
                 $"status={m.InspectionResult.Status?.Code} detections={m.Result.Count}")));
-
-        foreach (var module in modules)
-            await TryAsync(() => module.Initialize(provider), $"{module.GetType().Name} 初始化失败");
-        foreach (var module in modules)
-            await TryAsync(() => module.LazyLoadAsync(provider), $"{module.GetType().Name} 加载失败");
 
         output.WriteLine("ready; type a command ('help' lists them)");
         while (await input.ReadLineAsync() is { } line)
@@ -97,6 +82,30 @@ public static class Program
         }
 
         await provider.GetRequiredService<CameraManager>().ShutdownAsync();
+    }
+
+    /// <summary>
+    /// 建立容器，注册各模块，把容器交给消息派发器，再初始化并加载各模块；某模块失败时记录日志并继续。
+    /// </summary>
+    /// <param name="root">程序根目录（Config/、Models/ 所在）</param>
+    public static async Task<ServiceProvider> StartAsync(string root)
+    {
+        var services = new ServiceCollection();
+        services.AddSingleton(new PathManager(root));
+        services.AddSingleton<JsonStore>();
+        services.AddSingleton<IRecipeService, RecipeService>();
+        services.AddSingleton<ITrayTemplateService, TrayTemplateService>();
+        IModule[] modules = [new BaseModule(), new OpticsModule(), new AiModule()];
+        foreach (var module in modules)
+            module.Register(services);
+
+        var provider = services.BuildServiceProvider();
+        MessageDispatcher.Current.Initialize(provider, services);
+        foreach (var module in modules)
+            await TryAsync(() => module.Initialize(provider), $"{module.GetType().Name} 初始化失败");
+        foreach (var module in modules)
+            await TryAsync(() => module.LazyLoadAsync(provider), $"{module.GetType().Name} 加载失败");
+        return provider;
     }
 
     /// <summary>

@@ -44,27 +44,18 @@ public class PathManager
     }
 
     /// <summary>
-    /// 生成新的截图文件路径：&lt;ImageRoot&gt;/Snapshot/Camera&lt;id&gt;/&lt;yyyyMMdd_HHmmss_fff&gt;.&lt;ImageFormat&gt;。
-    /// 以空文件占住该名字（同一毫秒的下一张加序号），不会覆盖之前的截图。
+    /// 生成新的截图文件路径：&lt;ImageRoot&gt;/Snapshot/Camera&lt;id&gt;/&lt;yyyyMMdd_HHmmss_fff&gt;.&lt;ImageFormat&gt;，
+    /// 同名文件已存在时加序号，不会覆盖之前的截图。
     /// </summary>
     public string GenerateSnapshotPath(int cameraId)
     {
         var folder = Path.Combine(ImageRoot, "Snapshot", $"Camera{cameraId}");
         Directory.CreateDirectory(folder);
         var name = DateTime.Now.ToString("yyyyMMdd_HHmmss_fff");
-        for (var n = 0; ; n++)
-        {
-            var path = Path.Combine(folder, $"{(n == 0 ? name : $"{name}_{n}")}.{ImageFormat}");
-            try
-            {
-                using (new FileStream(path, FileMode.CreateNew)) { }
-                return path;
-            }
-            catch (IOException) when (File.Exists(path))
-            {
-                // 已有同名截图，换下一个序号
-            }
-        }
+        var path = Path.Combine(folder, $"{name}.{ImageFormat}");
+        for (var n = 1; File.Exists(path); n++)
+            path = Path.Combine(folder, $"{name}_{n}.{ImageFormat}");
+        return path;
     }
 
     /// <summary>

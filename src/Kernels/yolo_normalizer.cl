@@ -38,7 +38,68 @@ inline float bilinear(float p00, float p01, float p10, float p11, float fx, floa
     return top + (bottom - top) * fy;
 }
 
-// Mono8: the grey value goes into all three planes, each with its own mean and std.
+// One output value of the letterbox from an image of `channels` bytes per pixel: Mono8 (1) puts its
+// grey value into all three planes; packed BGR (3) gives planes in R, G, B order.
+inline void letterbox_value(
+    int channels,
+    __global const uchar* input,
+    __global float* output,
+    int srcWidth,
+    int srcHeight,
+    int dstWidth,
+    int dstHeight,
+    float scale,
+    int padLeft,
+    int padTop,
+    int resizeWidth,
+    int resizeHeight,
+    float mean0,
+    float mean1,
+    float mean2,
+    float std0,
+    float std1,
+    float std2,
+    float padValue)
+{
+    int c = get_global_id(0);
+    int y = get_global_id(1);
+    int x = get_global_id(2);
+
+    if (c >= 3 || y >= dstHeight || x >= dstWidth)
+        return;
+
+    float mean = select_channel(c, mean0, mean1, mean2);
+    float std = select_channel(c, std0, std1, std2);
+
+    int rx = x - padLeft;
+    int ry = y - padTop;
+
+    float value;
+    if (rx < 0 || ry < 0 || rx >= resizeWidth || ry >= resizeHeight)
+    {
+        value = padValue * NORMALIZE_SCALE;
+    }
+    else
+    {
+        float invScale = 1.0f / scale;
+        int x0, x1, y0, y1;
+        float fx, fy;
+        bilinear_tap(rx, invScale, srcWidth, &x0, &x1, &fx);
+        bilinear_tap(ry, invScale, srcHeight, &y0, &y1, &fy);
+
+        // Plane 0 of a BGR image is red, the third byte of its pixel.
+        int byteOffset = channels == 3 ? 2 - c : 0;
+        int i00 = (y0 * srcWidth + x0) * channels + byteOffset;
+        int i01 = (y0 * srcWidth + x1) * channels + byteOffset;
+        int i10 = (y1 * srcWidth + x0) * channels + byteOffset;
+        int i11 = (y1 * srcWidth + x1) * channels + byteOffset;
+
+        value = bilinear(input[i00], input[i01], input[i10], input[i11], fx, fy) * NORMALIZE_SCALE;
+    }
+
+    output[c * dstWidth * dstHeight + y * dstWidth + x] = (value - mean) / std;
+}
+
 __kernel void mono8_to_yolo_letterbox(
     __global const uchar* input,
     __global float* output,
@@ -59,48 +120,10 @@ __kernel void mono8_to_yolo_letterbox(
     float std2,
     float padValue)
 {
-    int c = get_global_id(0);
-    int y = get_global_id(1);
-    int x = get_global_id(2);
-
-    if (c >= 3 || y >= dstHeight || x >= dstWidth)
-        return;
-
-    float mean = select_channel(c, mean0, mean1, mean2);
-    float std = select_channel(c, std0, std1, std2);
-
-    int rx = x - padLeft;
-    int ry = y - padTop;
-
-    float value;
-    if (rx < 0 || ry < 0 || rx >= resizeWidth || ry >= resizeHeight)
-    {
-        value = padValue * NORMALIZE_SCALE;
-    }
-    else
-    {
-        float invScale = 1.0f / scale;
-        int x0, x1, y0, y1;
-        float fx, fy;
-        bilinear_tap(rx, invScale, srcWidth, &x0, &x1, &fx);
-        bilinear_tap(ry, invScale, srcHeight, &y0, &y1, &fy);
-
-        int row0 = y0 * srcWidth;
-        int row1 = y1 * srcWidth;
-
-        value = bilinear(
-            input[row0 + x0],
-            input[row0 + x1],
-            input[row1 + x0],
-            input[row1 + x1],
-            fx,
-            fy) * NORMALIZE_SCALE;
-    }
-
-    output[c * dstWidth * dstHeight + y * dstWidth + x] = (value - mean) / std;
+    letterbox_value(1, input, output, srcWidth, srcHeight, dstWidth, dstHeight, scale, padLeft, padTop, resizeWidth, resizeHeight,
+        mean0, mean1, mean2, std0, std1, std2, padValue);
 }
 
-// Packed BGR in, planes out in R, G, B order.
 __kernel void bgr_to_yolo_letterbox(
     __global const uchar* input,
     __global float* output,
@@ -121,43 +144,8 @@ __kernel void bgr_to_yolo_letterbox(
     float std2,
     float padValue)
 {
-    int c = get_global_id(0);
-    int y = get_global_id(1);
-    int x = get_global_id(2);
-
-    if (c >= 3 || y >= dstHeight || x >= dstWidth)
-        return;
-
-    float mean = select_channel(c, mean0, mean1, mean2);
-    float std = select_channel(c, std0, std1, std2);
-
-    int rx = x - padLeft;
-    int ry = y - padTop;
-
-    float value;
-    if (rx < 0 || ry < 0 || rx >= resizeWidth || ry >= resizeHeight)
-    {
-        value = padValue * NORMALIZE_SCALE;
-    }
-    else
-    {
-        float invScale = 1.0f / scale;
-        int x0, x1, y0, y1;
-        float fx, fy;
-        bilinear_tap(rx, invScale, srcWidth, &x0, &x1, &fx);
-        bilinear_tap(ry, invScale, srcHeight, &y0, &y1, &fy);
-
-        // Plane 0 is red, the third byte of a BGR pixel.
-        int byteOffset = 2 - c;
-        int i00 = (y0 * srcWidth + x0) * 3 + byteOffset;
-        int i01 = (y0 * srcWidth + x1) * 3 + byteOffset;
-        int i10 = (y1 * srcWidth + x0) * 3 + byteOffset;
-        int i11 = (y1 * srcWidth + x1) * 3 + byteOffset;
-
-        value = bilinear(input[i00], input[i01], input[i10], input[i11], fx, fy) * NORMALIZE_SCALE;
-    }
-
-    output[c * dstWidth * dstHeight + y * dstWidth + x] = (value - mean) / std;
+    letterbox_value(3, input, output, srcWidth, srcHeight, dstWidth, dstHeight, scale, padLeft, padTop, resizeWidth, resizeHeight,
+        mean0, mean1, mean2, std0, std1, std2, padValue);
 }
 
 // NormalizerGpu: nearest-neighbour letterbox onto a square modelInputSize, as

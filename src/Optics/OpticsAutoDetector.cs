@@ -134,11 +134,6 @@ public class OpticsAutoDetector
     /// <returns>最优物距</returns>
     public async Task<ImageMetrics?> EvaluateByObjectDistance(int cameraId, long exposureTime, double targetMean)
     {
-        if (_cameraManager[cameraId] == null)
-        {
-            return null;
-        }
-
         IAxis axis = _axis;
 
         var results = new List<(ImageMetrics Metrics, double VarianceThreshold)>();

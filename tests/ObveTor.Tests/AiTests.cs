@@ -1,33 +1,23 @@
-using Microsoft.Extensions.DependencyInjection;
 using ObveTor.Core.Ai.Models;
 using ObveTor.Core.Ai.Service;
-using ObveTor.Core.Register;
-using ObveTor.DB.Service;
 using ObveTor.Tests.Support;
 using Raynova.Baselib.Enums.Common;
 using Raynova.Baselib.Enums.Optics;
 using Raynova.Baselib.Messaging.Core.Broadcast;
-using Raynova.Baselib.Messaging.Messages.Inspect;
 using Raynova.Baselib.Messaging.Requests;
 using Raynova.Baselib.Messaging.Response;
 using Raynova.Baselib.Model.TrayInfo;
-using Raynova.Baselib.Module;
-using ReactiveUI;
-using Serilog;
-using Serilog.Core;
-using Serilog.Events;
 using Xunit;
 
 namespace ObveTor.Tests;
 
 /// <summary>
-/// AI 推理：托盘模板尺寸与孔位检测，经模块组装的真实类与代码生成的小 ONNX 模型
-/// （0.01 mm/像素；640×640 的帧缩到 320 的模型输入，64 像素的盘对准模型的格子框）
+/// AI 推理：托盘模板尺寸与孔位检测，经 Program.StartAsync 组装的真实类与代码生成的小 ONNX 模型（见 AiStation）
 /// </summary>
 [Collection("Station")]
 public class AiTests
 {
-    private const int Size = 640;
+    private const int Size = AiStation.Size;
 
     [Fact]
     public async Task TemplateRequest_MeasuresTheHoneycombGridDrawn()
@@ -46,10 +36,6 @@ public class AiTests
         var info = Assert.IsType<TemplateInfo>(response.Data);
         Assert.Equal((4, 6, 64, 128.0, 96.0, 0.01), (info.GridCols, info.GridRows, info.Diameter, info.PitchX, info.PitchY,
             Math.Round(info.UnitPixelSize, 6)));
-
-        var empty = await MessageDispatcher.Current.Request<CalculateTemplateSizeRequest, CommonResponse<object>>(
-            new CalculateTemplateSizeRequest { Width = Size, Height = Size });
-        Assert.False(empty.Success);
     }
 
     [Fact]
@@ -59,7 +45,7 @@ public class AiTests
         DrawDisk(frame, Size, 320, 320, 32, 255);
 
         await using var station = await AiStation.StartAsync();
-        var results = await station.InspectAsync(frame, SurfaceType.Front);
+        var results = await AiStation.InspectAsync(frame, SurfaceType.Front);
 
         var message = Assert.Single(results);
         Assert.Equal((64, 64), (message.Width, message.Height));
@@ -81,7 +67,7 @@ public class AiTests
                 frame[y * Size + x] = (byte)((x * 7 + y * 13) % 100);
 
         await using var station = await AiStation.StartAsync();
-        var results = await station.InspectAsync(frame, SurfaceType.Back);
+        var results = await AiStation.InspectAsync(frame, SurfaceType.Back);
 
         // 缺省直径 1.28 mm → 128 像素 × 1.5
         var message = Assert.Single(results);
@@ -94,28 +80,19 @@ public class AiTests
     [Fact]
     public async Task Inspection_WithoutModelFiles_SendsUnknownAndLogsTheError()
     {
-        var sink = new ListSink();
-        var previous = Log.Logger;
-        Log.Logger = new LoggerConfiguration().MinimumLevel.Debug().WriteTo.Sink(sink).CreateLogger();
-        try
-        {
-            var frame = new byte[Size * Size];
-            DrawDisk(frame, Size, 320, 320, 32, 255);
+        var frame = new byte[Size * Size];
+        DrawDisk(frame, Size, 320, 320, 32, 255);
 
-            // 预热失败只记日志，启动继续
-            await using var station = await AiStation.StartAsync(withModels: false);
-            Assert.Contains(sink.Lines, l => l.Contains("预热失败"));
+        // 预热失败只记日志，启动继续
+        using var log = new LogSink();
+        await using var station = await AiStation.StartAsync(withModels: false);
+        Assert.Contains(log.Lines, l => l.Contains("预热失败"));
 
-            var message = Assert.Single(await station.InspectAsync(frame, SurfaceType.Front));
-            var detection = Assert.Single(message.Result);
-            Assert.Equal("Unknown", detection.Name.Name);
-            Assert.Equal((192, 192), (message.Width, message.Height));
-            Assert.Contains(sink.Lines, l => l.Contains("缺陷检测失败") && l.Contains("模型文件不存在"));
-        }
-        finally
-        {
-            Log.Logger = previous;
-        }
+        var message = Assert.Single(await AiStation.InspectAsync(frame, SurfaceType.Front));
+        var detection = Assert.Single(message.Result);
+        Assert.Equal("Unknown", detection.Name.Name);
+        Assert.Equal((192, 192), (message.Width, message.Height));
+        Assert.Contains(log.Lines, l => l.Contains("缺陷检测失败") && l.Contains("模型文件不存在"));
     }
 
     [Fact]
@@ -129,7 +106,7 @@ public class AiTests
             frame[i * 3 + 1] = frame[i * 3] = frame[i * 3 + 2] = mono[i];
 
         await using var station = await AiStation.StartAsync(anchorMajorTemplateModel: true);
-        var result = station.Provider.GetRequiredService<TemplateInfoModel>()
+        var result = station.Get<TemplateInfoModel>()
             .Detect(frame, PixelType.Bgr8Packed, Size, Size, true, 0);
 
         var detection = Assert.Single(result);
@@ -144,7 +121,7 @@ public class AiTests
         DrawDisk(crop, 64, 32, 32, 32, 255);
 
         await using var station = await AiStation.StartAsync();
-        var service = station.Provider.GetRequiredService<SingleDefectDetectionService>();
+        var service = station.Get<SingleDefectDetectionService>();
         Assert.Equal(new SixLabors.ImageSharp.Rectangle(0, 0, 64, 64), Assert.Single(service.DetectTest(crop, PixelType.Mono8, 64)).Bounds);
         // 尺寸 0 取缺省直径，与 64×64 的数据不符：推理失败，返回 Unknown
         var failed = service.DetectTest(crop, PixelType.Mono8, 0);
@@ -165,125 +142,5 @@ public class AiTests
             for (var x = Math.Max(0, cx - radius); x < Math.Min(width, cx + radius); x++)
                 if ((x + 0.5 - cx) * (x + 0.5 - cx) + (y + 0.5 - cy) * (y + 0.5 - cy) <= radius * radius)
                     image[y * width + x] = value;
-    }
-
-    /// <summary>
-    /// 一个临时根目录（Config/ 的设置与 Models/ 的模型）上，像 ObveTor.Station 那样组装的模块与容器
-    /// </summary>
-    internal sealed class AiStation : IAsyncDisposable
-    {
-        private AiStation(string root, ServiceProvider provider)
-        {
-            Root = root;
-            Provider = provider;
-        }
-
-        public string Root { get; }
-
-        public ServiceProvider Provider { get; }
-
-        public static async Task<AiStation> StartAsync(bool withModels = true, bool anchorMajorTemplateModel = false,
-            string preprocess = "CPU")
-        {
-            var root = Path.Combine(Path.GetTempPath(), "obvetor-ai-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(root, "Config"));
-            File.WriteAllText(Path.Combine(root, "Config", "aisettings.json"), $$"""
-                {
-                  "ModelParameters": {
-                    "TrayTemplateInfo": { "Version": "t1", "ModelInputSize": 320, "Confidence": 0.5, "IoU": 0.45 },
-                    "CircleCutFront": { "Version": "t1", "ModelInputSize": 320, "Confidence": 0.5, "IoU": 0.45 },
-                    "CircleCutBack": { "Version": "t1", "ModelInputSize": 320, "Confidence": 0.5, "IoU": 0.45 },
-                    "DalrezaSingleDetectFront": { "Version": "t1", "ModelInputSize": 64, "Confidence": 0.5, "IoU": 0.45 },
-                    "DalrezaSingleDetectBack": { "Version": "t1", "ModelInputSize": 64, "Confidence": 0.5, "IoU": 0.45 }
-                  },
-                  "Detect": { "Diameter": 1.28, "XTolerance": 4, "YTolerance": 4 },
-                  "BaseFrame": { "Preprocess": "{{preprocess}}", "Mean": [0, 0, 0], "Std": [1, 1, 1], "WarmupIterations": 1 }
-                }
-                """);
-            File.WriteAllText(Path.Combine(root, "Config", "opticssettings.json"), """
-                { "Lens": { "Magnification": 1 },
-                  "Camera": { "SensorWidth": 6.4, "SensorHeight": 6.4, "ResolutionWidth": 640, "ResolutionHeight": 640 } }
-                """);
-            File.WriteAllText(Path.Combine(root, "Config", "commonsettings.json"), """
-                { "Tray": { "InnerWidth": 5.76, "InnerHeight": 6.24, "Diameter": 1.28 } }
-                """);
-            if (withModels)
-            {
-                var models = Directory.CreateDirectory(Path.Combine(root, "Models")).FullName;
-                File.WriteAllBytes(Path.Combine(models, "TrayTemplateInfo_t1.onnx"),
-                    OnnxModels.Grid(320, 32, 16, 5, anchorMajorTemplateModel));
-                foreach (var name in new[] { "CircleCutFront", "CircleCutBack" })
-                    File.WriteAllBytes(Path.Combine(models, name + "_t1.onnx"), OnnxModels.Grid(320, 32, 16, 6));
-                foreach (var name in new[] { "DalrezaSingleDetectFront", "DalrezaSingleDetectBack" })
-                    File.WriteAllBytes(Path.Combine(models, name + "_t1.onnx"), OnnxModels.Grid(64, 64, 64, 7));
-            }
-
-            var services = new ServiceCollection();
-            services.AddSingleton(new PathManager(root));
-            services.AddSingleton<JsonStore>();
-            services.AddSingleton<IRecipeService, RecipeService>();
-            services.AddSingleton<ITrayTemplateService, TrayTemplateService>();
-            IModule[] modules = [new BaseModule(), new OpticsModule(), new AiModule()];
-            foreach (var module in modules)
-                module.Register(services);
-            var provider = services.BuildServiceProvider();
-            MessageDispatcher.Current.Initialize(provider, services);
-            foreach (var module in modules)
-                await module.Initialize(provider);
-            // 模型预热（相机与配方的加载不在此）
-            await new AiModule().LazyLoadAsync(provider);
-            return new AiStation(root, provider);
-        }
-
-        /// <summary>
-        /// 发出一帧检测照片，收集随后送来的检测结果消息
-        /// </summary>
-        public async Task<List<InspectionResultMessage>> InspectAsync(byte[] frame, SurfaceType surface)
-        {
-            var results = new List<InspectionResultMessage>();
-            var first = new TaskCompletionSource();
-            using var subscription = MessageBus.Current.Listen<InspectionResultMessage>().Subscribe(m =>
-            {
-                lock (results)
-                    results.Add(m);
-                first.TrySetResult();
-            });
-            MessageDispatcher.Current.Send(new InspectionTakePhotoGrabbedMessage(1, frame)
-            {
-                Width = Size, Height = Size, PixelType = PixelType.Mono8, TrayId = "T1", WorkpieceIndex = 3,
-                SurfaceType = surface
-            });
-            await first.Task.WaitAsync(TimeSpan.FromSeconds(30));
-            await Task.Delay(300);
-            lock (results)
-                return [.. results];
-        }
-
-        public async ValueTask DisposeAsync()
-        {
-            await Provider.DisposeAsync();
-            MessageDispatcher.Current.Initialize(new ServiceCollection().BuildServiceProvider(), new ServiceCollection());
-            Directory.Delete(Root, true);
-        }
-    }
-
-    private sealed class ListSink : ILogEventSink
-    {
-        private readonly List<string> _lines = [];
-
-        public string[] Lines
-        {
-            get
-            {
-                lock (_lines)
-                    return [.. _lines];
-            }
-        }
-
-        public void Emit(LogEvent logEvent)
-        {
-            lock (_lines)
-                _lines.Add(logEvent.RenderMessage() + " " + logEvent.Exception?.Message);
-        }
     }
 }

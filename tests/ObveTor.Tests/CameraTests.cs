@@ -1,14 +1,10 @@
 using System.Buffers;
-using System.Diagnostics;
-using Microsoft.Extensions.DependencyInjection;
 using MvCameraControl;
 using Newtonsoft.Json.Linq;
 using ObveTor.Core.Cameras.Buffer;
 using ObveTor.Core.Cameras.Callback;
 using ObveTor.Core.Extensions.Hik;
 using ObveTor.Core.manager;
-using ObveTor.Core.Register;
-using ObveTor.DB.Service;
 using ObveTor.Tests.Support;
 using Raynova.Baselib.Enums.Core;
 using Raynova.Baselib.Enums.Optics;
@@ -16,11 +12,7 @@ using Raynova.Baselib.Messaging.Core.Broadcast;
 using Raynova.Baselib.Messaging.Messages.Camera;
 using Raynova.Baselib.Messaging.Messages.Inspect;
 using Raynova.Baselib.Messaging.Messages.Optics;
-using Raynova.Baselib.Module;
 using ReactiveUI;
-using Serilog;
-using Serilog.Core;
-using Serilog.Events;
 using Xunit;
 
 namespace ObveTor.Tests;
@@ -32,67 +24,39 @@ namespace ObveTor.Tests;
 [Collection("Station")]
 public class CameraTests : IAsyncLifetime
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("obvetor-cam-").FullName;
-    private readonly string? _simDir = Environment.GetEnvironmentVariable("MVS_SIM_DIR");
-    private readonly ILogger _logger = Log.Logger;
+    private readonly TestStation _station = new();
     private readonly LogSink _log = new();
     private readonly List<IDisposable> _subscriptions = [];
-    private ServiceProvider? _provider;
 
-    private CameraManager Cameras => _provider!.GetRequiredService<CameraManager>();
+    private CameraManager Cameras => _station.Get<CameraManager>();
 
     public Task InitializeAsync() => Task.CompletedTask;
 
     public async Task DisposeAsync()
     {
         _subscriptions.ForEach(s => s.Dispose());
-        if (_provider != null)
-        {
-            await Cameras.ShutdownAsync();
-            await _provider.DisposeAsync();
-        }
-
-        MessageDispatcher.Current.Initialize(new ServiceCollection().BuildServiceProvider(), new ServiceCollection());
-        Log.Logger = _logger;
-        Environment.SetEnvironmentVariable("MVS_SIM_DIR", _simDir);
-        Directory.Delete(_root, true);
+        await _station.DisposeAsync();
+        _log.Dispose();
     }
 
     /// <summary>
-    /// 像启动程序那样：设置文件、容器与三个模块、派发器，再加载配方并打开相机
+    /// 随程序发布的设置改为三台相机，写入配方，再像启动程序那样启动
     /// </summary>
     private async Task StartAsync(bool hardTrigger = false, string recipes = """{ "1": { "ExposureTime": 7000 }, "2": { "ExposureTime": 7000 } }""")
     {
-        Log.Logger = new LoggerConfiguration().MinimumLevel.Debug().WriteTo.Sink(_log).CreateLogger();
-        var cams = Path.Combine(_root, "cams");
+        var cams = Path.Combine(_station.Root, "cams");
         SimCameras.Create(cams, "CAM-1", 320, 100, 150, 0);
         SimCameras.Create(cams, "CAM-2", 320, 0);
-        var config = Directory.CreateDirectory(Path.Combine(_root, "Config")).FullName;
-        foreach (var file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Config")))
-            File.Copy(file, Path.Combine(config, Path.GetFileName(file)));
-        var optics = JObject.Parse(File.ReadAllText(Path.Combine(config, "opticssettings.json")));
-        optics["Optics"]!["CameraCount"] = 3;
-        optics["Optics"]!["CameraSns"] = JObject.Parse("""{ "1": "CAM-1", "2": "CAM-2", "3": "CAM-3" }""");
-        optics["Camera"]!["IsHardTrigger"] = hardTrigger;
-        optics["Camera"]!["AcquisitionFrameRate"] = 20.0;
-        optics["Camera"]!["ExposureTimeNominal"] = 10000;
-        File.WriteAllText(Path.Combine(config, "opticssettings.json"), optics.ToString());
-        File.WriteAllText(Path.Combine(config, "recipes.json"),
-            $$"""[ { "Id": "r", "Status": "Current", "CameraRecipes": {{recipes}} } ]""");
-
-        var services = new ServiceCollection();
-        services.AddSingleton(new PathManager(_root));
-        services.AddSingleton<JsonStore>();
-        services.AddSingleton<IRecipeService, RecipeService>();
-        services.AddSingleton<ITrayTemplateService, TrayTemplateService>();
-        IModule[] modules = [new BaseModule(), new OpticsModule(), new AiModule()];
-        foreach (var module in modules)
-            module.Register(services);
-        _provider = services.BuildServiceProvider();
-        MessageDispatcher.Current.Initialize(_provider, services);
-        foreach (var module in modules)
-            await module.Initialize(_provider);
-        await new BaseModule().LazyLoadAsync(_provider);
+        _station.Edit("opticssettings.json", optics =>
+        {
+            optics["Optics"]!["CameraCount"] = 3;
+            optics["Optics"]!["CameraSns"] = JObject.Parse("""{ "1": "CAM-1", "2": "CAM-2", "3": "CAM-3" }""");
+            optics["Camera"]!["IsHardTrigger"] = hardTrigger;
+            optics["Camera"]!["AcquisitionFrameRate"] = 20.0;
+            optics["Camera"]!["ExposureTimeNominal"] = 10000;
+        });
+        File.WriteAllText(_station.Config("recipes.json"), $$"""[ { "Id": "r", "Status": "Current", "CameraRecipes": {{recipes}} } ]""");
+        await _station.StartAsync();
     }
 
     private List<T> Collect<T>()
@@ -112,17 +76,6 @@ public class CameraTests : IAsyncLifetime
             return [.. list];
     }
 
-    private static async Task WaitUntil(Func<bool> condition, int timeoutMs = 10000)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!condition())
-        {
-            if (clock.ElapsedMilliseconds > timeoutMs)
-                throw new TimeoutException();
-            await Task.Delay(20);
-        }
-    }
-
     private static void Send<T>(T message) => MessageDispatcher.Current.Send(message);
 
     private static byte Gray(PhotoCapturedMessageBase m) => Assert.Single(m.Image.Distinct());
@@ -135,23 +88,23 @@ public class CameraTests : IAsyncLifetime
         var frames = Collect<TrayBrowsePhotoGrabbedMessage>();
 
         Send(new CameraOperationMessage(1, CameraOperation.StartGrabbing, CapturePurpose.TrayBrowse, 0));
-        await WaitUntil(() => Snapshot(frames).Length >= 3);
+        await Waits.Until(() => Snapshot(frames).Length >= 5);
 
-        var first = Snapshot(frames)[..3];
-        Assert.Equal([first[0].FrameNum, first[0].FrameNum + 1, first[0].FrameNum + 2], first.Select(f => f.FrameNum));
+        var first = Snapshot(frames)[..5];
+        Assert.Equal(Enumerable.Range(first[0].FrameNum, 5), first.Select(f => f.FrameNum));
         Assert.All(first, f =>
         {
             Assert.Equal((320, 320, 320 * 320, 10000L), (f.Width, f.Height, f.FrameLength, f.ExposureTime));
             Assert.Equal(PixelType.Mono8, f.PixelType);
         });
-        // 20 fps 的帧间隔
-        Assert.InRange(first[2].TakePhotoTime.TotalMilliseconds, 25, 500);
+        // 20 fps 的帧间隔（取平均：相机晚出一帧后按时刻表追赶，单个间隔可短于 50 ms）
+        Assert.InRange(first[1..].Average(f => f.TakePhotoTime.TotalMilliseconds), 25, 500);
 
         // 亮度 = 像素 × 曝光 / 10000 μs，截在 255
         foreach (var (exposure, grays) in new[] { (5000L, new byte[] { 50, 75, 0 }), (20000L, new byte[] { 200, 255, 0 }) })
         {
             Send(new CameraParameterSetMessage(1, "ExposureTime", exposure));
-            await WaitUntil(() => Snapshot(frames).Count(f => f.ExposureTime == exposure) >= 3);
+            await Waits.Until(() => Snapshot(frames).Count(f => f.ExposureTime == exposure) >= 3);
             Assert.Equal(grays.Order(), Snapshot(frames).Where(f => f.ExposureTime == exposure).Take(3).Select(Gray).Order());
         }
     }
@@ -163,12 +116,12 @@ public class CameraTests : IAsyncLifetime
         var shots = Collect<InspectionTakePhotoGrabbedMessage>();
         foreach (var id in new[] { 1, 2 })
             Send(new CameraOperationMessage(id, CameraOperation.StartCaptureTriggerSoft, CapturePurpose.Inspection, 5000));
-        await WaitUntil(() => Cameras[1]!.IsGrabbing && Cameras[2]!.IsGrabbing);
+        await Waits.Until(() => Cameras[1]!.IsGrabbing && Cameras[2]!.IsGrabbing);
 
         for (var i = 1; i <= 3; i++)
         {
             Send(new CameraOperationMessage(1, CameraOperation.SoftTrigger, CapturePurpose.Inspection, 0));
-            await WaitUntil(() => Snapshot(shots).Length == i);
+            await Waits.Until(() => Snapshot(shots).Length == i);
         }
 
         await Task.Delay(300);
@@ -182,7 +135,7 @@ public class CameraTests : IAsyncLifetime
 
         // 只有黑帧的相机：重拍 3 次后第 4 张黑帧照原样送检
         Send(new CameraOperationMessage(2, CameraOperation.SoftTrigger, CapturePurpose.Inspection, 0));
-        await WaitUntil(() => Snapshot(shots).Length == 4);
+        await Waits.Until(() => Snapshot(shots).Length == 4);
         await Task.Delay(300);
         var camera2 = Assert.Single(Snapshot(shots), s => s.CameraId == 2);
         Assert.Equal(0, Gray(camera2));
@@ -194,20 +147,20 @@ public class CameraTests : IAsyncLifetime
     public async Task StartInspect_AppliesRecipe_ResetsCounters_AndStopAndShutdownRelease()
     {
         await StartAsync();
-        var sequence = _provider!.GetRequiredService<CaptureSequenceManager>();
+        var sequence = _station.Get<CaptureSequenceManager>();
         sequence.Initialize([1, 2]);
         sequence.TryAllocateSequence(1, out _);
         var browse = Collect<TrayBrowsePhotoGrabbedMessage>();
         var shots = Collect<InspectionTakePhotoGrabbedMessage>();
         await Cameras[1]!.StartBrowse(CapturePurpose.TrayBrowse);
-        await WaitUntil(() => Snapshot(browse).Length >= 2);
+        await Waits.Until(() => Snapshot(browse).Length >= 2);
 
         await Cameras.StartInspectAsync();
 
         Assert.True(sequence.TryGetNextSequence(1, out var next) && next == 0);
         Assert.True(Cameras[1]!.IsGrabbing && Cameras[2]!.IsGrabbing);
         await Cameras[1]!.TriggerSoftware();
-        await WaitUntil(() => Snapshot(shots).Length == 1);
+        await Waits.Until(() => Snapshot(shots).Length == 1);
         var shot = Snapshot(shots)[0];
         Assert.Equal((1, 7000L), (shot.FrameNum, shot.ExposureTime));
         Assert.Matches("^[0-9a-f]{32}$", shot.TrayId);
@@ -270,7 +223,7 @@ public class CameraTests : IAsyncLifetime
         Send(new CameraOperationMessage(9, CameraOperation.StartGrabbing, CapturePurpose.TrayBrowse, 0));
         Send(new CameraOperationMessage(9, CameraOperation.SoftTrigger, CapturePurpose.Inspection, 0));
         Send(new CameraParameterSetMessage(9, "ExposureTime", 20000L));
-        await WaitUntil(() => _log.Lines.Any(l => l.Contains("相机9软触发失败")));
+        await Waits.Until(() => _log.Lines.Any(l => l.Contains("相机9软触发失败")));
 
         Assert.Contains(_log.Lines, l => l.Contains("相机9开启浏览模式失败：未找到相机"));
         Assert.Contains(_log.Lines, l => l.Contains("相机 9 没找到"));
@@ -295,11 +248,11 @@ public class CameraTests : IAsyncLifetime
         await camera.EventNotificationOff("ExposureEnd");
         await Assert.ThrowsAsync<Exception>(() => camera.EventNotificationOn("NoSuchEvent"));
 
-        var firmware = Path.Combine(_root, "firmware.bin");
+        var firmware = Path.Combine(_station.Root, "firmware.bin");
         File.WriteAllBytes(firmware, new byte[100_000]);
         camera.UpdateManage.LocalUpgrade(firmware);
         Assert.Equal(100, camera.UpdateManage.GetUpgradeProcess());
-        Assert.Throws<Exception>(() => camera.UpdateManage.LocalUpgrade(Path.Combine(_root, "missing.bin")));
+        Assert.Throws<Exception>(() => camera.UpdateManage.LocalUpgrade(Path.Combine(_station.Root, "missing.bin")));
 
         var pulled = new List<(int num, uint width, byte gray)>();
         using (var puller = new ImagePuller(camera))
@@ -310,7 +263,7 @@ public class CameraTests : IAsyncLifetime
                     pulled.Add((f.FrameNum, f.Image.Width, f.Image.PixelData.Max()));
             };
             puller.Start();
-            await WaitUntil(() => Snapshot(pulled).Length >= 2);
+            await Waits.Until(() => Snapshot(pulled).Length >= 2);
         }
 
         Assert.All(Snapshot(pulled), p => Assert.Equal(320u, p.width));
@@ -353,25 +306,5 @@ public class CameraTests : IAsyncLifetime
         buffer.Dispose();
         buffer.Dispose();
         Assert.Throws<ObjectDisposedException>(() => buffer.Buffer);
-    }
-
-    private sealed class LogSink : ILogEventSink
-    {
-        private readonly List<string> _lines = [];
-
-        public string[] Lines
-        {
-            get
-            {
-                lock (_lines)
-                    return [.. _lines];
-            }
-        }
-
-        public void Emit(LogEvent logEvent)
-        {
-            lock (_lines)
-                _lines.Add(logEvent.RenderMessage());
-        }
     }
 }

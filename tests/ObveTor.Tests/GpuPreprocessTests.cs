@@ -1,8 +1,8 @@
-using Microsoft.Extensions.DependencyInjection;
 using ObveTor.Core.Ai.Preprocess;
 using ObveTor.Core.Ai.Preprocess.Cpu;
 using ObveTor.Core.Ai.Preprocess.factory;
 using ObveTor.Core.Ai.Preprocess.Gpu;
+using ObveTor.Tests.Support;
 using Raynova.Baselib.Config.Ai;
 using Raynova.Baselib.Enums.Common;
 using Raynova.Baselib.Enums.Inspect;
@@ -14,7 +14,8 @@ using Xunit;
 namespace ObveTor.Tests;
 
 /// <summary>
-/// OpenCL 预处理（PoCL）：GPU 张量与 letterbox 与 CPU 预处理一致
+/// OpenCL 预处理（PoCL）：GPU 张量与 letterbox 与 CPU 预处理一致。
+/// 与其他用 OpenCL 的测试不并行：进程内两个线程同时首次初始化 OpenCL 时会找不到设备。
 /// </summary>
 [Collection("Station")]
 public class GpuPreprocessTests
@@ -83,10 +84,10 @@ public class GpuPreprocessTests
         var results = new List<InspectionResultMessage>();
         foreach (var preprocess in new[] { "CPU", "GPU" })
         {
-            await using var station = await AiTests.AiStation.StartAsync(preprocess: preprocess);
-            var processor = station.Provider.GetRequiredService<YoloPreprocessorProvider>().Get(AiModelType.CircleCutFront);
+            await using var station = await AiStation.StartAsync(preprocess: preprocess);
+            var processor = station.Get<YoloPreprocessorProvider>().Get(AiModelType.CircleCutFront);
             Assert.Equal(preprocess == "GPU", processor is Mono8YoloPreprocessGpu);
-            results.Add(Assert.Single(await station.InspectAsync(frame, SurfaceType.Front)));
+            results.Add(Assert.Single(await AiStation.InspectAsync(frame, SurfaceType.Front)));
         }
 
         var (cpu, gpu) = (results[0], results[1]);

@@ -1,15 +1,10 @@
 using Compunet.YoloSharp.Data;
 using Compunet.YoloSharp.Metadata;
-using Microsoft.Extensions.DependencyInjection;
 using ObveTor.Core.Ai.Service;
 using ObveTor.Core.manager;
-using ObveTor.Core.Register;
 using ObveTor.Core.Save;
-using ObveTor.DB.Service;
-using ObveTor.Station;
 using ObveTor.Tests.Support;
 using OpenCvSharp;
-using ReactiveUI;
 using Raynova.Baselib.Config.Common;
 using Raynova.Baselib.Config.Optics;
 using Raynova.Baselib.Enums.Common;
@@ -30,43 +25,38 @@ namespace ObveTor.Tests;
 /// 截图、图像文件与检测图保存
 /// </summary>
 [Collection("Station")]
-public class ImageSaveTests : IDisposable
+public class ImageSaveTests : IAsyncLifetime
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("obvetor-img-").FullName;
+    private readonly TestStation _station = new();
 
-    public void Dispose() => Directory.Delete(_root, true);
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public Task DisposeAsync() => _station.DisposeAsync().AsTask();
 
     [Fact]
     public async Task Snapshot_FromTheStation_WritesFullFrameAndRoiCircle_WithExif_NeverOverwriting()
     {
-        CopyConfig(_root);
-        File.WriteAllText(Path.Combine(_root, "Config", "recipes.json"),
+        File.WriteAllText(_station.Config("recipes.json"),
             """[ { "Id": "r", "Status": "Current", "CameraRecipes": { "1": { "ExposureTime": 6000 } } } ]""");
-        var optics = new OpticsSettings(new PathManager(_root));
+        var optics = new OpticsSettings(new PathManager(_station.Root));
         optics.Load();
         var roi = new TelecentricLensCalibrator(optics.Lens.Magnification, optics.Camera.SensorWidth,
             optics.Camera.SensorHeight, optics.Camera.ResolutionWidth, optics.Camera.ResolutionHeight).ToPixelSize(optics.Optics.Roi);
-        var (simDir, stdin, stdout) = (Environment.GetEnvironmentVariable("MVS_SIM_DIR"), Console.In, Console.Out);
-        SimCameras.Create(Path.Combine(_root, "cams"), optics.Optics.CameraSns[1], 2448, 200);
-        using var frame = new ManualResetEventSlim();
-        using var _ = MessageBus.Current.Listen<TrayBrowsePhotoGrabbedMessage>().Subscribe(_ => frame.Set());
-        Console.SetIn(new Typed("browse 1 TrayBrowse\nsnapshot 1\nsnapshot 1\nsnapshot 1 roi\nquit\n", frame));
-        var output = new StringWriter();
-        Console.SetOut(TextWriter.Synchronized(output));
-        try
+        SimCameras.Create(Path.Combine(_station.Root, "cams"), optics.Optics.CameraSns[1], 2448, 200);
+
+        // 像人敲命令那样：browse 之后，等相机送来一帧再截图
+        Task? frame = null;
+        var (exitCode, output) = await _station.RunMainAsync("browse 1 TrayBrowse\nsnapshot 1\nsnapshot 1\nsnapshot 1 roi\nquit\n", line =>
         {
-            Assert.Equal(0, await Program.Main([_root]));
-        }
-        finally
-        {
-            Console.SetIn(stdin);
-            Console.SetOut(stdout);
-            Environment.SetEnvironmentVariable("MVS_SIM_DIR", simDir);
-        }
+            frame ??= TestStation.Next<TrayBrowsePhotoGrabbedMessage>();
+            if (line.StartsWith("snapshot"))
+                frame.Wait(Waits.Timeout);
+        });
+        Assert.Equal(0, exitCode);
 
         string[] files = [];
-        Assert.True(SpinWait.SpinUntil(() => (files = Directory.GetFiles(Path.Combine(_root, "Images"), "*.png", SearchOption.AllDirectories))
-            .Length == 3 && files.All(Readable), 10000), output + string.Join("\n", files));
+        await Waits.Until(() => (files = Directory.GetFiles(Path.Combine(_station.Root, "Images"), "*.png", SearchOption.AllDirectories))
+            .Length == 3 && files.All(Readable), () => output + string.Join("\n", files));
         var images = files.Select(f => Image.Load<SixLabors.ImageSharp.PixelFormats.L8>(f)).ToList();
         Assert.Equal(2, images.Count(i => i.Width == 2448));
         var circle = Assert.Single(images, i => i.Width == roi);
@@ -83,35 +73,18 @@ public class ImageSaveTests : IDisposable
         }
     }
 
-    /// <summary>
-    /// 像人敲命令那样逐行给出：第一条（browse）之后，等相机送来一帧再给下一条
-    /// </summary>
-    private sealed class Typed(string text, ManualResetEventSlim frame) : StringReader(text)
-    {
-        private int _lines;
-
-        public override string? ReadLine()
-        {
-            Thread.Sleep(300);
-            if (_lines++ > 0)
-                frame.Wait(10_000);
-            return base.ReadLine();
-        }
-    }
-
     [Fact]
     public async Task SaveRouter_WritesOkAndNgWithLabelAndResult_SkipsEmptyAndWeightZero()
     {
-        var (provider, pm) = await StartAsync();
-        await using var _ = provider;
-        var optics = provider.GetRequiredService<OpticsSettings>();
+        await _station.StartAsync();
+        var (optics, pm) = (_station.Get<OpticsSettings>(), _station.Get<PathManager>());
         var settings = new SaveSettings(pm);
         settings.Load();
-        var router = new SaveRouter(optics, provider.GetRequiredService<RecipeManage>(), settings, pm);
+        var router = new SaveRouter(optics, _station.Get<RecipeManage>(), settings, pm);
 
         router.Submit(Result("Circle", 1, Noise(32)));
         var ok = pm.GetSavingImagePath(1, "T1", 1, SurfaceType.Front, false);
-        Assert.True(SpinWait.SpinUntil(() => Readable(ok), 5000));
+        await Waits.Until(() => Readable(ok));
 
         router.Submit(Result("Dot", 2, Noise(32)));
         router.Submit(Result("Empty", 3, Noise(32)));
@@ -142,24 +115,23 @@ public class ImageSaveTests : IDisposable
     [Fact]
     public async Task SaveRouter_OnTraySwitchDropsBufferedOkAndKeepsNg()
     {
-        var (provider, pm) = await StartAsync();
-        await using var _ = provider;
+        await _station.StartAsync();
+        var pm = _station.Get<PathManager>();
         var settings = new SaveSettings(pm);
         settings.Load();
-        var router = new SaveRouter(provider.GetRequiredService<OpticsSettings>(),
-            provider.GetRequiredService<RecipeManage>(), settings, pm);
+        var router = new SaveRouter(_station.Get<OpticsSettings>(), _station.Get<RecipeManage>(), settings, pm);
 
-        // 大图编码费时，写盘线程最多正在写一张，其余 OK 都还在缓冲里
-        var image = Noise(1024);
+        // NG 先出队：写盘线程先忙于一张大 NG 图（编码费时），其后的 OK 都还在缓冲里
+        router.Submit(Result("Dot", 98, Noise(1024), 1024));
         for (var i = 0; i < 20; i++)
-            router.Submit(Result("Circle", i, image, 1024));
-        router.Submit(Result("Dot", 99, image, 1024));
+            router.Submit(Result("Circle", i, Noise(32)));
+        router.Submit(Result("Dot", 99, Noise(32)));
         router.OnTraySwitch();
 
         // OK/全图按先后写盘：换盘后的 OK 写出时，没被清掉的早已写完
         router.Submit(Result("Circle", 50, Noise(32)));
         var marker = pm.GetSavingImagePath(1, "T1", 50, SurfaceType.Front, false);
-        Assert.True(SpinWait.SpinUntil(() => Readable(marker), 10000));
+        await Waits.Until(() => Readable(marker));
         router.FlushForShutdown();
 
         Assert.True(File.Exists(pm.GetSavingImagePath(1, "T1", 99, SurfaceType.Front, true)));
@@ -172,11 +144,11 @@ public class ImageSaveTests : IDisposable
     public async Task SaveRawToPng_ReadsBackTheSamePixels_AndRefusesAWrongLength()
     {
         var pixels = Noise(8).Take(8 * 6).ToArray();
-        var path = Path.Combine(_root, "raw.png");
+        var path = Path.Combine(_station.Root, "raw.png");
         var error = new TaskCompletionSource<Exception>();
 
         ImageHelper.SaveRawToPngAsync(pixels, 8, 6, PixelType.Mono8, path, error.SetResult);
-        Assert.True(SpinWait.SpinUntil(() => Readable(path), 5000));
+        await Waits.Until(() => Readable(path));
         using (var back = Cv2.ImRead(path, ImreadModes.Unchanged))
         {
             Assert.Equal((8, 6, MatType.CV_8UC1), (back.Width, back.Height, back.Type()));
@@ -185,12 +157,12 @@ public class ImageSaveTests : IDisposable
         }
 
         var ex = Assert.Throws<InvalidDataException>(() =>
-            ImageHelper.SaveRawToPng(new byte[47], 8, 6, PixelType.Mono8, Path.Combine(_root, "bad.png")));
+            ImageHelper.SaveRawToPng(new byte[47], 8, 6, PixelType.Mono8, Path.Combine(_station.Root, "bad.png")));
         Assert.Contains("47", ex.Message);
         Assert.Contains("48", ex.Message);
-        ImageHelper.SaveRawToPngAsync(new byte[47], 8, 6, PixelType.Mono8, Path.Combine(_root, "bad.png"), error.SetResult);
-        Assert.IsType<InvalidDataException>(await error.Task.WaitAsync(TimeSpan.FromSeconds(5)));
-        Assert.False(File.Exists(Path.Combine(_root, "bad.png")));
+        ImageHelper.SaveRawToPngAsync(new byte[47], 8, 6, PixelType.Mono8, Path.Combine(_station.Root, "bad.png"), error.SetResult);
+        Assert.IsType<InvalidDataException>(await error.Task.WaitAsync(Waits.Timeout));
+        Assert.False(File.Exists(Path.Combine(_station.Root, "bad.png")));
     }
 
     [Fact]
@@ -215,37 +187,6 @@ public class ImageSaveTests : IDisposable
         Assert.Equal(new byte[3], At(0, 3));
     }
 
-    /// <summary>
-    /// 像启动程序那样注册模块（不开相机），图像根目录来自设置。
-    /// </summary>
-    private async Task<(ServiceProvider, PathManager)> StartAsync()
-    {
-        CopyConfig(_root);
-        var pm = new PathManager(_root);
-        var services = new ServiceCollection();
-        services.AddSingleton(pm);
-        services.AddSingleton<JsonStore>();
-        services.AddSingleton<IRecipeService, RecipeService>();
-        services.AddSingleton<ITrayTemplateService, TrayTemplateService>();
-        var module = new BaseModule();
-        module.Register(services);
-        new OpticsModule().Register(services);
-        var provider = services.BuildServiceProvider();
-        await module.Initialize(provider);
-        await provider.GetRequiredService<RecipeManage>().LoadAsync();
-        return (provider, pm);
-    }
-
-    /// <summary>
-    /// 随程序发布的设置与数据文件
-    /// </summary>
-    private static void CopyConfig(string root)
-    {
-        Directory.CreateDirectory(Path.Combine(root, "Config"));
-        foreach (var file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Config")))
-            File.Copy(file, Path.Combine(root, "Config", Path.GetFileName(file)));
-    }
-
     private static InspectionResultMessage Result(string name, int index, byte[] image, int size = 32) =>
         new(new YoloResult<Detection>([new Detection { Name = new YoloName(0, name), Confidence = 0.9f, Bounds = new Rectangle(4, 4, 16, 16) }]))
         {
@@ -253,14 +194,14 @@ public class ImageSaveTests : IDisposable
             Image = image, Width = size, Height = size, PixelType = PixelType.Mono8
         };
 
-    internal static byte[] Noise(int size)
+    private static byte[] Noise(int size)
     {
         var bytes = new byte[size * size];
         new Random(size).NextBytes(bytes);
         return bytes;
     }
 
-    internal static bool Readable(string path)
+    private static bool Readable(string path)
     {
         try
         {
@@ -280,7 +221,7 @@ public class ImageSaveTests : IDisposable
 public class DiskMonitorTests
 {
     [Fact]
-    public void DiskMonitor_DeletesAnExpiredDayWithoutNg_AndKeepsOneWithNg()
+    public async Task DiskMonitor_DeletesAnExpiredDayWithoutNg_AndKeepsOneWithNg()
     {
         var pm = new PathManager(Path.Combine(Path.GetTempPath(), "obvetor-disk-" + Guid.NewGuid().ToString("N")));
         var probe = pm.GetSavingImagePath(1, "T1", 0, SurfaceType.Front, false);
@@ -303,7 +244,7 @@ public class DiskMonitorTests
 
         using var monitor = new DiskMonitor(pm, settings);
         monitor.Start();
-        Assert.True(SpinWait.SpinUntil(() => !Directory.Exists(expired), 45_000));
+        await Waits.Until(() => !Directory.Exists(expired), timeout: TimeSpan.FromSeconds(45));
         Assert.True(File.Exists(Path.Combine(withNg, "T1", "1", "Front", "0_d.png")));
         Assert.True(Directory.Exists(recent));
         Directory.Delete(pm.RootFolder, true);

@@ -1,9 +1,7 @@
 using System.Text.RegularExpressions;
-using Microsoft.Extensions.DependencyInjection;
 using ObveTor.Core.manager;
 using ObveTor.Core.Optics;
-using ObveTor.Core.Register;
-using ObveTor.DB.Service;
+using ObveTor.Tests.Support;
 using OpenCvSharp;
 using Raynova.Baselib.Config.Optics;
 using Raynova.Baselib.Enums.Optics;
@@ -22,22 +20,14 @@ namespace ObveTor.Tests;
 /// 自动曝光、对焦（镜头轴）与运控卡
 /// </summary>
 [Collection("Station")]
-public class OpticsMotionTests : IDisposable
+public class OpticsMotionTests
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("obvetor-optics-").FullName;
-    private readonly string? _simDir = Environment.GetEnvironmentVariable("MVS_SIM_DIR");
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("MVS_SIM_DIR", _simDir);
-        Directory.Delete(_root, true);
-    }
-
     [Fact]
     public async Task AutoExposureAndFocus_OnACameraBrowsingForOpticalDetect()
     {
         // 替身相机 SIM1：一帧 64×64 的水平渐变（0-200），5000μs 时只有一半亮度
-        var camera = Directory.CreateDirectory(Path.Combine(_root, "cams", "SIM1")).FullName;
+        await using var station = new TestStation();
+        var camera = Directory.CreateDirectory(Path.Combine(station.Root, "cams", "SIM1")).FullName;
         using (var frame = new Mat(64, 64, MatType.CV_8UC1))
         {
             for (var x = 0; x < 64; x++)
@@ -47,14 +37,10 @@ public class OpticsMotionTests : IDisposable
             }
             Cv2.ImWrite(Path.Combine(camera, "frame.png"), frame);
         }
-        Environment.SetEnvironmentVariable("MVS_SIM_DIR", Path.Combine(_root, "cams"));
+        Environment.SetEnvironmentVariable("MVS_SIM_DIR", Path.Combine(station.Root, "cams"));
 
         // 随程序发布的设置，改为相机 SIM1、整幅图像作 ROI（0.4416mm = 64 像素）、短扫描
-        Directory.CreateDirectory(Path.Combine(_root, "Config"));
-        foreach (var file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Config")))
-            File.Copy(file, Path.Combine(_root, "Config", Path.GetFileName(file)));
-        var pathManager = new PathManager(_root);
-        var settings = new OpticsSettings(pathManager);
+        var settings = new OpticsSettings(new PathManager(station.Root));
         settings.Load();
         settings.Optics.CameraSns = new Dictionary<int, string> { [1] = "SIM1" };
         settings.Optics.Roi = 0.4416;
@@ -64,53 +50,27 @@ public class OpticsMotionTests : IDisposable
         (settings.Lens.ObjectDistanceMin, settings.Lens.ObjectDistanceMax, settings.Lens.ObjectDistanceStep) = (100, 102, 1);
         settings.Save();
 
-        // 与启动程序相同的容器；不加载模型
-        var services = new ServiceCollection();
-        services.AddSingleton(pathManager);
-        services.AddSingleton<JsonStore>();
-        services.AddSingleton<IRecipeService, RecipeService>();
-        services.AddSingleton<ITrayTemplateService, TrayTemplateService>();
-        IModule[] modules = [new BaseModule(), new OpticsModule(), new AiModule()];
-        foreach (var module in modules)
-            module.Register(services);
-        await using var provider = services.BuildServiceProvider();
-        MessageDispatcher.Current.Initialize(provider, services);
-        foreach (var module in modules[..2])
-        {
-            await module.Initialize(provider);
-            await module.LazyLoadAsync(provider);
-        }
-        var cameras = provider.GetRequiredService<CameraManager>();
-        try
-        {
-            MessageDispatcher.Current.Send(new CameraOperationMessage(1, CameraOperation.StartGrabbing, CapturePurpose.OpticalDetect, 0));
-            var detector = provider.GetRequiredService<OpticsAutoDetector>();
+        await station.StartAsync();
+        MessageDispatcher.Current.Send(new CameraOperationMessage(1, CameraOperation.StartGrabbing, CapturePurpose.OpticalDetect, 0));
+        var detector = station.Get<OpticsAutoDetector>();
 
-            var exposure = await detector.EvaluateByExposure(1, 5000);
+        var exposure = await detector.EvaluateByExposure(1, 5000);
 
-            // 5000μs 时平均灰度约 50；选出的曝光更长，平均灰度更接近目标，相机停在该曝光
-            Assert.True(exposure.ExposureTime > 5000);
-            Assert.True(Math.Abs(exposure.MeanGray - exposure.TargetMean) < Math.Abs(50 - exposure.TargetMean));
-            Assert.Equal(exposure.ExposureTime, (await cameras[1].ReadAllParameters()).ExposureTime);
+        // 5000μs 时平均灰度约 50；选出的曝光更长，平均灰度更接近目标，相机停在该曝光
+        Assert.True(exposure.ExposureTime > 5000);
+        Assert.True(Math.Abs(exposure.MeanGray - exposure.TargetMean) < Math.Abs(50 - exposure.TargetMean));
+        Assert.Equal(exposure.ExposureTime, (await station.Get<CameraManager>()[1].ReadAllParameters()).ExposureTime);
+        // 没有相机 7：不扫描，返回 null
+        Assert.Null(await detector.EvaluateByExposure(7, 5000));
 
-            ImageMetrics? focus = null, noCamera = null;
-            var moves = await CaptureConsoleAsync(async () =>
-            {
-                focus = await detector.EvaluateByObjectDistance(1, exposure.ExposureTime, exposure.TargetMean);
-                noCamera = await detector.EvaluateByObjectDistance(7, exposure.ExposureTime, exposure.TargetMean);
-            });
+        ImageMetrics? focus = null;
+        var moves = await CaptureConsoleAsync(async () =>
+            focus = await detector.EvaluateByObjectDistance(1, exposure.ExposureTime, exposure.TargetMean));
 
-            // 镜头轴（运动配置中的 Lens 轴，轴号 1）走遍 100-102，再回到最优物距；没有相机 7 时不动、返回 null
-            var positions = Regex.Matches(moves, @"Move axis 1 to ([\d.]+) mm").Select(m => double.Parse(m.Groups[1].Value));
-            Assert.Equal(new[] { 100, 101, 102, focus.ObjectDistance }, positions.ToArray());
-            Assert.InRange(focus.ObjectDistance, 100, 102);
-            Assert.Null(noCamera);
-            Assert.Null(await detector.EvaluateByExposure(7, 5000));
-        }
-        finally
-        {
-            await cameras.ShutdownAsync();
-        }
+        // 镜头轴（运动配置中的 Lens 轴，轴号 1）走遍 100-102，再回到最优物距
+        var positions = Regex.Matches(moves, @"Move axis 1 to ([\d.]+) mm").Select(m => double.Parse(m.Groups[1].Value));
+        Assert.Equal(new[] { 100, 101, 102, focus.ObjectDistance }, positions.ToArray());
+        Assert.InRange(focus.ObjectDistance, 100, 102);
     }
 
     [Fact]
@@ -132,21 +92,17 @@ public class OpticsMotionTests : IDisposable
     [Fact]
     public async Task MotionManager_AnswersOnlyAfterTheModuleStartsTheCard()
     {
-        var services = new ServiceCollection();
-        services.AddSingleton(new PathManager(AppContext.BaseDirectory));
-        new BaseModule().Register(services);
-        var optics = new OpticsModule();
-        optics.Register(services);
-        await using var provider = services.BuildServiceProvider();
-        var motion = provider.GetRequiredService<MotionManager>();
+        // 运控卡未启动时不应答
+        var idle = new MotionManager();
+        Assert.False(idle.MoveAxis(1, 5, 10));
+        Assert.False(idle.Home(1));
+        Assert.True(double.IsNaN(idle.GetPosition(1)));
+        Assert.Null(idle.GetAxisStatus(1));
+        idle.Stop(1);
 
-        Assert.False(motion.MoveAxis(1, 5, 10));
-        Assert.False(motion.Home(1));
-        Assert.True(double.IsNaN(motion.GetPosition(1)));
-        Assert.Null(motion.GetAxisStatus(1));
-        motion.Stop(1);
-
-        await optics.LazyLoadAsync(provider);
+        // 启动时 OpticsModule 以运动配置启动运控卡
+        await using var station = await new TestStation().StartAsync();
+        var motion = station.Get<MotionManager>();
 
         var sdkOutput = await CaptureConsoleAsync(() =>
         {

@@ -1,9 +1,7 @@
 using Compunet.YoloSharp.Data;
 using Compunet.YoloSharp.Metadata;
-using Microsoft.Extensions.DependencyInjection;
 using ObveTor.Core.manager;
-using ObveTor.Core.Register;
-using ObveTor.DB.Service;
+using ObveTor.Tests.Support;
 using Raynova.Baselib.Enums.Common;
 using Raynova.Baselib.Enums.Optics;
 using Raynova.Baselib.Enums.System;
@@ -11,11 +9,7 @@ using Raynova.Baselib.Enums.Tray;
 using Raynova.Baselib.Messaging.Core.Broadcast;
 using Raynova.Baselib.Messaging.Messages.Inspect;
 using Raynova.Baselib.Model.Inspect;
-using Raynova.Baselib.Module;
 using ReactiveUI;
-using Serilog;
-using Serilog.Core;
-using Serilog.Events;
 using SixLabors.ImageSharp;
 using Xunit;
 
@@ -30,9 +24,9 @@ public class ResultTests
     [Fact]
     public async Task BothSurfacesOfEveryCavity_CompleteTheTrayUntilTheNextStart()
     {
-        await using var station = await StartAsync();
-        var manager = station.Results;
-        var slots = station.Slots;
+        await using var station = await new TestStation().StartAsync();
+        var manager = station.Get<DetectionResultManager>();
+        var slots = station.Get<RecipeManage>().Current.TrayTemplate.ValidSlotCount;
         var uiMessages = new List<InspectionResultUiMessage>();
         using var listening = MessageBus.Current.Listen<InspectionResultUiMessage>().Subscribe(uiMessages.Add);
 
@@ -59,35 +53,30 @@ public class ResultTests
     [Fact]
     public async Task ResultsBeforeTheStartOrForAWorkstationNotStarted_AreRefusedAndLogged()
     {
-        await using var station = await StartAsync();
-        var manager = station.Results;
+        await using var station = await new TestStation().StartAsync();
+        var manager = station.Get<DetectionResultManager>();
         var uiMessages = new List<InspectionResultUiMessage>();
         using var listening = MessageBus.Current.Listen<InspectionResultUiMessage>().Subscribe(uiMessages.Add);
-        var log = new LogSink();
-        var previous = Log.Logger;
-        Log.Logger = new LoggerConfiguration().MinimumLevel.Debug().WriteTo.Sink(log).CreateLogger();
-        try
+        string[] lines;
+        using (var log = new LogSink())
         {
             manager.AppendResult(Result("Circle"), 1, "A", 0, SurfaceType.Front, TimeSpan.Zero);
             manager.StartDetection([1]);
             manager.AppendResult(Result("Circle"), 2, "A", 0, SurfaceType.Front, TimeSpan.Zero);
-        }
-        finally
-        {
-            Log.Logger = previous;
+            lines = log.Lines;
         }
 
         Assert.Empty(uiMessages);
         Assert.Null(manager.Get(1, "A", 0));
-        Assert.Contains(log.Messages, m => m.StartsWith("检测未开始") && m.Contains("工位1第 0 个工件"));
-        Assert.Contains("工位2上没有托盘", log.Messages);
+        Assert.Contains(lines, m => m.StartsWith("检测未开始") && m.Contains("工位1第 0 个工件"));
+        Assert.Contains("工位2上没有托盘", lines);
     }
 
     [Fact]
     public async Task RoiFollowsTheRecipeTrayModel_AndSlotBoxesOutliveARestartOfTheSameRecipe()
     {
-        await using var station = await StartAsync();
-        var manager = station.Results;
+        await using var station = await new TestStation().StartAsync();
+        var manager = station.Get<DetectionResultManager>();
         Assert.Equal(247.5, manager.GetROI()); // 随附配方的托盘型号 5009AL1
 
         manager.StartDetection([1]);
@@ -126,20 +115,19 @@ public class ResultTests
     [Fact]
     public async Task ACavityRecordedEmpty_IsReusedByItsNextPhotoWithoutAModel()
     {
-        await using var station = await StartAsync();
-        var manager = station.Results;
+        await using var station = await new TestStation().StartAsync();
+        var manager = station.Get<DetectionResultManager>();
         manager.StartDetection([1]);
         var empty = Result("Empty");
         manager.AppendResult(empty, 1, "A", 2, SurfaceType.Front, TimeSpan.Zero);
-        var sent = new TaskCompletionSource<InspectionResultMessage>();
-        using var listening = MessageBus.Current.Listen<InspectionResultMessage>().Subscribe(m => sent.TrySetResult(m));
+        var sent = TestStation.Next<InspectionResultMessage>();
 
         MessageDispatcher.Current.Send(new InspectionTakePhotoGrabbedMessage(1, new byte[64 * 64])
         {
             TrayId = "A", WorkpieceIndex = 2, SurfaceType = SurfaceType.Back, Width = 64, Height = 64,
             PixelType = PixelType.Mono8
         });
-        var message = await sent.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        var message = await sent.WaitAsync(Waits.Timeout);
 
         Assert.Same(empty, message.Result);
         Assert.Equal((2, SurfaceType.Back, InspectStatus.Empty), (message.WorkpieceIndex, message.SurfaceType, message.InspectionResult.Status));
@@ -155,48 +143,5 @@ public class ResultTests
             .Select(n => new Detection { Name = new YoloName(0, n), Confidence = 0.9f, Bounds = new Rectangle(5, 5, 30, 30) })
             .ToArray();
         return new YoloResult<Detection>(detections) { ImageSize = new Size(40, 40) };
-    }
-
-    /// <summary>
-    /// 像工作站启动那样建容器（程序目录及其随附的设置与配方、模块注册、派发器接管）
-    /// </summary>
-    private static async Task<Station> StartAsync()
-    {
-        var services = new ServiceCollection();
-        services.AddSingleton(new PathManager(AppContext.BaseDirectory));
-        services.AddSingleton<JsonStore>();
-        services.AddSingleton<IRecipeService, RecipeService>();
-        services.AddSingleton<ITrayTemplateService, TrayTemplateService>();
-        IModule[] modules = [new BaseModule(), new OpticsModule(), new AiModule()];
-        foreach (var module in modules)
-            module.Register(services);
-        var provider = services.BuildServiceProvider();
-        MessageDispatcher.Current.Initialize(provider, services);
-        await provider.GetRequiredService<RecipeManage>().LoadAsync();
-        return new Station(provider);
-    }
-
-    private sealed class Station(ServiceProvider provider) : IAsyncDisposable
-    {
-        public DetectionResultManager Results => provider.GetRequiredService<DetectionResultManager>();
-
-        public int Slots => provider.GetRequiredService<RecipeManage>().Current.TrayTemplate.ValidSlotCount;
-
-        public async ValueTask DisposeAsync()
-        {
-            await provider.DisposeAsync();
-            MessageDispatcher.Current.Initialize(new ServiceCollection().BuildServiceProvider(), new ServiceCollection());
-        }
-    }
-
-    private sealed class LogSink : ILogEventSink
-    {
-        public List<string> Messages { get; } = [];
-
-        public void Emit(LogEvent logEvent)
-        {
-            lock (Messages)
-                Messages.Add(logEvent.RenderMessage());
-        }
     }
 }

@@ -1,8 +1,5 @@
-using Microsoft.Extensions.DependencyInjection;
 using ObveTor.Core.manager;
-using ObveTor.Core.Register;
-using ObveTor.DB.Service;
-using ObveTor.Station;
+using ObveTor.Tests.Support;
 using Raynova.Baselib.Config.Ai;
 using Raynova.Baselib.Config.Common;
 using Raynova.Baselib.Enums.Core;
@@ -10,70 +7,41 @@ using Raynova.Baselib.Enums.Inspect;
 using Raynova.Baselib.Messaging.Messages.Inspect;
 using Raynova.Baselib.Model.UserInfo;
 using Raynova.Baselib.Module;
-using ReactiveUI;
-using SixLabors.ImageSharp;
-using SixLabors.ImageSharp.PixelFormats;
 using Xunit;
 
 namespace ObveTor.Tests;
 
 /// <summary>
-/// 启动程序：在进程内运行 Program.Main，标准输入输出重定向；相机为 MVS_SIM_DIR 下两帧 PNG 的替身相机。
+/// 启动程序：在进程内运行 Program.Main，标准输入输出重定向；相机 1 为 MVS_SIM_DIR 下两帧 PNG 的替身相机。
 /// </summary>
 [Collection("Station")]
-public class StationTests : IDisposable
+public class StationTests : IAsyncLifetime
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("obvetor-station-").FullName;
-    private readonly string? _simDir = Environment.GetEnvironmentVariable("MVS_SIM_DIR");
+    private readonly TestStation _station = new();
 
     public StationTests()
     {
-        // 随程序发布的设置与数据文件，相机 1 的序列号取自其中
-        Directory.CreateDirectory(Path.Combine(_root, "Config"));
-        foreach (var file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Config")))
-            File.Copy(file, Path.Combine(_root, "Config", Path.GetFileName(file)));
-        var camera = Directory.CreateDirectory(Path.Combine(_root, "cams", "DA0000001")).FullName;
-        foreach (var (name, gray) in new[] { ("a.png", 120), ("b.png", 200) })
-        {
-            using var image = new Image<L8>(640, 640, new L8((byte)gray));
-            image.SaveAsPng(Path.Combine(camera, name));
-        }
-
-        Environment.SetEnvironmentVariable("MVS_SIM_DIR", Path.Combine(_root, "cams"));
+        // 相机 1 的序列号取自随程序发布的设置
+        SimCameras.Create(Path.Combine(_station.Root, "cams"), "DA0000001", 640, 120, 200);
     }
 
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("MVS_SIM_DIR", _simDir);
-        Directory.Delete(_root, true);
-    }
+    public Task InitializeAsync() => Task.CompletedTask;
 
-    private async Task<(int ExitCode, string Output)> RunAsync(TextReader input)
-    {
-        var (stdin, stdout) = (Console.In, Console.Out);
-        var output = new StringWriter();
-        Console.SetIn(input);
-        Console.SetOut(TextWriter.Synchronized(output));
-        try
-        {
-            var exitCode = await Program.Main([_root]);
-            return (exitCode, output.ToString());
-        }
-        finally
-        {
-            Console.SetIn(stdin);
-            Console.SetOut(stdout);
-        }
-    }
+    public Task DisposeAsync() => _station.DisposeAsync().AsTask();
 
     [Fact]
     public async Task Start_OpensCamera_TakesCommands_AndShutsDownOnQuit()
     {
-        // template 与 snapshot 等软触发的那一帧检测完再敲
-        var inspected = new TaskCompletionSource();
-        using var _ = MessageBus.Current.Listen<InspectionResultMessage>().Subscribe(_ => inspected.TrySetResult());
-        var (exitCode, output) = await RunAsync(new Typed(
-            "exposure 1 5000\nsoft 1 5000\ntrigger 1\ntemplate 1\nsnapshot 1\nstop 1\nquit\nstop 1\n", inspected.Task));
+        // template 与 snapshot 等软触发的那一帧送到并检测完再敲
+        Task? frame = null, inspected = null;
+        var (exitCode, output) = await _station.RunMainAsync(
+            "exposure 1 5000\nsoft 1 5000\ntrigger 1\ntemplate 1\nsnapshot 1\nstop 1\nquit\nstop 1\n", line =>
+            {
+                frame ??= TestStation.Next<InspectionTakePhotoGrabbedMessage>();
+                inspected ??= TestStation.Next<InspectionResultMessage>();
+                if (line.StartsWith("template"))
+                    Task.WaitAll([frame, inspected], Waits.Timeout);
+            });
 
         Assert.Equal(0, exitCode);
         Assert.Contains("相机 1 已准备就绪", output);
@@ -85,31 +53,17 @@ public class StationTests : IDisposable
         Assert.Contains("status=Unknown", output);
         // template 与 snapshot 用的是相机最近送来的那一帧
         Assert.Contains("template failed", output);
-        Assert.Single(Directory.GetFiles(Path.Combine(_root, "Images"), "*.png", SearchOption.AllDirectories));
+        Assert.Single(Directory.GetFiles(Path.Combine(_station.Root, "Images"), "*.png", SearchOption.AllDirectories));
         Assert.Contains("光学资源已完全释放", output);
         // 相机命令本身不报错；错误日志只来自缺模型的预热与检测
         Assert.All(output.Split('\n').Where(l => l.Contains(" ERR]")),
             l => Assert.True(l.Contains("预热失败") || l.Contains("检测失败") || l.Contains("提取中心圆失败"), l));
     }
 
-    /// <summary>
-    /// 逐行给出命令；template 一行等到软触发的那一帧检测完才给出
-    /// </summary>
-    private sealed class Typed(string text, Task frame) : StringReader(text)
-    {
-        public override string? ReadLine()
-        {
-            var line = base.ReadLine();
-            if (line?.StartsWith("template") == true)
-                frame.Wait(TimeSpan.FromSeconds(20));
-            return line;
-        }
-    }
-
     [Fact]
     public async Task MalformedLine_PrintsHowItIsWritten_AndGoesOn()
     {
-        var (exitCode, output) = await RunAsync(new StringReader("soft 1\nexposure one 5000\nbrowse 1 Nowhere\nfly 1\nstop 1\n"));
+        var (exitCode, output) = await _station.RunMainAsync("soft 1\nexposure one 5000\nbrowse 1 Nowhere\nfly 1\nstop 1\n");
 
         Assert.Equal(0, exitCode);
         Assert.Contains("usage: soft <camera> <exposure>", output);
@@ -124,22 +78,14 @@ public class StationTests : IDisposable
     [Fact]
     public async Task RecipeStore_CurrentIsTheRecipeWithStatusCurrent()
     {
-        File.WriteAllText(Path.Combine(_root, "Config", "recipes.json"), """
+        File.WriteAllText(_station.Config("recipes.json"), """
             [ { "Id": "old", "CameraRecipes": { "1": { "ExposureTime": 100 } } },
               { "Id": "now", "Status": "Current", "CameraRecipes": { "1": { "ExposureTime": 7000 } },
                 "TrayTemplate": { "Model": "5009AL2", "Diameter": 9.5, "ValidSlotCount": 40 } } ]
             """);
-        File.Delete(Path.Combine(_root, "Config", "traytemplates.json"));
-        var services = new ServiceCollection();
-        services.AddSingleton(new PathManager(_root));
-        services.AddSingleton<JsonStore>();
-        services.AddSingleton<IRecipeService, RecipeService>();
-        services.AddSingleton<ITrayTemplateService, TrayTemplateService>();
-        new BaseModule().Register(services);
-        await using var provider = services.BuildServiceProvider();
-        var recipes = provider.GetRequiredService<RecipeManage>();
+        File.Delete(_station.Config("traytemplates.json"));
 
-        await recipes.LoadAsync();
+        var recipes = (await _station.StartAsync()).Get<RecipeManage>();
 
         Assert.Equal(2, recipes.Recipes.Count);
         Assert.Equal("now", recipes.Current!.Id);
@@ -152,7 +98,7 @@ public class StationTests : IDisposable
     [Fact]
     public void ShippedSettings_LoadAndTheirMembersWork()
     {
-        var pathManager = new PathManager(_root);
+        var pathManager = new PathManager(_station.Root);
         var common = new CommonSettings(pathManager);
         common.Load();
         Assert.Equal("Images", common.System.ImageRoot);
@@ -172,7 +118,7 @@ public class StationTests : IDisposable
         ai.Validate();
         // 五个模型组都在；版本决定文件名
         Assert.All(BaseEnum.GetAll<AiModelType>(), type =>
-            Assert.Equal(Path.Combine(_root, "Models", type.Code + ".onnx"), ai.GetModelPath(type)));
+            Assert.Equal(Path.Combine(_station.Root, "Models", type.Code + ".onnx"), ai.GetModelPath(type)));
         ai.ModelParameters[AiModelType.CircleCutFront.Code].Version = "v2";
         Assert.EndsWith("CircleCutFront_v2.onnx", ai.GetModelPath(AiModelType.CircleCutFront));
         // 缺少的模型组：参数取默认值，而模型路径报错

@@ -8,6 +8,16 @@
 
 #define NORMALIZE_SCALE (1.0f / 255.0f)
 
+// The arguments both letterbox kernels take, in the order the GPU contexts set them.
+#define LETTERBOX_PARAMS \
+    __global const uchar* input, __global float* output, \
+    int srcWidth, int srcHeight, int dstWidth, int dstHeight, \
+    float scale, int padLeft, int padTop, int resizeWidth, int resizeHeight, \
+    float mean0, float mean1, float mean2, float std0, float std1, float std2, float padValue
+#define LETTERBOX_ARGS \
+    input, output, srcWidth, srcHeight, dstWidth, dstHeight, scale, padLeft, padTop, resizeWidth, resizeHeight, \
+    mean0, mean1, mean2, std0, std1, std2, padValue
+
 inline float select_channel(int c, float v0, float v1, float v2)
 {
     return c == 0 ? v0 : (c == 1 ? v1 : v2);
@@ -40,26 +50,7 @@ inline float bilinear(float p00, float p01, float p10, float p11, float fx, floa
 
 // One output value of the letterbox from an image of `channels` bytes per pixel: Mono8 (1) puts its
 // grey value into all three planes; packed BGR (3) gives planes in R, G, B order.
-inline void letterbox_value(
-    int channels,
-    __global const uchar* input,
-    __global float* output,
-    int srcWidth,
-    int srcHeight,
-    int dstWidth,
-    int dstHeight,
-    float scale,
-    int padLeft,
-    int padTop,
-    int resizeWidth,
-    int resizeHeight,
-    float mean0,
-    float mean1,
-    float mean2,
-    float std0,
-    float std1,
-    float std2,
-    float padValue)
+inline void letterbox_value(int channels, LETTERBOX_PARAMS)
 {
     int c = get_global_id(0);
     int y = get_global_id(1);
@@ -100,52 +91,14 @@ inline void letterbox_value(
     output[c * dstWidth * dstHeight + y * dstWidth + x] = (value - mean) / std;
 }
 
-__kernel void mono8_to_yolo_letterbox(
-    __global const uchar* input,
-    __global float* output,
-    int srcWidth,
-    int srcHeight,
-    int dstWidth,
-    int dstHeight,
-    float scale,
-    int padLeft,
-    int padTop,
-    int resizeWidth,
-    int resizeHeight,
-    float mean0,
-    float mean1,
-    float mean2,
-    float std0,
-    float std1,
-    float std2,
-    float padValue)
+__kernel void mono8_to_yolo_letterbox(LETTERBOX_PARAMS)
 {
-    letterbox_value(1, input, output, srcWidth, srcHeight, dstWidth, dstHeight, scale, padLeft, padTop, resizeWidth, resizeHeight,
-        mean0, mean1, mean2, std0, std1, std2, padValue);
+    letterbox_value(1, LETTERBOX_ARGS);
 }
 
-__kernel void bgr_to_yolo_letterbox(
-    __global const uchar* input,
-    __global float* output,
-    int srcWidth,
-    int srcHeight,
-    int dstWidth,
-    int dstHeight,
-    float scale,
-    int padLeft,
-    int padTop,
-    int resizeWidth,
-    int resizeHeight,
-    float mean0,
-    float mean1,
-    float mean2,
-    float std0,
-    float std1,
-    float std2,
-    float padValue)
+__kernel void bgr_to_yolo_letterbox(LETTERBOX_PARAMS)
 {
-    letterbox_value(3, input, output, srcWidth, srcHeight, dstWidth, dstHeight, scale, padLeft, padTop, resizeWidth, resizeHeight,
-        mean0, mean1, mean2, std0, std1, std2, padValue);
+    letterbox_value(3, LETTERBOX_ARGS);
 }
 
 // NormalizerGpu: nearest-neighbour letterbox onto a square modelInputSize, as

@@ -9,6 +9,7 @@ using Raynova.Baselib.Enums.Inspect;
 using Raynova.Baselib.Enums.Optics;
 using Raynova.Baselib.Messaging.Messages.Inspect;
 using Raynova.Baselib.Model.Inspect;
+using SixLabors.ImageSharp.PixelFormats;
 using Xunit;
 
 namespace ObveTor.Tests;
@@ -68,6 +69,15 @@ public class GpuPreprocessTests
         var bgr = square.SelectMany(v => new[] { v, v, v }).ToArray();
         var bgrResult = raynova.Process(bgr, PixelType.Bgr8Packed, 64, 64);
         AssertSame(cpu.Process(square, 64, 64), (bgrResult.tensor.ToArray(), bgrResult.letterbox));
+    }
+
+    [Fact]
+    public void YoloSharpPreprocessor_TurnsABgrFrameIntoRgb()
+    {
+        byte[] bgr = [10, 20, 30, 40, 50, 60];
+        using var image = new YoloSharpPreprocessor().Process(bgr, PixelType.Bgr8Packed, 2, 1);
+        Assert.Equal(new Rgb24(30, 20, 10), image[0, 0]);
+        Assert.Equal(new Rgb24(60, 50, 40), image[1, 0]);
     }
 
     [Fact]

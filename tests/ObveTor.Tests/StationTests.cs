@@ -2,8 +2,11 @@ using ObveTor.Core.manager;
 using ObveTor.Tests.Support;
 using Raynova.Baselib.Config.Ai;
 using Raynova.Baselib.Config.Common;
+using Raynova.Baselib.Config.Motion;
+using Raynova.Baselib.Config.Optics;
 using Raynova.Baselib.Enums.Core;
 using Raynova.Baselib.Enums.Inspect;
+using Raynova.Baselib.Enums.Motion;
 using Raynova.Baselib.Messaging.Messages.Inspect;
 using Raynova.Baselib.Model.UserInfo;
 using Raynova.Baselib.Module;
@@ -125,5 +128,22 @@ public class StationTests : IAsyncLifetime
         ai.ModelParameters.Remove(AiModelType.TrayTemplateInfo.Code);
         Assert.Equal(new ModelParameter().ModelInputSize, ai.GetModelParameter(AiModelType.TrayTemplateInfo).ModelInputSize);
         Assert.Throws<KeyNotFoundException>(() => ai.GetModelPath(AiModelType.TrayTemplateInfo));
+
+        var optics = new OpticsSettings(pathManager);
+        optics.Load();
+        // 默认配方按相机号，物距取镜头标称物距；克隆不与原设置共用参数组
+        var defaults = optics.GetDefaultCameraRecipes();
+        Assert.Equal(optics.Lens.ObjectDistanceNominal, defaults[1].ObjectDistance);
+        Assert.Equal(defaults.Keys, optics.GetDefaultLightRecipes().Keys);
+        Assert.Equal(optics.Optics.CameraSns[1], optics.GetCameraMetaData(1).CameraSn);
+        var opticsClone = optics.Clone();
+        opticsClone.Camera.ExposureTimeNominal++;
+        Assert.NotEqual(optics.Camera.ExposureTimeNominal, opticsClone.Camera.ExposureTimeNominal);
+
+        var motion = new MotionSettings(pathManager);
+        motion.Load();
+        var motionClone = motion.Clone();
+        motionClone.AxisPoint(DalrezaAxesType.Lens).AxisNo = 5;
+        Assert.Equal(1, motion.AxisPoint(DalrezaAxesType.Lens).AxisNo);
     }
 }

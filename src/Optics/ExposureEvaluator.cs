@@ -52,9 +52,10 @@ namespace ObveTor.Core.Optics
                 // Every frame is cropped to the same centre square, so scores stay comparable
                 // across exposure times.
                 var roiData = CutRoi(pixels, width, height, roiSize);
+                var size = Math.Min(roiSize, Math.Min(width, height));
 
                 var metrics = ImageQualityAnalyzer.Analyze(
-                    roiData, roiSize, roiSize,
+                    roiData, size, size,
                     Raynova.Baselib.Enums.Optics.PixelType.Mono8,
                     targetMean,
                     null);
@@ -141,8 +142,6 @@ namespace ObveTor.Core.Optics
                 size, size);
 
             using var roiMat = new OpenCvSharp.Mat(fullMat, roiRect);
-            // When size is smaller than roiSize, the returned buffer is size*size bytes, while the
-            // analyzer is still told roiSize by roiSize.
             var buffer = new byte[size * size];
             roiMat.GetArray(out buffer);
             return buffer;

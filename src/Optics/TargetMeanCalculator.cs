@@ -82,7 +82,7 @@ public class TargetMeanCalculator
     }
 
     /// <summary>
-    /// 从图像像素数据计算中心ROI区域的理想灰度值
+    /// 从图像像素数据计算中心ROI区域的平均灰度值
     /// </summary>
     /// <param name="pixels">8位灰度图像像素数据</param>
     /// <param name="width">图像宽度</param>
@@ -98,11 +98,11 @@ public class TargetMeanCalculator
         // Example: 2448x2048 with roiSize 500 gives a rectangle at (974, 774) with size 500x500.
         var roiRect = new Rect((width - roiW) / 2, (height - roiW) / 2, roiW, roiW);
 
-        // 提取ROI区域并由其直方图计算理想灰度值
+        // 提取ROI区域并计算灰度均值
         using var roiMat = new Mat(mat, roiRect);
-        roiMat.GetArray(out byte[] roiPixels);
+        var mean = Cv2.Mean(roiMat);
 
-        return CalculateIdealTargetFromHistogram(roiPixels);
+        return mean.Val0;
     }
 
     /// <summary>

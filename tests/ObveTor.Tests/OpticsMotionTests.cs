@@ -3,13 +3,11 @@ using ObveTor.Core.manager;
 using ObveTor.Core.Optics;
 using ObveTor.Tests.Support;
 using OpenCvSharp;
-using Raynova.Baselib.Config.Optics;
 using Raynova.Baselib.Enums.Optics;
 using Raynova.Baselib.Messaging.Core.Broadcast;
 using Raynova.Baselib.Messaging.Messages.Camera;
 using Raynova.Baselib.Messaging.Messages.Optics;
 using Raynova.Baselib.Model.Optics;
-using Raynova.Baselib.Module;
 using Raynova.Baselib.Optics.Analysis;
 using ReactiveUI;
 using Xunit;
@@ -25,41 +23,35 @@ public class OpticsMotionTests
     [Fact]
     public async Task AutoExposureAndFocus_OnACameraBrowsingForOpticalDetect()
     {
-        // 替身相机 SIM1：一帧 64×64 的水平渐变（0-200），5000μs 时只有一半亮度
+        // 替身相机 DA0000001（随程序发布的设置中相机 1 的序列号）：一帧 640×480、灰度 80/176 的棋盘格，
+        // 比随程序发布的 ROI（12mm ≈ 1739 像素）小
         await using var station = new TestStation();
-        var camera = Directory.CreateDirectory(Path.Combine(station.Root, "cams", "SIM1")).FullName;
-        using (var frame = new Mat(64, 64, MatType.CV_8UC1))
+        var camera = Directory.CreateDirectory(Path.Combine(station.Root, "cams", "DA0000001")).FullName;
+        using (var frame = new Mat(480, 640, MatType.CV_8UC1))
         {
-            for (var x = 0; x < 64; x++)
-            {
-                using var column = frame.ColRange(x, x + 1);
-                column.SetTo(new Scalar(x * 200 / 63));
-            }
+            for (var y = 0; y < 480; y++)
+                for (var x = 0; x < 640; x++)
+                    frame.Set(y, x, (byte)((x / 40 + y / 40) % 2 == 0 ? 80 : 176));
             Cv2.ImWrite(Path.Combine(camera, "frame.png"), frame);
         }
         Environment.SetEnvironmentVariable("MVS_SIM_DIR", Path.Combine(station.Root, "cams"));
-
-        // 随程序发布的设置，改为相机 SIM1、整幅图像作 ROI（0.4416mm = 64 像素）、短扫描
-        var settings = new OpticsSettings(new PathManager(station.Root));
-        settings.Load();
-        settings.Optics.CameraSns = new Dictionary<int, string> { [1] = "SIM1" };
-        settings.Optics.Roi = 0.4416;
-        (settings.Camera.AcquisitionFrameRate, settings.Camera.AutoExposureIterations) = (20, 1);
-        (settings.Camera.ExposureTimeOffset, settings.Camera.ExposureTimeStep, settings.Camera.CoarseScanPoints) = (2000, 1000, 5);
-        (settings.Camera.WarmupFrames, settings.Camera.FramesPerPoint) = (1, 2);
-        (settings.Lens.ObjectDistanceMin, settings.Lens.ObjectDistanceMax, settings.Lens.ObjectDistanceStep) = (100, 102, 1);
-        settings.Save();
+        // 随程序发布的设置，只加快帧率、缩短物距扫描
+        station.Edit("opticssettings.json", json =>
+        {
+            json["Camera"]!["AcquisitionFrameRate"] = 30;
+            (json["Lens"]!["ObjectDistanceMin"], json["Lens"]!["ObjectDistanceMax"]) = (100, 102);
+        });
 
         await station.StartAsync();
         MessageDispatcher.Current.Send(new CameraOperationMessage(1, CameraOperation.StartGrabbing, CapturePurpose.OpticalDetect, 0));
         var detector = station.Get<OpticsAutoDetector>();
 
-        var exposure = await detector.EvaluateByExposure(1, 5000);
-
-        // 5000μs 时平均灰度约 50；选出的曝光更长，平均灰度更接近目标，相机停在该曝光
-        Assert.True(exposure.ExposureTime > 5000);
-        Assert.True(Math.Abs(exposure.MeanGray - exposure.TargetMean) < Math.Abs(50 - exposure.TargetMean));
+        // 目标灰度取中心曝光 2000μs 时的亮度；扫描点 100、2600、5100 中 2600 的亮度最接近它，相机停在该曝光
+        var exposure = await detector.EvaluateByExposure(1, 2000);
+        Assert.Equal(2600, exposure.ExposureTime);
         Assert.Equal(exposure.ExposureTime, (await station.Get<CameraManager>()[1].ReadAllParameters()).ExposureTime);
+        // 曝光合适的画面（10000μs）：曝光不变
+        Assert.Equal(10000, (await detector.EvaluateByExposure(1, 10000)).ExposureTime);
         // 没有相机 7：不扫描，返回 null
         Assert.Null(await detector.EvaluateByExposure(7, 5000));
 

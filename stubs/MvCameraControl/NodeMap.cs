@@ -26,9 +26,9 @@ internal sealed class NodeMap : IParameters
         _values["TriggerDelay"] = 0L;
         _values["ExposureTime"] = 10000f;
         _values["Gain"] = 0f;
+        _values["SNR"] = 0f;
         _values["AcquisitionFrameRate"] = 10f;
         _values["AcquisitionFrameRateEnable"] = false;
-        _values["DeviceUserID"] = string.Empty;
 
         AddEnum("AcquisitionMode", "Continuous", "SingleFrame", "MultiFrame", "Continuous");
         AddEnum("TriggerMode", "Off", "Off", "On");

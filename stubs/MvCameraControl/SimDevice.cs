@@ -15,7 +15,6 @@ internal sealed class SimDevice : IGigEDevice
     /// </summary>
     private static readonly string[] EventNames = ["ExposureStart", "ExposureEnd", "FrameStart", "FrameEnd"];
 
-    private readonly HashSet<string> _enabledEvents = [];
     private readonly Stopwatch _clock = new();
     private readonly SimStreamGrabber _grabber;
     private readonly NodeMap _nodes;
@@ -95,7 +94,6 @@ internal sealed class SimDevice : IGigEDevice
         }
 
         _isOpen = false;
-        _enabledEvents.Clear();
         return ErrorCode.Ok;
     }
 
@@ -107,18 +105,7 @@ internal sealed class SimDevice : IGigEDevice
     {
         if (!_isOpen)
             return ErrorCode.CallOrder;
-        if (!EventNames.Contains(eventName))
-            return ErrorCode.NodeAccess;
-
-        lock (_enabledEvents)
-        {
-            if (on)
-                _enabledEvents.Add(eventName);
-            else
-                _enabledEvents.Remove(eventName);
-        }
-
-        return ErrorCode.Ok;
+        return EventNames.Contains(eventName) ? ErrorCode.Ok : ErrorCode.NodeAccess;
     }
 
     public int LocalUpgrade(string filePath)

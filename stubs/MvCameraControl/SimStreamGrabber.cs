@@ -22,11 +22,6 @@ internal sealed class SimStreamGrabber(SimDevice device) : IStreamGrabber
     private readonly HashSet<SimFrameOut> _handedOut = [];
     private readonly Dictionary<string, Frame?> _decoded = new();
     private readonly SemaphoreSlim _bufferSignal = new(0);
-
-    /// <summary>
-    /// 交还的像素数组按长度留作下一帧用（像真 SDK 一样，缓存交还后其数据会被覆盖）
-    /// </summary>
-    private readonly Dictionary<int, Stack<byte[]>> _pool = new();
     private uint _imageNodeNum = 8;
     private uint _outputQueueSize = 1;
     private StreamGrabStrategy _strategy = StreamGrabStrategy.OneByOne;
@@ -227,12 +222,7 @@ internal sealed class SimStreamGrabber(SimDevice device) : IStreamGrabber
     public int FreeImageBuffer(IFrameOut frame)
     {
         lock (_sync)
-        {
-            if (frame is not SimFrameOut sim || !_handedOut.Remove(sim))
-                return ErrorCode.Parameter;
-            Recycle(sim);
-            return ErrorCode.Ok;
-        }
+            return frame is SimFrameOut sim && _handedOut.Remove(sim) ? ErrorCode.Ok : ErrorCode.Parameter;
     }
 
     public int ClearImageBuffer()
@@ -240,35 +230,9 @@ internal sealed class SimStreamGrabber(SimDevice device) : IStreamGrabber
         if (!device.IsConnected)
             return ErrorCode.CallOrder;
         lock (_sync)
-        {
-            foreach (var frame in _buffer)
-                Recycle(frame);
             _buffer.Clear();
-        }
 
         return ErrorCode.Ok;
-    }
-
-    /// <summary>
-    /// 帧的像素数组回收到池里（调用方持有 _sync）
-    /// </summary>
-    private void Recycle(SimFrameOut frame)
-    {
-        var pixels = frame.Image.PixelData;
-        if (!_pool.TryGetValue(pixels.Length, out var stack))
-            _pool[pixels.Length] = stack = new Stack<byte[]>();
-        stack.Push(pixels);
-    }
-
-    private byte[] Rent(int length)
-    {
-        lock (_sync)
-        {
-            if (_pool.TryGetValue(length, out var stack) && stack.Count > 0)
-                return stack.Pop();
-        }
-
-        return SimImage.AllocatePinned(length);
     }
 
     private void GrabLoop()
@@ -339,7 +303,7 @@ internal sealed class SimStreamGrabber(SimDevice device) : IStreamGrabber
             sum += lut[v] * source.Histogram[v];
         }
 
-        var data = Rent(source.Pixels.Length);
+        var data = SimImage.AllocatePinned(source.Pixels.Length);
         for (var i = 0; i < data.Length; i++)
             data[i] = lut[source.Pixels[i]];
 
@@ -379,7 +343,6 @@ internal sealed class SimStreamGrabber(SimDevice device) : IStreamGrabber
             };
             while (_buffer.Count > capacity)
             {
-                Recycle(_buffer.First!.Value);
                 _buffer.RemoveFirst();
                 overflow = _strategy == StreamGrabStrategy.OneByOne;
             }

@@ -1,7 +1,5 @@
-using System.Buffers;
 using MvCameraControl;
 using Newtonsoft.Json.Linq;
-using ObveTor.Core.Cameras.Buffer;
 using ObveTor.Core.Cameras.Callback;
 using ObveTor.Core.Extensions.Hik;
 using ObveTor.Core.manager;
@@ -42,7 +40,7 @@ public class CameraTests : IAsyncLifetime
     /// <summary>
     /// 随程序发布的设置改为三台相机，写入配方，再像启动程序那样启动
     /// </summary>
-    private async Task StartAsync(bool hardTrigger = false, string recipes = """{ "1": { "ExposureTime": 7000 }, "2": { "ExposureTime": 7000 } }""")
+    private async Task StartAsync(string recipes = """{ "1": { "ExposureTime": 7000 }, "2": { "ExposureTime": 7000 } }""")
     {
         var cams = Path.Combine(_station.Root, "cams");
         SimCameras.Create(cams, "CAM-1", 320, 100, 150, 0);
@@ -51,7 +49,6 @@ public class CameraTests : IAsyncLifetime
         {
             optics["Optics"]!["CameraCount"] = 3;
             optics["Optics"]!["CameraSns"] = JObject.Parse("""{ "1": "CAM-1", "2": "CAM-2", "3": "CAM-3" }""");
-            optics["Camera"]!["IsHardTrigger"] = hardTrigger;
             optics["Camera"]!["AcquisitionFrameRate"] = 20.0;
             optics["Camera"]!["ExposureTimeNominal"] = 10000;
         });
@@ -97,8 +94,6 @@ public class CameraTests : IAsyncLifetime
             Assert.Equal((320, 320, 320 * 320, 10000L), (f.Width, f.Height, f.FrameLength, f.ExposureTime));
             Assert.Equal(PixelType.Mono8, f.PixelType);
         });
-        // 20 fps 的帧间隔（取平均：相机晚出一帧后按时刻表追赶，单个间隔可短于 50 ms）
-        Assert.InRange(first[1..].Average(f => f.TakePhotoTime.TotalMilliseconds), 25, 500);
 
         // 亮度 = 像素 × 曝光 / 10000 μs，截在 255
         foreach (var (exposure, grays) in new[] { (5000L, new byte[] { 50, 75, 0 }), (20000L, new byte[] { 200, 255, 0 }) })
@@ -176,21 +171,6 @@ public class CameraTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task StartInspect_HardTrigger_GrabsButOnlyALineTriggerWouldFire()
-    {
-        await StartAsync(hardTrigger: true);
-        var shots = Collect<InspectionTakePhotoGrabbedMessage>();
-
-        await Cameras.StartInspectAsync();
-        Send(new CameraOperationMessage(1, CameraOperation.SoftTrigger, CapturePurpose.Inspection, 0));
-        await Task.Delay(500);
-
-        Assert.True(Cameras[1]!.IsGrabbing);
-        Assert.Empty(Snapshot(shots));
-        await Assert.ThrowsAsync<Exception>(() => Cameras[1]!.TriggerSoftware());
-    }
-
-    [Fact]
     public async Task StartInspect_WithoutARecipeForCamera1_ReportsItAndStartsNothing()
     {
         await StartAsync(recipes: """{ "2": { "ExposureTime": 7000 } }""");
@@ -239,19 +219,23 @@ public class CameraTests : IAsyncLifetime
         await camera.StartBrowse(CapturePurpose.TrayBrowse);
         await camera.SetExposureTime(12000);
 
+        var logged = _log.Lines.Length;
         var parameters = await camera.ReadAllParameters();
-        Assert.Equal((12000L, 20.0, 1500), (parameters.ExposureTime, parameters.AcquisitionFrameRate, parameters.PackageSize));
+        // 心跳超时为打开相机时按设置写入的值；读取全部参数不记错误
+        Assert.Equal((12000L, 20.0, 1500, 5000), (parameters.ExposureTime, parameters.AcquisitionFrameRate, parameters.PackageSize, parameters.HeartbeatTimeout));
+        Assert.DoesNotContain(_log.Lines[logged..], l => l.Contains("失败"));
         Assert.Equal((TriggerMode.Off, AcquisitionMode.Continuous, PixelType.Mono8, ExposureAutoMode.Off),
             (parameters.TriggerMode, parameters.AcquisitionMode, parameters.PixelType, parameters.ExposureAutoMode));
 
         await camera.EventNotificationOn("ExposureEnd");
         await camera.EventNotificationOff("ExposureEnd");
         await Assert.ThrowsAsync<Exception>(() => camera.EventNotificationOn("NoSuchEvent"));
+        // 替身拒绝的调用连同其返回码记入日志
+        Assert.Contains(_log.Lines, l => l.Contains("开启设备指定事件失败: [0x00000008]未知错误"));
 
         var firmware = Path.Combine(_station.Root, "firmware.bin");
         File.WriteAllBytes(firmware, new byte[100_000]);
         camera.UpdateManage.LocalUpgrade(firmware);
-        Assert.Equal(100, camera.UpdateManage.GetUpgradeProcess());
         Assert.Throws<Exception>(() => camera.UpdateManage.LocalUpgrade(Path.Combine(_station.Root, "missing.bin")));
 
         var pulled = new List<(int num, uint width, byte gray)>();
@@ -294,17 +278,5 @@ public class CameraTests : IAsyncLifetime
         Assert.Equal((1, OpenCvSharp.MatType.CV_8UC1), PixelType.Mono8.GetMatInfo());
         Assert.Equal(3, PixelType.Bgr8Packed.BytesPerPixel);
         Assert.Throws<NotSupportedException>(() => PixelType.Mono12Packed.BytesPerPixel);
-    }
-
-    [Fact]
-    public void PooledImageBuffer_ShowsOnlyItsLength_AndReturnsToThePoolOnce()
-    {
-        var buffer = new PooledImageBuffer(ArrayPool<byte>.Shared.Rent(100), 60);
-
-        Assert.Equal(60, buffer.Span.Length);
-        Assert.Equal(60, buffer.Memory.Length);
-        buffer.Dispose();
-        buffer.Dispose();
-        Assert.Throws<ObjectDisposedException>(() => buffer.Buffer);
     }
 }

@@ -377,7 +377,8 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
             TriggerSource = await GetTriggerSourceAsync(),
             PixelType = await GetPixelTypeAsync(),
             AcquisitionMode = await GetAcquisitionModeAsync(),
-            PackageSize = await GetPacketSizeAsync()
+            PackageSize = await GetPacketSizeAsync(),
+            HeartbeatTimeout = await GetHeartbeatTimeoutAsync()
         };
 
         Logger.Information($"=========== 相机 {cameraIndex} 参数信息 ===========\n");
@@ -536,7 +537,7 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
     /// </summary>
     public async Task<int> GetHeartbeatTimeoutAsync()
         => Cache.HeartbeatTimeout = await GetValueAsync<int>(
-            "HeartbeatTimeout", "心跳超时时间");
+            "GevHeartbeatTimeout", "心跳超时时间");
 
     #endregion
 

@@ -61,6 +61,13 @@ public sealed class ImageSaveBuffer
 		Stats = new SaveBufferStats();
 	}
 
+	/// <summary>换用新的字节预算（设置热更新）。</summary>
+	public void SetBudget(long bytesBudget)
+	{
+		lock (_sync)
+			_budget = bytesBudget;
+	}
+
 	/// <summary>入队：OK 满丢弃 / NG 驱逐最老的 OK / 无 OK 可驱逐时 NG 超额入队</summary>
 	public bool TryEnqueue(SaveItem item)
 	{

@@ -54,6 +54,7 @@ public sealed class SaveRouter : IDisposable
     public void ApplySettings()
     {
         _cfg = _settings.ToBufferConfig();
+        _buffer.SetBudget(_cfg.BytesBudget);
         Logger.Debug($"[SaveBuffer] 配置已热更新 Enabled={_cfg.Enabled} budget={_cfg.BytesBudget >> 20}MB " +
                      $"weight(Ng={_cfg.Ng.Weight},Ok={_cfg.Ok.Weight},Full={_cfg.Full.Weight})");
     }

@@ -172,6 +172,8 @@ public sealed class SaveWorker : IDisposable
                 return;
             case ".tiff":
             case ".tif":
+                // TIFF 编码器写入的是根帧的 EXIF
+                img.Frames.RootFrame.Metadata.ExifProfile = img.Metadata.ExifProfile;
                 img.SaveAsTiff(path);
                 return;
             default:

@@ -38,6 +38,7 @@ public class ImageSaveTests : IAsyncLifetime
     {
         File.WriteAllText(_station.Config("recipes.json"),
             """[ { "Id": "r", "Status": "Current", "CameraRecipes": { "1": { "ExposureTime": 6000 } } } ]""");
+        _station.Edit("commonsettings.json", json => json["System"]!["ImageFormat"] = "tif");
         var optics = new OpticsSettings(new PathManager(_station.Root));
         optics.Load();
         var roi = new TelecentricLensCalibrator(optics.Lens.Magnification, optics.Camera.SensorWidth,
@@ -55,7 +56,7 @@ public class ImageSaveTests : IAsyncLifetime
         Assert.Equal(0, exitCode);
 
         string[] files = [];
-        await Waits.Until(() => (files = Directory.GetFiles(Path.Combine(_station.Root, "Images"), "*.png", SearchOption.AllDirectories))
+        await Waits.Until(() => (files = Directory.GetFiles(Path.Combine(_station.Root, "Images"), "*.tif", SearchOption.AllDirectories))
             .Length == 3 && files.All(Readable), () => output + string.Join("\n", files));
         var images = files.Select(f => Image.Load<SixLabors.ImageSharp.PixelFormats.L8>(f)).ToList();
         Assert.Equal(2, images.Count(i => i.Width == 2448));
@@ -67,8 +68,10 @@ public class ImageSaveTests : IAsyncLifetime
         Assert.Equal(images.First(i => i.Width == 2448)[1224, 1024], circle[roi / 2, roi / 2]);
         foreach (var image in images)
         {
-            Assert.Equal("DA0000001", image.Metadata.ExifProfile.GetValue(ExifTag.SerialNumber).Value);
-            Assert.Equal(0.006, image.Metadata.ExifProfile.GetValue(ExifTag.ExposureTime).Value.ToDouble(), 6);
+            // TIFF 的 EXIF 在根帧上
+            var exif = image.Frames.RootFrame.Metadata.ExifProfile;
+            Assert.Equal("DA0000001", exif.GetValue(ExifTag.SerialNumber).Value);
+            Assert.Equal(0.006, exif.GetValue(ExifTag.ExposureTime).Value.ToDouble(), 6);
             image.Dispose();
         }
     }
@@ -76,6 +79,7 @@ public class ImageSaveTests : IAsyncLifetime
     [Fact]
     public async Task SaveRouter_WritesOkAndNgWithLabelAndResult_SkipsEmptyAndWeightZero()
     {
+        _station.Edit("commonsettings.json", json => json["System"]!["ImageFormat"] = "tif");
         await _station.StartAsync();
         var (optics, pm) = (_station.Get<OpticsSettings>(), _station.Get<PathManager>());
         var settings = new SaveSettings(pm);
@@ -95,14 +99,15 @@ public class ImageSaveTests : IAsyncLifetime
 
         var ng = pm.GetSavingImagePath(1, "T1", 2, SurfaceType.Front, false);
         var label = pm.GetSavingImagePath(1, "T1", 2, SurfaceType.Front, true);
-        Assert.EndsWith("_d.png", label);
+        Assert.EndsWith("_d.tif", label);
         Assert.Equal("0 Dot 0.9 4 4 16 16", File.ReadAllText(Path.ChangeExtension(ng, ".txt")).Trim());
         Assert.False(File.Exists(Path.ChangeExtension(ok, ".txt")));
         foreach (var path in new[] { ok, ng, label })
         {
             using var img = Image.Load(path);
-            Assert.Equal(optics.Optics.CameraSns[1], img.Metadata.ExifProfile.GetValue(ExifTag.SerialNumber).Value);
-            Assert.Equal(0.005, img.Metadata.ExifProfile.GetValue(ExifTag.ExposureTime).Value.ToDouble(), 6);
+            var exif = img.Frames.RootFrame.Metadata.ExifProfile;
+            Assert.Equal(optics.Optics.CameraSns[1], exif.GetValue(ExifTag.SerialNumber).Value);
+            Assert.Equal(0.005, exif.GetValue(ExifTag.ExposureTime).Value.ToDouble(), 6);
         }
 
         // 标注图是 RGB：框线为红色
@@ -141,6 +146,27 @@ public class ImageSaveTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task SaveRouter_TakesImagesUpToTheBudgetThatApplySettingsGives()
+    {
+        await _station.StartAsync();
+        var pm = _station.Get<PathManager>();
+        var settings = new SaveSettings(pm);
+        settings.Load();
+        settings.BufferMb = 1;
+        var router = new SaveRouter(_station.Get<OpticsSettings>(), _station.Get<RecipeManage>(), settings, pm);
+        settings.BufferMb = 3;
+        router.ApplySettings();
+
+        // 写盘线程先忙于一张 1 MB 的 NG 图；其后 20 张 64 KiB 的 OK 图都在新预算之内
+        router.Submit(Result("Dot", 99, Noise(1024), 1024));
+        for (var i = 0; i < 20; i++)
+            router.Submit(Result("Circle", i, Noise(256), 256));
+
+        await Waits.Until(() => Enumerable.Range(0, 20).All(i => Readable(pm.GetSavingImagePath(1, "T1", i, SurfaceType.Front, false))));
+        router.FlushForShutdown();
+    }
+
+    [Fact]
     public async Task SaveRawToPng_ReadsBackTheSamePixels_AndRefusesAWrongLength()
     {
         var pixels = Noise(8).Take(8 * 6).ToArray();
@@ -155,6 +181,12 @@ public class ImageSaveTests : IAsyncLifetime
             back.GetArray(out byte[] read);
             Assert.Equal(pixels, read);
         }
+
+        // RGB8 的像素以原有颜色读回
+        var rgb = Path.Combine(_station.Root, "rgb.png");
+        ImageHelper.SaveRawToPng([10, 20, 30], 1, 1, PixelType.Rgb8Packed, rgb);
+        using (var back = Image.Load<SixLabors.ImageSharp.PixelFormats.Rgb24>(rgb))
+            Assert.Equal(new SixLabors.ImageSharp.PixelFormats.Rgb24(10, 20, 30), back[0, 0]);
 
         var ex = Assert.Throws<InvalidDataException>(() =>
             ImageHelper.SaveRawToPng(new byte[47], 8, 6, PixelType.Mono8, Path.Combine(_station.Root, "bad.png")));

@@ -53,6 +53,8 @@ public static class ImageFileUtils
                 return;
             case ".tif":
             case ".tiff":
+                // TIFF 编码器写入的是根帧的 EXIF
+                img.Frames.RootFrame.Metadata.ExifProfile = img.Metadata.ExifProfile;
                 img.SaveAsTiff(path);
                 return;
             default:

@@ -30,6 +30,9 @@ public class ImageHelper
         using var mat = new Mat(height, width, matType);
         // 拷贝数据到Mat
         Marshal.Copy(rawBytes, 0, mat.Data, rawBytes.Length);
+        // OpenCV 按 BGR 写出三通道图像
+        if (pixelType == PixelType.Rgb8Packed)
+            Cv2.CvtColor(mat, mat, ColorConversionCodes.RGB2BGR);
 
         // 直接写出PNG
         Cv2.ImWrite(savePath, mat);

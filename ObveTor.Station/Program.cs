@@ -1,11 +1,15 @@
 using System.Collections.Concurrent;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
+using Raynova.Baselib.Config.Common;
+using Raynova.Baselib.Config.Optics;
 using ObveTor.Core.manager;
 using ObveTor.Core.Register;
+using ObveTor.Core.Save;
 using ObveTor.DB.Service;
 using Raynova.Baselib.Enums.Core;
 using Raynova.Baselib.Enums.Optics;
+using Raynova.Baselib.Enums.System;
 using Raynova.Baselib.Logs;
 using Raynova.Baselib.Messaging.Core.Broadcast;
 using Raynova.Baselib.Messaging.Messages.Camera;
@@ -25,16 +29,18 @@ namespace ObveTor.Station;
 public static class Program
 {
     private const string Usage = """
-        commands:
-          browse <camera> [purpose]   free-running capture (purpose: Inspection, TemplateExtract, OpticalDetect, TrayBrowse)
-          hard <camera> <exposure>    hardware-triggered capture, exposure in µs
-          soft <camera> <exposure>    software-triggered capture, exposure in µs
-          trigger <camera>            one software trigger
-          stop <camera>               stop capturing
-          exposure <camera> <µs>      set the exposure time
-          snapshot <camera> [roi]     save the camera's last frame (roi: centred circle only)
-          template <camera>           tray template size from the camera's last frame
-          quit                        shut the cameras down and exit
+        命令：
+          browse <camera> [purpose]   连续取图浏览（purpose：Inspection、TemplateExtract、OpticalDetect、TrayBrowse）
+          hard <camera> <exposure>    硬触发取图，曝光时间单位 µs
+          soft <camera> <exposure>    软触发取图，曝光时间单位 µs
+          trigger <camera>            软触发一次
+          stop <camera>               停止取图
+          exposure <camera> <µs>      设置曝光时间
+          snapshot <camera> [roi]     保存相机最近送来的一帧（roi：只保留中心圆）
+          template <camera>           由相机最近送来的一帧计算托盘模板尺寸
+          inspect                     所有相机开始检测
+          halt                        所有相机停止检测
+          quit                        关闭相机并退出
         """;
 
     public static async Task<int> Main(string[] args)
@@ -58,6 +64,10 @@ public static class Program
     private static async Task RunAsync(string root, TextReader input, TextWriter output)
     {
         await using var provider = await StartAsync(root);
+        var results = provider.GetRequiredService<DetectionResultManager>();
+        var saveRouter = provider.GetRequiredService<SaveRouter>();
+        var diskMonitor = provider.GetRequiredService<DiskMonitor>();
+        diskMonitor.Start();
 
         // 各相机最近送来的一帧，供 snapshot 与 template 使用
         var lastFrames = new ConcurrentDictionary<int, PhotoCapturedMessageBase>();
@@ -66,11 +76,16 @@ public static class Program
             MessageBus.Current.Listen<TemplateExtractPhotoGrabbedMessage>().Subscribe(m => lastFrames[m.CameraId] = m),
             MessageBus.Current.Listen<OpticalDetectPhotoGrabbedMessage>().Subscribe(m => lastFrames[m.CameraId] = m),
             MessageBus.Current.Listen<TrayBrowsePhotoGrabbedMessage>().Subscribe(m => lastFrames[m.CameraId] = m),
-            MessageBus.Current.Listen<InspectionResultMessage>().Subscribe(m => output.WriteLine(
-                $"result workstation={m.WorkstationId} tray={m.TrayId} slot={m.WorkpieceIndex} surface={m.SurfaceType?.Code} " +
-                $"status={m.InspectionResult.Status?.Code} detections={m.Result.Count}")));
+            MessageBus.Current.Listen<InspectionResultMessage>().Subscribe(m =>
+            {
+                output.WriteLine(
+                    $"result workstation={m.WorkstationId} tray={m.TrayId} slot={m.WorkpieceIndex} surface={m.SurfaceType?.Code} " +
+                    $"status={m.InspectionResult.Status?.Code} detections={m.Result.Count}");
+                results.AppendResult(m.Result, m.WorkstationId, m.TrayId, m.WorkpieceIndex, m.SurfaceType, m.TakePhoto);
+                saveRouter.Submit(m);
+            }));
 
-        output.WriteLine("ready; type a command ('help' lists them)");
+        output.WriteLine("就绪；请输入命令（help 列出全部命令）");
         while (await input.ReadLineAsync() is { } line)
         {
             var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -78,10 +93,12 @@ public static class Program
                 continue;
             if (words[0] == "quit")
                 break;
-            await ExecuteAsync(words, lastFrames, output);
+            await ExecuteAsync(words, provider, lastFrames, output);
         }
 
         await provider.GetRequiredService<CameraManager>().ShutdownAsync();
+        saveRouter.FlushForShutdown();
+        diskMonitor.Dispose();
     }
 
     /// <summary>
@@ -95,6 +112,14 @@ public static class Program
         services.AddSingleton<JsonStore>();
         services.AddSingleton<IRecipeService, RecipeService>();
         services.AddSingleton<ITrayTemplateService, TrayTemplateService>();
+        services.AddSingleton(sp =>
+        {
+            var saveSettings = new SaveSettings(sp.GetRequiredService<PathManager>());
+            saveSettings.Load();
+            return saveSettings;
+        });
+        services.AddSingleton<SaveRouter>();
+        services.AddSingleton<DiskMonitor>();
         IModule[] modules = [new BaseModule(), new OpticsModule(), new AiModule()];
         foreach (var module in modules)
             module.Register(services);
@@ -111,7 +136,8 @@ public static class Program
     /// <summary>
     /// 执行一条命令；写法不对时打印该命令的写法。
     /// </summary>
-    private static async Task ExecuteAsync(string[] words, ConcurrentDictionary<int, PhotoCapturedMessageBase> lastFrames, TextWriter output)
+    private static async Task ExecuteAsync(string[] words, ServiceProvider provider,
+        ConcurrentDictionary<int, PhotoCapturedMessageBase> lastFrames, TextWriter output)
     {
         var usage = Usage.Split('\n').Select(l => l.Trim()).FirstOrDefault(l => l.StartsWith(words[0] + " "));
         if (usage == null)
@@ -124,15 +150,26 @@ public static class Program
         long exposure = 0;
         var purpose = words[0] != "browse" ? CapturePurpose.Inspection
             : words.Length > 2 ? BaseEnum.OfCode<CapturePurpose>(words[2]) : CapturePurpose.TrayBrowse;
-        if (words.Length < 2 || !int.TryParse(words[1], out camera) || purpose == null ||
+        if (words[0] is not ("inspect" or "halt") && (words.Length < 2 || !int.TryParse(words[1], out camera)) || purpose == null ||
             words[0] is "hard" or "soft" or "exposure" && (words.Length < 3 || !long.TryParse(words[2], out exposure)))
         {
-            output.WriteLine("usage: " + usage);
+            output.WriteLine("用法：" + usage);
             return;
         }
 
+        var cameras = provider.GetRequiredService<CameraManager>();
+        var results = provider.GetRequiredService<DetectionResultManager>();
         switch (words[0])
         {
+            case "inspect":
+                results.StartDetection([.. provider.GetRequiredService<OpticsSettings>().Optics.CameraSns.Keys]);
+                await cameras.StartInspectAsync();
+                provider.GetRequiredService<SaveRouter>().OnTraySwitch();
+                break;
+            case "halt":
+                await cameras.StopInspectAsync();
+                results.StopDetection(SystemOperation.Stop);
+                break;
             case "browse":
                 Send(new CameraOperationMessage(camera, CameraOperation.StartGrabbing, purpose, 0));
                 break;
@@ -152,7 +189,7 @@ public static class Program
                 Send(new CameraParameterSetMessage(camera, "ExposureTime", exposure));
                 break;
             case "snapshot" or "template" when !lastFrames.TryGetValue(camera, out _):
-                output.WriteLine($"camera {camera} has delivered no frame yet");
+                output.WriteLine($"相机 {camera} 尚未送来图像");
                 return;
             case "snapshot":
                 var frame = lastFrames[camera];
@@ -166,7 +203,7 @@ public static class Program
                 frame = lastFrames[camera];
                 var response = await MessageDispatcher.Current.Request<CalculateTemplateSizeRequest, CommonResponse<object>>(
                     new CalculateTemplateSizeRequest { Image = frame.Image, Width = frame.Width, Height = frame.Height });
-                output.WriteLine(response.Success ? "template " + JsonConvert.SerializeObject(response.Data) : "template failed: " + response.Message.Split('\n')[0]);
+                output.WriteLine(response.Success ? "template " + JsonConvert.SerializeObject(response.Data) : "托盘模板尺寸计算失败：" + response.Message.Split('\n')[0]);
                 return;
         }
 

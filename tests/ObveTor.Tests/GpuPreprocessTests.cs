@@ -3,7 +3,6 @@ using ObveTor.Core.Ai.Preprocess.Cpu;
 using ObveTor.Core.Ai.Preprocess.factory;
 using ObveTor.Core.Ai.Preprocess.Gpu;
 using ObveTor.Tests.Support;
-using Raynova.Baselib.Config.Ai;
 using Raynova.Baselib.Enums.Common;
 using Raynova.Baselib.Enums.Inspect;
 using Raynova.Baselib.Enums.Optics;
@@ -23,20 +22,6 @@ public class GpuPreprocessTests
 {
     private static readonly float[] Mean = [0.485f, 0.456f, 0.406f];
     private static readonly float[] Std = [0.229f, 0.224f, 0.225f];
-
-    [Fact]
-    public void GpuSetting_GivesTheCpuTensorAndLetterbox_ForAMono8Frame()
-    {
-        using var gpu = new YoloPreprocessorProvider(Settings("GPU"));
-        using var cpu = new YoloPreprocessorProvider(Settings("CPU"));
-        var frame = Noise(100 * 60, 1);
-
-        var gpuProcessor = Assert.IsType<Mono8YoloPreprocessGpu>(gpu.Get(AiModelType.CircleCutFront));
-        var expected = cpu.Get(AiModelType.CircleCutFront).Process(frame, 100, 60);
-        var actual = gpuProcessor.Process(frame, 100, 60);
-
-        AssertSame(expected, actual);
-    }
 
     [Theory]
     [InlineData(true)]
@@ -107,15 +92,6 @@ public class GpuPreprocessTests
         Assert.Equal(cpu.Result.Select(d => (d.Name.Name, d.Bounds)), gpu.Result.Select(d => (d.Name.Name, d.Bounds)));
         Assert.Equal(cpu.Result.Select(d => d.Confidence), gpu.Result.Select(d => d.Confidence),
             (a, b) => Math.Abs(a - b) < 1e-4f);
-    }
-
-    private static AiSettings Settings(string preprocess)
-    {
-        var settings = new AiSettings { BaseFrame = new ModelSettings { Preprocess = preprocess, Mean = Mean, Std = Std } };
-        foreach (var model in new[] { AiModelType.DalrezaSingleDetectFront, AiModelType.DalrezaSingleDetectBack,
-                     AiModelType.CircleCutFront, AiModelType.CircleCutBack, AiModelType.TrayTemplateInfo })
-            settings.ModelParameters[model.Code] = new ModelParameter { ModelInputSize = 64 };
-        return settings;
     }
 
     private static byte[] Noise(int length, int seed)

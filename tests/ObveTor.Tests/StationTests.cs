@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using ObveTor.Core.manager;
 using ObveTor.Tests.Support;
 using Raynova.Baselib.Config.Ai;
@@ -10,6 +11,7 @@ using Raynova.Baselib.Enums.Motion;
 using Raynova.Baselib.Messaging.Messages.Inspect;
 using Raynova.Baselib.Model.UserInfo;
 using Raynova.Baselib.Module;
+using ReactiveUI;
 using Xunit;
 
 namespace ObveTor.Tests;
@@ -35,32 +37,45 @@ public class StationTests : IAsyncLifetime
     [Fact]
     public async Task Start_OpensCamera_TakesCommands_AndShutsDownOnQuit()
     {
-        // template 与 snapshot 等软触发的那一帧送到并检测完再敲
+        // template 与 snapshot 等软触发的那一帧送到并检测完再敲；halt 等检测中两次触发的结果都记入结果管理
         Task? frame = null, inspected = null;
+        var recorded = 0;
+        using var recording = new System.Reactive.Disposables.SerialDisposable();
         var (exitCode, output) = await _station.RunMainAsync(
-            "exposure 1 5000\nsoft 1 5000\ntrigger 1\ntemplate 1\nsnapshot 1\nstop 1\nquit\nstop 1\n", line =>
+            "exposure 1 5000\nsoft 1 5000\ntrigger 1\ntemplate 1\nsnapshot 1\nstop 1\ninspect\ntrigger 1\ntrigger 1\nhalt\ntrigger 1\nquit\nstop 1\n", line =>
             {
                 frame ??= TestStation.Next<InspectionTakePhotoGrabbedMessage>();
                 inspected ??= TestStation.Next<InspectionResultMessage>();
                 if (line.StartsWith("template"))
                     Task.WaitAll([frame, inspected], Waits.Timeout);
+                if (line == "inspect")
+                    recording.Disposable = MessageBus.Current.Listen<InspectionResultUiMessage>().Subscribe(_ => Interlocked.Increment(ref recorded));
+                if (line == "halt")
+                    Waits.Until(() => recorded == 2).Wait();
             });
 
         Assert.Equal(0, exitCode);
         Assert.Contains("相机 1 已准备就绪", output);
         // 没有模型文件：预热失败被记录，程序照常接受命令
         Assert.Contains("预热失败", output);
-        Assert.Equal(5, output.Split('\n').Count(l => l.Trim() == "ok"));
-        // 软触发的一帧经检测（无模型时为 Unknown 兜底）作为一行结果打印
-        Assert.Contains("result workstation=1", output);
+        Assert.Equal(10, output.Split('\n').Count(l => l.Trim() == "ok"));
+        // 软触发的一帧经检测（无模型时为 Unknown 兜底）作为一行结果打印；检测未开始时不记入结果
+        Assert.Contains("result workstation=1 tray= slot=0", output);
         Assert.Contains("status=Unknown", output);
+        Assert.Contains("检测未开始", output);
         // template 与 snapshot 用的是相机最近送来的那一帧
-        Assert.Contains("template failed", output);
-        Assert.Single(Directory.GetFiles(Path.Combine(_station.Root, "Images"), "*.png", SearchOption.AllDirectories));
+        Assert.Contains("托盘模板尺寸计算失败", output);
+        Assert.Single(Directory.GetFiles(Path.Combine(_station.Root, "Images", "Snapshot"), "*.png", SearchOption.AllDirectories));
+        // inspect 之后的两个结果属同一托盘，退出时其图像已写盘；halt 之后的软触发被拒
+        var trays = Regex.Matches(output, "result workstation=1 tray=([0-9a-f]{32}) ").Select(m => m.Groups[1].Value).ToArray();
+        Assert.Equal(2, trays.Length);
+        Assert.Single(trays.Distinct());
+        Assert.True(File.Exists(Path.Combine(_station.Root, "Images", "SavingImage", DateTime.Now.ToString("yyyyMMdd"), trays[0], "1", "Front", "0.png")));
+        Assert.Contains("相机1软触发失败", output);
         Assert.Contains("光学资源已完全释放", output);
-        // 相机命令本身不报错；错误日志只来自缺模型的预热与检测
+        // 相机命令本身不报错；错误日志只来自缺模型的预热与检测，和 halt 之后的软触发
         Assert.All(output.Split('\n').Where(l => l.Contains(" ERR]")),
-            l => Assert.True(l.Contains("预热失败") || l.Contains("检测失败") || l.Contains("提取中心圆失败"), l));
+            l => Assert.True(l.Contains("预热失败") || l.Contains("检测失败") || l.Contains("提取中心圆失败") || l.Contains("软触发失败"), l));
     }
 
     [Fact]
@@ -69,10 +84,10 @@ public class StationTests : IAsyncLifetime
         var (exitCode, output) = await _station.RunMainAsync("soft 1\nexposure one 5000\nbrowse 1 Nowhere\nfly 1\nstop 1\n");
 
         Assert.Equal(0, exitCode);
-        Assert.Contains("usage: soft <camera> <exposure>", output);
-        Assert.Contains("usage: exposure <camera> <µs>", output);
-        Assert.Contains("usage: browse <camera> [purpose]", output);
-        Assert.Contains("commands:", output);
+        Assert.Contains("用法：soft <camera> <exposure>", output);
+        Assert.Contains("用法：exposure <camera> <µs>", output);
+        Assert.Contains("用法：browse <camera> [purpose]", output);
+        Assert.Contains("命令：", output);
         // 之后的命令照常执行，输入结束时关闭相机
         Assert.Single(output.Split('\n'), l => l.Trim() == "ok");
         Assert.Contains("光学资源已完全释放", output);

@@ -37,7 +37,7 @@ public class NormalizerGpu : IDisposable
             _openCl.Initialize();
 
             _kernel = _openCl.CompileKernel("yolo_normalizer.cl", "mono8_to_yolo_channel");
-            _threadCtx = new ThreadLocal<NormalizerGpuContext>(() => new NormalizerGpuContext(_openCl), trackAllValues: true);
+            _threadCtx = new ThreadLocal<NormalizerGpuContext>(() => new NormalizerGpuContext(_openCl));
             
             // Runs one conversion so that the calling thread's context, its buffers and the local
             // size are created before the first real frame.
@@ -63,15 +63,6 @@ public class NormalizerGpu : IDisposable
         if (_kernel != IntPtr.Zero)
         {
             _openCl.ReleaseKernel(_kernel);
-        }
-
-        // Every thread's queue and buffers go before the helper's context.
-        if (_threadCtx != null)
-        {
-            foreach (var ctx in _threadCtx.Values)
-            {
-                ctx.Dispose();
-            }
         }
 
         _threadCtx?.Dispose();

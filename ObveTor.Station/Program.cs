@@ -1,12 +1,12 @@
 using System.Collections.Concurrent;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
-using Raynova.Baselib.Config.Common;
-using Raynova.Baselib.Config.Optics;
 using ObveTor.Core.manager;
 using ObveTor.Core.Register;
 using ObveTor.Core.Save;
 using ObveTor.DB.Service;
+using Raynova.Baselib.Config.Common;
+using Raynova.Baselib.Config.Optics;
 using Raynova.Baselib.Enums.Core;
 using Raynova.Baselib.Enums.Optics;
 using Raynova.Baselib.Enums.System;
@@ -58,7 +58,7 @@ public static class Program
     }
 
     /// <summary>
-    /// 启动工作站，执行命令直到 quit 或输入结束，然后关闭相机。
+    /// 启动工作站，执行命令直到 quit 或输入结束，然后关闭相机、写完待存的 NG 图像并停止磁盘监控。
     /// </summary>
     /// <param name="root">程序根目录（Config/、Models/ 所在）</param>
     private static async Task RunAsync(string root, TextReader input, TextWriter output)

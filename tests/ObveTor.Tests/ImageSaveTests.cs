@@ -1,7 +1,6 @@
 using Compunet.YoloSharp.Data;
 using Compunet.YoloSharp.Metadata;
 using ObveTor.Core.Ai.Service;
-using ObveTor.Core.manager;
 using ObveTor.Core.Save;
 using ObveTor.Tests.Support;
 using OpenCvSharp;
@@ -81,10 +80,8 @@ public class ImageSaveTests : IAsyncLifetime
     {
         _station.Edit("commonsettings.json", json => json["System"]!["ImageFormat"] = "tif");
         await _station.StartAsync();
-        var (optics, pm) = (_station.Get<OpticsSettings>(), _station.Get<PathManager>());
-        var settings = new SaveSettings(pm);
-        settings.Load();
-        var router = new SaveRouter(optics, _station.Get<RecipeManage>(), settings, pm);
+        var (optics, pm, settings) = (_station.Get<OpticsSettings>(), _station.Get<PathManager>(), _station.Get<SaveSettings>());
+        var router = _station.Get<SaveRouter>();
 
         router.Submit(Result("Circle", 1, Noise(32)));
         var ok = pm.GetSavingImagePath(1, "T1", 1, SurfaceType.Front, false);
@@ -121,10 +118,7 @@ public class ImageSaveTests : IAsyncLifetime
     public async Task SaveRouter_OnTraySwitchDropsBufferedOkAndKeepsNg()
     {
         await _station.StartAsync();
-        var pm = _station.Get<PathManager>();
-        var settings = new SaveSettings(pm);
-        settings.Load();
-        var router = new SaveRouter(_station.Get<OpticsSettings>(), _station.Get<RecipeManage>(), settings, pm);
+        var (pm, router) = (_station.Get<PathManager>(), _station.Get<SaveRouter>());
 
         // NG 先出队：写盘线程先忙于一张大 NG 图（编码费时），其后的 OK 都还在缓冲里
         router.Submit(Result("Dot", 98, Noise(1024), 1024));
@@ -149,11 +143,9 @@ public class ImageSaveTests : IAsyncLifetime
     public async Task SaveRouter_TakesImagesUpToTheBudgetThatApplySettingsGives()
     {
         await _station.StartAsync();
-        var pm = _station.Get<PathManager>();
-        var settings = new SaveSettings(pm);
-        settings.Load();
+        var (pm, settings) = (_station.Get<PathManager>(), _station.Get<SaveSettings>());
         settings.BufferMb = 1;
-        var router = new SaveRouter(_station.Get<OpticsSettings>(), _station.Get<RecipeManage>(), settings, pm);
+        var router = _station.Get<SaveRouter>();
         settings.BufferMb = 3;
         router.ApplySettings();
 

@@ -5,18 +5,18 @@ namespace ObveTor.Core.Messages;
 /// <summary>
 /// Reports one dropped frame; FrameNum says which frame.
 /// </summary>
-public class CameraFrameLostMessage : MessageBase
+public class CameraFrameLostMessage(int cameraId, int frameNum, string reason) : MessageBase
 {
-    public int CameraId { get; }
-    public int FrameNum { get; }
-    public string Reason { get; }
+    public int CameraId { get; } = cameraId;
+    public int FrameNum { get; } = frameNum;
+    public string Reason { get; } = reason;
 }
 
 /// <summary>
 /// Reports a lost whole stream, so it carries no frame number.
 /// </summary>
-public class CameraStreamLostMessage : MessageBase
+public class CameraStreamLostMessage(int cameraId, string reason) : MessageBase
 {
-    public int CameraId { get; }
-    public string Reason { get; }
+    public int CameraId { get; } = cameraId;
+    public string Reason { get; } = reason;
 }

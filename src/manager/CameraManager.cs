@@ -199,17 +199,21 @@ public class CameraManager : IDisposable
 
         foreach (var camera in _cameras.Values)
         {
+            // A camera without a recipe in the current recipe returns before any camera starts, so
+            // the run is never left half-started.
+            if (!CameraRecipes.ContainsKey(camera.CameraId))
+            {
+                await MessageBox.Error($"相机 {camera.CameraId} 没有对应的配方", "系统错误");
+                return;
+            }
+        }
+
+        foreach (var camera in _cameras.Values)
+        {
             try
             {
                 // 当前配方
-                if (!CameraRecipes.TryGetValue(camera.CameraId, out var currentRecipe))
-                {
-                    // A camera without a recipe in the current recipe returns from the whole loop,
-                    // so cameras after it are not started at all, while cameras before it keep
-                    // running.
-                    await MessageBox.Error($"相机 {camera.CameraId} 没有对应的配方", "系统错误");
-                    return;
-                }
+                var currentRecipe = CameraRecipes[camera.CameraId];
 
                 // The recipe is applied before the frame counter is reset and capture starts, so
                 // the first grabbed frame already uses the recipe settings.

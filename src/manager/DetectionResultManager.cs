@@ -88,8 +88,8 @@ public class DetectionResultManager
         get
         {
             // The dictionary itself is used as the global lock for reset, clear and summary reads;
-            // per-workstation writes lock the values instead, so the two do not exclude each
-            // other.
+            // per-workstation writes take it too, before their value's lock, so a reset or clear
+            // never runs during an append.
             lock (_workstationLocks)
             {
                 // The cache's dictionary is returned as is; the lock covers only the read of the
@@ -171,8 +171,8 @@ public class DetectionResultManager
         // 工位锁
         var gate = _workstationLocks.GetOrAdd(workstationId, _ => new object());
 
-        // Locks only this workstation, so results for different workstations can be appended in
-        // parallel.
+        // The global lock keeps StartDetection and StopDetection out while the result is appended.
+        lock (_workstationLocks)
         lock (gate) // 当前工位的锁
         {
             //系统状态必须为检测，写入状态为正在检测

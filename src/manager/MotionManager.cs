@@ -19,7 +19,8 @@ public class MotionManager
     /// <returns></returns>
     public bool Initialize(MotionSettings settings)
     {
-        // Each call creates a new card wrapper; the previous one is not disposed here.
+        // Each call creates a new card wrapper; the previous one is disposed first.
+        _motionCard?.Dispose();
         _motionCard = new MCC_CSharp();
         return _motionCard.Initialize(settings);
     }

@@ -1,7 +1,11 @@
+using Compunet.YoloSharp.Data;
+using ObveTor.Core.Ai.Manager;
 using ObveTor.Core.Ai.Models;
+using ObveTor.Core.Ai.Preprocess.factory;
 using ObveTor.Core.Ai.Service;
 using ObveTor.Tests.Support;
 using Raynova.Baselib.Enums.Common;
+using Raynova.Baselib.Enums.Inspect;
 using Raynova.Baselib.Enums.Optics;
 using Raynova.Baselib.Messaging.Core.Broadcast;
 using Raynova.Baselib.Messaging.Requests;
@@ -36,6 +40,7 @@ public class AiTests
         var info = Assert.IsType<TemplateInfo>(response.Data);
         Assert.Equal((4, 6, 64, 128.0, 96.0, 0.01), (info.GridCols, info.GridRows, info.Diameter, info.PitchX, info.PitchY,
             Math.Round(info.UnitPixelSize, 6)));
+        station.Get<YoloPreprocessorProvider>().Validate(AiModelType.TrayTemplateInfo);
     }
 
     [Fact]
@@ -93,6 +98,24 @@ public class AiTests
         Assert.Equal("Unknown", detection.Name.Name);
         Assert.Equal((192, 192), (message.Width, message.Height));
         Assert.Contains(log.Lines, l => l.Contains("缺陷检测失败") && l.Contains("模型文件不存在"));
+    }
+
+    [Fact]
+    public async Task DetectionManager_DisposedWhileAHandlerRuns_StillAnswersTheQueuedTasks()
+    {
+        // 两路推理都卡过 Dispose 的 5 秒等待，第三个任务还在队列里
+        var gate = new TaskCompletionSource();
+        var manager = new DetectionManager();
+        manager.SetDetectHandler(async _ =>
+        {
+            await gate.Task;
+            return new YoloResult<Detection>([]);
+        });
+        var tasks = Enumerable.Range(0, 3).Select(_ => manager.EnqueueAndWait(new DetectTaskModel())).ToArray();
+
+        await Task.Run(manager.Dispose);
+        gate.SetResult();
+        Assert.All(await Task.WhenAll(tasks).WaitAsync(TimeSpan.FromSeconds(5)), Assert.Empty);
     }
 
     [Fact]

@@ -187,6 +187,9 @@ public class ImageSaveTests : IAsyncLifetime
         ImageHelper.SaveRawToPngAsync(new byte[47], 8, 6, PixelType.Mono8, Path.Combine(_station.Root, "bad.png"), error.SetResult);
         Assert.IsType<InvalidDataException>(await error.Task.WaitAsync(Waits.Timeout));
         Assert.False(File.Exists(Path.Combine(_station.Root, "bad.png")));
+        // 目录不存在时写不出文件：报错，不当作已写好
+        Assert.Throws<IOException>(() =>
+            ImageHelper.SaveRawToPng(pixels, 8, 6, PixelType.Mono8, Path.Combine(_station.Root, "missing", "raw.png")));
     }
 
     [Fact]

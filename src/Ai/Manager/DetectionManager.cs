@@ -125,9 +125,9 @@ namespace ObveTor.Core.Ai.Manager
 				}
 				finally
 				{
-					// After dispose the semaphore is not released, since Dispose may already have
-					// disposed it.
-					if (lockGpu && !_disposed)
+					// Dispose disposes the semaphore only once every consumer loop has ended, so the
+					// slot is returned after dispose too.
+					if (lockGpu)
 					{
 						_gpuSemaphore.Release();
 					}
@@ -148,10 +148,12 @@ namespace ObveTor.Core.Ai.Manager
 			_disposed = true;
 			// Completing the queue ends the consuming loops once the remaining tasks are drained.
 			_taskQueue.CompleteAdding();
-			// 等待后台线程优雅退出 5秒超时
-			Task.WaitAll([.. _workerTasks], 5000);
-			_taskQueue.Dispose();
-			_gpuSemaphore.Dispose();
+			// 等待后台线程优雅退出 5秒超时；超时仍在运行的线程继续消费队列，队列与信号量留给它们
+			if (Task.WaitAll([.. _workerTasks], 5000))
+			{
+				_taskQueue.Dispose();
+				_gpuSemaphore.Dispose();
+			}
 			_workerTasks.Clear();
 		}
 	}

@@ -75,7 +75,7 @@ public class RaynovaPreprocessorGpu : IRaynovaPreprocessor
             var monoResized = new byte[_modelInputSize * _modelInputSize];
             // The CPU step already produces a square modelInputSize image, so the GPU receives an
             // input whose width and height equal the model size.
-            LetterboxSampleBgrToMono(imageBytes, width, height, monoResized, letterboxInfo);
+            LetterboxSampleBgrToMono(imageBytes, width, height, monoResized, letterboxInfo, pixelType == PixelType.Rgb8Packed);
             tensorData = _normalizerGpu.Convert(monoResized, _modelInputSize, _modelInputSize);
         }
         else
@@ -92,7 +92,8 @@ public class RaynovaPreprocessorGpu : IRaynovaPreprocessor
     private static unsafe void LetterboxSampleBgrToMono(
         byte[] src, int srcW, int srcH,
         byte[] dst,
-        LetterboxInfo info)
+        LetterboxInfo info,
+        bool isRgb)
     {
         // Writes a dstSize x dstSize grayscale image. Each destination pixel takes the nearest
         // source pixel after removing the padding offset and dividing by the scale.
@@ -115,6 +116,9 @@ public class RaynovaPreprocessorGpu : IRaynovaPreprocessor
         int padLeft = info.PadLeft;
         int padTop = info.PadTop;
         int dstSize = info.OutputSize;
+        // RGB8 的红、蓝字节与 BGR8 位置相反
+        int blue = isRgb ? 2 : 0;
+        int red = 2 - blue;
 
         fixed (byte* pSrc = src)
         fixed (byte* pDst = dst)
@@ -151,9 +155,9 @@ public class RaynovaPreprocessorGpu : IRaynovaPreprocessor
 
                     byte* px = rowSrc + sx * 3;
 
-                    int b = px[0];
+                    int b = px[blue];
                     int g = px[1];
-                    int r = px[2];
+                    int r = px[red];
 
                     // The weights 77+150+29 add up to 256, so the result after >>8 stays within
                     // 0..255. For example, white (255,255,255) gives 255*256>>8 = 255.

@@ -34,8 +34,9 @@ public class ImageHelper
         if (pixelType == PixelType.Rgb8Packed)
             Cv2.CvtColor(mat, mat, ColorConversionCodes.RGB2BGR);
 
-        // 直接写出PNG
-        Cv2.ImWrite(savePath, mat);
+        // 直接写出PNG；目录不存在或不可写时 ImWrite 返回 false
+        if (!Cv2.ImWrite(savePath, mat))
+            throw new IOException($"PNG写入失败: {savePath}");
     }
 
     public static void SaveRawToPngAsync(byte[] rawBytes, int width, int height, PixelType pixelType, string savePath,

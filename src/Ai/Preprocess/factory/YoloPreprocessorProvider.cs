@@ -171,6 +171,7 @@ namespace ObveTor.Core.Ai.Preprocess.factory
                 case "DalrezaSingleDetectBack":
                 case "CircleCutBack":
                 case "CircleCutFront":
+                case "TrayTemplateInfo":
                     break;
                 default:
                     throw new NotSupportedException(

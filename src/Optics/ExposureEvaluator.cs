@@ -45,8 +45,13 @@ namespace ObveTor.Core.Optics
             while (i < sampleFrames)
             {
                 var frame = await _imageSource.CaptureWholeAsync();
-                // Reads .Value directly, so a capture with no value throws here rather than being
-                // skipped.
+                // A capture with no image is skipped; it still counts as a sample, so the
+                // valid-ratio check below sees it.
+                if (frame == null)
+                {
+                    i++;
+                    continue;
+                }
                 var (pixels, width, height) = frame.Value;
 
                 // Every frame is cropped to the same centre square, so scores stay comparable

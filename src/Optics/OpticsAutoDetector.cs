@@ -139,8 +139,8 @@ public class OpticsAutoDetector
         var results = new List<(ImageMetrics Metrics, double VarianceThreshold)>();
         double pos = _objectDistanceMin;
         // The position is built up by repeated double addition, so the final step may land
-        // slightly past the maximum and be skipped.
-        while (pos <= _objectDistanceMax)
+        // slightly past the maximum; a millionth of a step of slack keeps it in the scan.
+        while (pos <= _objectDistanceMax + _objectDistanceStep * 1e-6)
         {
             await axis.AbsoluteMove(pos, true, true);
 

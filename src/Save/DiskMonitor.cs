@@ -201,9 +201,11 @@ public sealed class DiskMonitor : IDisposable
 
 				var ext = Path.GetFileName(f);
 				// An NG file is recognised by "_d." in its name, matching the "*_d.*" pattern in
-				// DirHasNg.
-				var isNg = ext.Contains("_d.", StringComparison.Ordinal);
-				var expired = isNg ? fi.LastWriteTime < ngCutoff : fi.LastWriteTime < okCutoff;
+				// DirHasNg, or by a labelled "<name>_d.*" beside it (the NG original and its result file).
+				var isNg = ext.Contains("_d.", StringComparison.Ordinal)
+				           || Directory.EnumerateFiles(fi.DirectoryName!, Path.GetFileNameWithoutExtension(f) + "_d.*").Any();
+				// The low-space pass (okOnly) removes OK/full images still inside their retention.
+				var expired = isNg ? fi.LastWriteTime < ngCutoff : okOnly || fi.LastWriteTime < okCutoff;
 				if (!expired)
 				{
 					continue;

@@ -113,7 +113,7 @@ public sealed class ImageSaveBuffer
 				return false;
 			}
 
-			// Enqueued is not incremented for OK or Full, so only the NG count in Snapshot rises.
+			Stats.Enqueued[item.Category.Index]++;
 			_others.AddLast(item);
 			_bytes += item.Bytes;
 			Monitor.Pulse(_sync);

@@ -245,7 +245,7 @@ public class ImageSaveTests : IAsyncLifetime
 public class DiskMonitorTests
 {
     [Fact]
-    public async Task DiskMonitor_DeletesAnExpiredDayWithoutNg_AndKeepsOneWithNg()
+    public async Task DiskMonitor_DeletesExpiredOkAndDays_KeepsNgResults_ClearsOkWhenSpaceIsLow()
     {
         var pm = new PathManager(Path.Combine(Path.GetTempPath(), "obvetor-disk-" + Guid.NewGuid().ToString("N")));
         var probe = pm.GetSavingImagePath(1, "T1", 0, SurfaceType.Front, false);
@@ -253,24 +253,43 @@ public class DiskMonitorTests
         Assert.Equal(DateTime.Now.ToString("yyyyMMdd"), Path.GetFileName(today));
         var root = Path.GetDirectoryName(today)!;
 
-        string Day(int daysAgo, string file)
+        // 同一程序根下的另一图像根，供剩余空间低于门限的巡检
+        var lowPm = new PathManager(pm.RootFolder);
+        lowPm.SetImageConfig("LowImages", "png");
+        var lowRoot = Path.Combine(lowPm.ImageRoot, "SavingImage");
+
+        // 文件的修改时间在目录那天
+        string At(string day, string file) => Path.Combine(day, "T1", "1", "Front", file);
+        string Day(string saving, int daysAgo, params string[] files)
         {
-            var day = Path.Combine(root, DateTime.Now.AddDays(-daysAgo).ToString("yyyyMMdd"));
+            var day = Path.Combine(saving, DateTime.Now.AddDays(-daysAgo).ToString("yyyyMMdd"));
             Directory.CreateDirectory(Path.Combine(day, "T1", "1", "Front"));
-            File.WriteAllBytes(Path.Combine(day, "T1", "1", "Front", file), new byte[10]);
+            foreach (var file in files)
+            {
+                File.WriteAllBytes(At(day, file), new byte[10]);
+                File.SetLastWriteTime(At(day, file), DateTime.Now.AddDays(-daysAgo));
+            }
             return day;
         }
 
-        var expired = Day(10, "0.png");
-        var withNg = Day(11, "0_d.png");
-        var recent = Day(3, "0.png");
+        var expired = Day(root, 10, "0.png");
+        var withNg = Day(root, 11, "0_d.png", "0.png", "0.txt", "1.png");
+        var recent = Day(root, 3, "0.png");
         var settings = new SaveSettings { Cleanup = { Enabled = true, IntervalMin = 10, MinFreeGb = 0 } };
+        // 门限大于任何磁盘：临时清理也清保留期内的 OK，NG 结果与当天不动
+        var low = Day(lowRoot, 3, "0.png", "1_d.png", "1.png");
+        var lowToday = Day(lowRoot, 0, "0.png");
+        var lowSettings = new SaveSettings { Cleanup = { Enabled = true, IntervalMin = 10, MinFreeGb = 1L << 40 } };
 
         using var monitor = new DiskMonitor(pm, settings);
+        using var lowMonitor = new DiskMonitor(lowPm, lowSettings);
         monitor.Start();
-        await Waits.Until(() => !Directory.Exists(expired), timeout: TimeSpan.FromSeconds(45));
-        Assert.True(File.Exists(Path.Combine(withNg, "T1", "1", "Front", "0_d.png")));
-        Assert.True(Directory.Exists(recent));
+        lowMonitor.Start();
+        await Waits.Until(() => !Directory.Exists(expired) && !File.Exists(At(withNg, "1.png")) && !File.Exists(At(low, "0.png")),
+            timeout: TimeSpan.FromSeconds(45));
+        // NG 结果（标注图、原图与结果文件）按 NG 保留期保留
+        Assert.All(new[] { At(withNg, "0_d.png"), At(withNg, "0.png"), At(withNg, "0.txt"), At(recent, "0.png"),
+            At(low, "1_d.png"), At(low, "1.png"), At(lowToday, "0.png") }, f => Assert.True(File.Exists(f), f));
         Directory.Delete(pm.RootFolder, true);
     }
 }

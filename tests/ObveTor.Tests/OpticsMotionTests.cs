@@ -43,6 +43,8 @@ public class OpticsMotionTests
         });
 
         await station.StartAsync();
+        // 相机尚未送图：取不到图像的帧不计入，有效帧不足时该点无结果
+        Assert.Equal((null, double.MaxValue), await station.Get<ExposureEvaluator>().EvaluateStableAsync(2000, 100, 64, 0, 1));
         MessageDispatcher.Current.Send(new CameraOperationMessage(1, CameraOperation.StartGrabbing, CapturePurpose.OpticalDetect, 0));
         var detector = station.Get<OpticsAutoDetector>();
 

@@ -201,9 +201,9 @@ public sealed class DiskMonitor : IDisposable
 
 				var ext = Path.GetFileName(f);
 				// An NG file is recognised by "_d." in its name, matching the "*_d.*" pattern in
-				// DirHasNg, or by a labelled "<name>_d.*" beside it (the NG original and its result file).
-				var isNg = ext.Contains("_d.", StringComparison.Ordinal)
-				           || Directory.EnumerateFiles(fi.DirectoryName!, Path.GetFileNameWithoutExtension(f) + "_d.*").Any();
+				// DirHasNg, or by the "<name>.txt" YOLO result that SaveWorker writes beside an NG
+				// original only (the result file itself included).
+				var isNg = ext.Contains("_d.", StringComparison.Ordinal) || File.Exists(Path.ChangeExtension(f, ".txt"));
 				// The low-space pass (okOnly) removes OK/full images still inside their retention.
 				var expired = isNg ? fi.LastWriteTime < ngCutoff : okOnly || fi.LastWriteTime < okCutoff;
 				if (!expired)

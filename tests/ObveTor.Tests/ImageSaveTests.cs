@@ -280,7 +280,7 @@ public class DiskMonitorTests
         var recent = Day(root, 3, "0.png");
         var settings = new SaveSettings { Cleanup = { Enabled = true, IntervalMin = 10, MinFreeGb = 0 } };
         // 门限大于任何磁盘：临时清理也清保留期内的 OK，NG 结果与当天不动
-        var low = Day(lowRoot, 3, "0.png", "1_d.png", "1.png");
+        var low = Day(lowRoot, 3, "0.png", "1_d.png", "1.png", "1.txt");
         var lowToday = Day(lowRoot, 0, "0.png");
         var lowSettings = new SaveSettings { Cleanup = { Enabled = true, IntervalMin = 10, MinFreeGb = 1L << 40 } };
 
@@ -292,7 +292,7 @@ public class DiskMonitorTests
             timeout: TimeSpan.FromSeconds(45));
         // NG 结果（标注图、原图与结果文件）按 NG 保留期保留
         Assert.All(new[] { At(withNg, "0_d.png"), At(withNg, "0.png"), At(withNg, "0.txt"), At(recent, "0.png"),
-            At(low, "1_d.png"), At(low, "1.png"), At(lowToday, "0.png") }, f => Assert.True(File.Exists(f), f));
+            At(low, "1_d.png"), At(low, "1.png"), At(low, "1.txt"), At(lowToday, "0.png") }, f => Assert.True(File.Exists(f), f));
         Directory.Delete(pm.RootFolder, true);
     }
 }

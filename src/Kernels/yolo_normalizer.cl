@@ -6,7 +6,10 @@
 // No fused multiply-add, so every step rounds as the CPU code does.
 #pragma OPENCL FP_CONTRACT OFF
 
+// The GPU preprocessors set their normalize scale as a build option; 1/255 otherwise.
+#ifndef NORMALIZE_SCALE
 #define NORMALIZE_SCALE (1.0f / 255.0f)
+#endif
 
 // The arguments both letterbox kernels take, in the order the GPU contexts set them.
 #define LETTERBOX_PARAMS \

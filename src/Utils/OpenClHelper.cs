@@ -132,8 +132,8 @@ public sealed class OpenClHelper : IDisposable
 		if (buffer == nint.Zero)
 			throw new ArgumentNullException(nameof(buffer));
 
-		// Pinning ends when the method returns, so a non-blocking write can read the array after
-		// it is unpinned.
+		// Pinning ends when the method returns, so the write always blocks: a non-blocking write
+		// would read the array after it is unpinned and maybe moved.
 		fixed (T* dataPtr = data)
 		{
 			// The whole array is written starting at the byte offset inside the buffer.
@@ -141,7 +141,7 @@ public sealed class OpenClHelper : IDisposable
 			var err = _api.EnqueueWriteBuffer(
 				queue,
 				buffer,
-				blocking,
+				true,
 				offset,
 				size,
 				dataPtr,
@@ -177,7 +177,7 @@ public sealed class OpenClHelper : IDisposable
 			var err = _api.EnqueueWriteBuffer(
 				queue,
 				buffer,
-				blocking,
+				true, // blocking: the array is pinned only inside this call
 				offset,
 				size,
 				basePtr,
@@ -198,15 +198,15 @@ public sealed class OpenClHelper : IDisposable
 		if (buffer == nint.Zero)
 			throw new ArgumentNullException(nameof(buffer));
 
-		// As with the write, a non-blocking read lands in an array that is no longer pinned once
-		// this returns.
+		// As with the write, the read always blocks: a non-blocking read would land in an array that
+		// is no longer pinned once this returns.
 		fixed (T* dataPtr = data)
 		{
 			var size = (nuint)(data.Length * sizeof(T));
 			var err = _api.EnqueueReadBuffer(
 				queue,
 				buffer,
-				blocking,
+				true,
 				offset,
 				size,
 				dataPtr,
@@ -239,7 +239,7 @@ public sealed class OpenClHelper : IDisposable
 			var err = _api.EnqueueReadBuffer(
 				queue,
 				buffer,
-				blocking,
+				true, // blocking: the array is pinned only inside this call
 				offset,
 				size,
 				basePtr,

@@ -1,3 +1,4 @@
+using ObveTor.Core.Ai.Normalizer;
 using ObveTor.Core.Ai.Preprocess;
 using ObveTor.Core.Ai.Preprocess.Cpu;
 using ObveTor.Core.Ai.Preprocess.factory;
@@ -24,12 +25,13 @@ public class GpuPreprocessTests
     private static readonly float[] Std = [0.229f, 0.224f, 0.225f];
 
     [Theory]
-    [InlineData(true)]
-    [InlineData(false)]
-    public void BgrGpu_GivesTheCpuTensorAndLetterbox(bool keepAspectRatio)
+    [InlineData(true, 1 / 255f)]
+    [InlineData(false, 1 / 255f)]
+    [InlineData(true, 1 / 128f)]
+    public void BgrGpu_GivesTheCpuTensorAndLetterbox(bool keepAspectRatio, float normalizeScale)
     {
-        using var gpu = new BgrYoloPreprocessGpu(32, 32, Mean, Std, keepAspectRatio: keepAspectRatio);
-        var cpu = new BgrYoloPreprocessCpu(32, 32, Mean, Std, keepAspectRatio: keepAspectRatio);
+        using var gpu = new BgrYoloPreprocessGpu(32, 32, Mean, Std, normalizeScale, keepAspectRatio: keepAspectRatio);
+        var cpu = new BgrYoloPreprocessCpu(32, 32, Mean, Std, normalizeScale, keepAspectRatio: keepAspectRatio);
         var frame = Noise(50 * 90 * 3, 2);
 
         AssertSame(cpu.Process(frame, 50, 90), gpu.Process(frame, 50, 90));
@@ -54,6 +56,20 @@ public class GpuPreprocessTests
         var bgr = square.SelectMany(v => new[] { v, v, v }).ToArray();
         var bgrResult = raynova.Process(bgr, PixelType.Bgr8Packed, 64, 64);
         AssertSame(cpu.Process(square, 64, 64), (bgrResult.tensor.ToArray(), bgrResult.letterbox));
+    }
+
+    [Fact]
+    public void NormalizerGpu_KeepsEachThreadsResultWhenAnotherThreadConverts()
+    {
+        // The constructor's warm-up binds the shared kernel to this thread's buffers.
+        using var normalizer = new NormalizerGpu(16, Mean, Std, true);
+        var frame = Noise(16 * 16, 5);
+        float[] expected = [];
+        var other = new Thread(() => expected = normalizer.Convert(frame, 16, 16).ToArray());
+        other.Start();
+        other.Join();
+
+        Assert.Equal(expected, normalizer.Convert(frame, 16, 16));
     }
 
     [Fact]

@@ -37,7 +37,7 @@ public class NormalizerGpu : IDisposable
             _openCl.Initialize();
 
             _kernel = _openCl.CompileKernel("yolo_normalizer.cl", "mono8_to_yolo_channel");
-            _threadCtx = new ThreadLocal<NormalizerGpuContext>(() => new NormalizerGpuContext(_openCl));
+            _threadCtx = new ThreadLocal<NormalizerGpuContext>(() => new NormalizerGpuContext(_openCl), trackAllValues: true);
             
             // Runs one conversion so that the calling thread's context, its buffers and the local
             // size are created before the first real frame.
@@ -63,6 +63,13 @@ public class NormalizerGpu : IDisposable
         if (_kernel != IntPtr.Zero)
         {
             _openCl.ReleaseKernel(_kernel);
+        }
+
+        // Disposing the ThreadLocal does not dispose its values, so every thread's queue and buffers
+        // are released here.
+        foreach (var ctx in _threadCtx?.Values ?? [])
+        {
+            ctx.Dispose();
         }
 
         _threadCtx?.Dispose();

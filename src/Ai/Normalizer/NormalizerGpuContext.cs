@@ -25,6 +25,12 @@ internal class NormalizerGpuContext : IDisposable
     private float[] _hostOutputBuffer;
 
     // --- Kernel 参数缓存 ---
+    // The kernel is shared by every thread's context: its arguments are bound and the kernel is
+    // enqueued under one lock, and a context rebinds them unless its own queue bound them last.
+    private static readonly object KernelArgsLock = new();
+
+    private static nint _kernelArgsQueue;
+
     private bool _kernelArgsInitialized;
 
     private int _lastWidth;
@@ -158,54 +164,59 @@ internal class NormalizerGpuContext : IDisposable
             // 阻塞写入图像数据到 GPU
             _openCl.WriteBuffer(_queue, _inputBuffer, monoImage, true);
 
-            // 判断是否需要重新设置 kernel 参数
-            var argsChanged = !_kernelArgsInitialized ||
-                              _lastWidth != width ||
-                              _lastHeight != height ||
-                              !_lastInvScale.Equals(invScale) ||
-                              _lastPadLeft != padLeft ||
-                              _lastPadTop != padTop;
-
-            // Recreated buffers have new handles, so the kernel arguments must be rebound even if
-            // the geometry is unchanged.
-            if (!_kernelArgsInitialized || inputChanged || outputChanged || argsChanged)
+            lock (KernelArgsLock)
             {
-                // 按 kernel 签名顺序设置参数
-                var argIndex = 0u;
-                // The order and types must match the kernel's parameter list exactly. A shift here
-                // silently feeds wrong values to the kernel.
-                _openCl.SetKernelArg(kernel, argIndex++, _inputBuffer);
-                _openCl.SetKernelArg(kernel, argIndex++, _outputBufferMemObject);
-                _openCl.SetKernelArg(kernel, argIndex++, width);
-                _openCl.SetKernelArg(kernel, argIndex++, height);
-                _openCl.SetKernelArg(kernel, argIndex++, modelInputSize);
-                _openCl.SetKernelArg(kernel, argIndex++, invScale);
-                _openCl.SetKernelArg(kernel, argIndex++, padLeft);
-                _openCl.SetKernelArg(kernel, argIndex++, padTop);
-                _openCl.SetKernelArg(kernel, argIndex++, mean[0]);
-                _openCl.SetKernelArg(kernel, argIndex++, mean[1]);
-                _openCl.SetKernelArg(kernel, argIndex++, mean[2]);
-                _openCl.SetKernelArg(kernel, argIndex++, std[0]);
-                _openCl.SetKernelArg(kernel, argIndex++, std[1]);
-                _openCl.SetKernelArg(kernel, argIndex++, std[2]);
-                _openCl.SetKernelArg(kernel, argIndex++, padValue);
+                // 判断是否需要重新设置 kernel 参数
+                var argsChanged = !_kernelArgsInitialized ||
+                                  _lastWidth != width ||
+                                  _lastHeight != height ||
+                                  !_lastInvScale.Equals(invScale) ||
+                                  _lastPadLeft != padLeft ||
+                                  _lastPadTop != padTop ||
+                                  _kernelArgsQueue != _queue;
 
-                // 缓存当前参数
-                _lastWidth = width;
-                _lastHeight = height;
-                _lastInvScale = invScale;
-                _lastPadLeft = padLeft;
-                _lastPadTop = padTop;
-                _kernelArgsInitialized = true;
+                // Recreated buffers have new handles, so the kernel arguments must be rebound even if
+                // the geometry is unchanged.
+                if (!_kernelArgsInitialized || inputChanged || outputChanged || argsChanged)
+                {
+                    // 按 kernel 签名顺序设置参数
+                    var argIndex = 0u;
+                    // The order and types must match the kernel's parameter list exactly. A shift here
+                    // silently feeds wrong values to the kernel.
+                    _openCl.SetKernelArg(kernel, argIndex++, _inputBuffer);
+                    _openCl.SetKernelArg(kernel, argIndex++, _outputBufferMemObject);
+                    _openCl.SetKernelArg(kernel, argIndex++, width);
+                    _openCl.SetKernelArg(kernel, argIndex++, height);
+                    _openCl.SetKernelArg(kernel, argIndex++, modelInputSize);
+                    _openCl.SetKernelArg(kernel, argIndex++, invScale);
+                    _openCl.SetKernelArg(kernel, argIndex++, padLeft);
+                    _openCl.SetKernelArg(kernel, argIndex++, padTop);
+                    _openCl.SetKernelArg(kernel, argIndex++, mean[0]);
+                    _openCl.SetKernelArg(kernel, argIndex++, mean[1]);
+                    _openCl.SetKernelArg(kernel, argIndex++, mean[2]);
+                    _openCl.SetKernelArg(kernel, argIndex++, std[0]);
+                    _openCl.SetKernelArg(kernel, argIndex++, std[1]);
+                    _openCl.SetKernelArg(kernel, argIndex++, std[2]);
+                    _openCl.SetKernelArg(kernel, argIndex++, padValue);
+
+                    // 缓存当前参数
+                    _lastWidth = width;
+                    _lastHeight = height;
+                    _lastInvScale = invScale;
+                    _lastPadLeft = padLeft;
+                    _lastPadTop = padTop;
+                    _kernelArgsInitialized = true;
+                    _kernelArgsQueue = _queue;
+                }
+
+                // One work item per channel per output pixel. The first dimension is the channel index
+                // 0..2.
+                var global = new nuint[] { 3, (nuint)modelInputSize, (nuint)modelInputSize };
+                // Computed once per context from the first kernel seen and then reused.
+                var local = _cachedLocalSize ?? (_cachedLocalSize = GetLocalSize(_openCl, kernel, global));
+
+                _openCl.ExecuteKernel(_queue, kernel, global, local);
             }
-
-            // One work item per channel per output pixel. The first dimension is the channel index
-            // 0..2.
-            var global = new nuint[] { 3, (nuint)modelInputSize, (nuint)modelInputSize };
-            // Computed once per context from the first kernel seen and then reused.
-            var local = _cachedLocalSize ?? (_cachedLocalSize = GetLocalSize(_openCl, kernel, global));
-
-            _openCl.ExecuteKernel(_queue, kernel, global, local);
 
             // 阻塞读取
             _openCl.ReadBuffer(_queue, _outputBufferMemObject, _hostOutputBuffer, 0, outputSize, true);

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Threading;
 using System.Threading.Channels;
@@ -69,8 +70,19 @@ namespace ObveTor.Core.Ai.Preprocess.Gpu
             #endregion
 
 
-            Program =
-                OpenCl.BuildProgram(filePath, "");
+            // The requested normalize scale replaces the kernel file's default 1/255; the constructor
+            // returns no object on a failed build, so the helper's context is released here.
+            try
+            {
+                Program =
+                    OpenCl.BuildProgram(filePath,
+                        string.Create(CultureInfo.InvariantCulture, $"-DNORMALIZE_SCALE={normalizeScale}f"));
+            }
+            catch
+            {
+                OpenCl.Dispose();
+                throw;
+            }
 
             // trackAllValues lets Dispose reach the context of every thread, not just the calling
             // thread's.

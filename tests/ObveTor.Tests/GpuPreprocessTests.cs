@@ -56,6 +56,12 @@ public class GpuPreprocessTests
         var bgr = square.SelectMany(v => new[] { v, v, v }).ToArray();
         var bgrResult = raynova.Process(bgr, PixelType.Bgr8Packed, 64, 64);
         AssertSame(cpu.Process(square, 64, 64), (bgrResult.tensor.ToArray(), bgrResult.letterbox));
+
+        // An RGB frame gives the tensor of the same colours in BGR order.
+        var colour = Noise(64 * 64 * 3, 6);
+        var fromBgr = raynova.Process(colour, PixelType.Bgr8Packed, 64, 64).tensor.ToArray();
+        var rgb = colour.Chunk(3).SelectMany(p => new[] { p[2], p[1], p[0] }).ToArray();
+        Assert.Equal(fromBgr, raynova.Process(rgb, PixelType.Rgb8Packed, 64, 64).tensor.ToArray());
     }
 
     [Fact]

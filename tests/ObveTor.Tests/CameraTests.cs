@@ -112,6 +112,8 @@ public class CameraTests : IAsyncLifetime
         foreach (var id in new[] { 1, 2 })
             Send(new CameraOperationMessage(id, CameraOperation.StartCaptureTriggerSoft, CapturePurpose.Inspection, 5000));
         await Waits.Until(() => Cameras[1]!.IsGrabbing && Cameras[2]!.IsGrabbing);
+        // 取流中改曝光后仍是软触发，不自由出帧
+        await Cameras[1]!.SetExposureTime(5000);
 
         for (var i = 1; i <= 3; i++)
         {
@@ -147,6 +149,10 @@ public class CameraTests : IAsyncLifetime
         sequence.TryAllocateSequence(1, out _);
         var browse = Collect<TrayBrowsePhotoGrabbedMessage>();
         var shots = Collect<InspectionTakePhotoGrabbedMessage>();
+        var queued = Collect<InspectionTakePhotoStartMessage>();
+        // 检测图像的处理被挡住，后到的帧留在队列里
+        var gate = new TaskCompletionSource();
+        _subscriptions.Add(MessageBus.Current.Listen<InspectionTakePhotoGrabbedMessage>().Subscribe(_ => gate.Task.Wait(5000)));
         await Cameras[1]!.StartBrowse(CapturePurpose.TrayBrowse);
         await Waits.Until(() => Snapshot(browse).Length >= 2);
 
@@ -160,7 +166,13 @@ public class CameraTests : IAsyncLifetime
         Assert.Equal((1, 7000L), (shot.FrameNum, shot.ExposureTime));
         Assert.Matches("^[0-9a-f]{32}$", shot.TrayId);
 
+        // 停止检测时仍在队列中的帧记在拍它时的托盘下
+        await Cameras[1]!.TriggerSoftware();
+        await Waits.Until(() => Snapshot(queued).Length == 2);
         await Cameras.StopInspectAsync();
+        gate.SetResult();
+        await Waits.Until(() => Snapshot(shots).Length == 2);
+        Assert.Equal(shot.TrayId, Snapshot(shots)[1].TrayId);
         Assert.False(Cameras[1]!.IsGrabbing || Cameras[2]!.IsGrabbing);
 
         await Cameras.ShutdownAsync();
@@ -218,6 +230,8 @@ public class CameraTests : IAsyncLifetime
         var camera = Cameras[1]!;
         await camera.StartBrowse(CapturePurpose.TrayBrowse);
         await camera.SetExposureTime(12000);
+        // 相机不接受的曝光时间报给调用方，原值不变
+        await Assert.ThrowsAsync<Exception>(() => camera.SetExposureTime(0));
 
         var logged = _log.Lines.Length;
         var parameters = await camera.ReadAllParameters();
@@ -248,6 +262,22 @@ public class CameraTests : IAsyncLifetime
             };
             puller.Start();
             await Waits.Until(() => Snapshot(pulled).Length >= 2);
+
+            // 软触发下循环正等着取图时停止又启动：旧循环退出后照常取图
+            puller.Stop();
+            await camera.StartCaptureSoft();
+            puller.Start();
+            int Timeouts() => _log.Lines.Count(l => l.Contains("获取图像缓存失败"));
+            var timeouts = Timeouts();
+            // 取图超时后约 300 ms 起下一次取图（最长 1 s），同步等待免受线程池延迟，在其中途停止
+            SpinWait.SpinUntil(() => Timeouts() > timeouts, Waits.Timeout);
+            Thread.Sleep(500);
+            puller.Stop();
+            puller.Start();
+            await Task.Delay(1000);
+            var count = Snapshot(pulled).Length;
+            await camera.TriggerSoftware();
+            await Waits.Until(() => Snapshot(pulled).Length > count);
         }
 
         Assert.All(Snapshot(pulled), p => Assert.Equal(320u, p.width));

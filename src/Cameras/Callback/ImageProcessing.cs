@@ -22,7 +22,7 @@ public class ImageProcessing : IDisposable
     /// SingleWriter is set, so OnImageCallBack calls must not overlap. Non-inspection frames are
     /// dropped when full, while inspection frames wait for space.
     /// </summary>
-    private readonly Channel<(byte[] image, FrameMetadata metadata)> _channel;
+    private readonly Channel<(byte[] image, FrameMetadata metadata, string trayId)> _channel;
     private readonly Task _workerTask;
     private readonly CancellationTokenSource _cts = new();
 
@@ -46,7 +46,7 @@ public class ImageProcessing : IDisposable
 
         _cameraId = cameraId;
 
-        _channel = Channel.CreateBounded<(byte[] image, FrameMetadata metadata)>(
+        _channel = Channel.CreateBounded<(byte[] image, FrameMetadata metadata, string trayId)>(
             new BoundedChannelOptions(queueCapacity)
             {
                 SingleReader = true,
@@ -62,8 +62,9 @@ public class ImageProcessing : IDisposable
 
     public void SetTrayId(string trayId)
     {
-        // The worker thread reads _trayId, which is why the field is volatile. A null value
-        // reaches messages as an empty string.
+        // Each frame is queued with the tray ID current when it arrives, so frames still queued
+        // keep their tray. The callback thread reads _trayId, which is why the field is volatile.
+        // A null value reaches messages as an empty string.
         _trayId = trayId;
         // 新 Tray 开始检测，重置帧统计和黑帧计数
         _lastFrameStamp = 0;
@@ -179,7 +180,7 @@ public class ImageProcessing : IDisposable
                 metadata.FrameNum = logicalFrameNum;
 
                 // 必达入队，禁止丢弃检品帧
-                await _channel.Writer.WriteAsync((image, metadata));
+                await _channel.Writer.WriteAsync((image, metadata, _trayId));
 
                 // This announces the next logical frame number, so the offset stays hidden from
                 // consumers.
@@ -190,7 +191,7 @@ public class ImageProcessing : IDisposable
             }
 
             // 尾帧等低价值帧允许丢弃，不阻塞回调线程
-            if (!_channel.Writer.TryWrite((image, metadata)))
+            if (!_channel.Writer.TryWrite((image, metadata, _trayId)))
             {
                 // Non-inspection frames are dropped rather than awaited, so the callback never
                 // blocks on a full queue.
@@ -328,7 +329,7 @@ public class ImageProcessing : IDisposable
         {
             await foreach (var item in _channel.Reader.ReadAllAsync(token))
             {
-                ProcessFrame(item.image, item.metadata);
+                ProcessFrame(item.image, item.metadata, item.trayId);
             }
         }
         catch (OperationCanceledException)
@@ -345,7 +346,7 @@ public class ImageProcessing : IDisposable
         }
     }
 
-    private void ProcessFrame(byte[] image, FrameMetadata metadata)
+    private void ProcessFrame(byte[] image, FrameMetadata metadata, string trayId)
     {
         try
         {
@@ -365,7 +366,7 @@ public class ImageProcessing : IDisposable
 
             if (message is InspectionTakePhotoGrabbedMessage grabbed)
             {
-                grabbed.TrayId = _trayId ?? string.Empty;
+                grabbed.TrayId = trayId ?? string.Empty;
                 Logger.Debug($"相机 {_cameraId} 发送 Inspection 图像消息，" +
                              $"FrameNum={metadata.FrameNum}，" +
                              $"TrayId={grabbed.TrayId}");

@@ -18,8 +18,9 @@ public class ImagePuller : IDisposable
 
     public void Start()
     {
-        // A second Start while the loop runs does nothing.
-        if (_worker != null && !_worker.IsCompleted)
+        // A second Start while the loop runs does nothing. After Stop a new loop starts even if
+        // the cancelled one is still finishing its fetch.
+        if (_cts != null && _worker != null && !_worker.IsCompleted)
             return;
 
         _cts = new CancellationTokenSource();

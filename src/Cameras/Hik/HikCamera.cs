@@ -120,7 +120,7 @@ public class HikCamera : ICamera
         await _cameraLock.WaitAsync();
         try
         {
-            if (IsReady)
+            if (IsReady && _device.IsConnected)
                 return true;
 
             Logger.Debug($"相机 {CameraId} 正在打开...");
@@ -180,10 +180,11 @@ public class HikCamera : ICamera
         try
         {
             // Only the connection state is checked. Closing a device that is already disconnected
-            // returns without error and leaves IsReady unchanged.
+            // returns without error and marks the instance not ready, so a later OpenAsync reopens it.
             if (!_device.IsConnected)
             {
                 Logger.Warning("设备未连接，无需关闭");
+                IsReady = false;
                 return;
             }
 
@@ -220,13 +221,15 @@ public class HikCamera : ICamera
         if (!IsReady)
             throw new InvalidOperationException($"相机 {CameraId} 未准备好，无法开始浏览");
 
+        // A dropped connection is reopened before the lock is taken, since OpenAsync takes the
+        // same lock.
+        if (!_device.IsConnected)
+            await OpenAsync();
+
         await _cameraLock.WaitAsync();
         try
         {
             Logger.Debug($"相机 {CameraId} 正在开启浏览模式...");
-
-            if (!_device.IsConnected)
-                await OpenAsync();
 
             // 确保进入安全状态
             await ResetToSafeState();
@@ -273,13 +276,13 @@ public class HikCamera : ICamera
         if (!IsReady)
             throw new InvalidOperationException($"相机 {CameraId} 未准备好，无法启动硬触发");
 
+        if (!_device.IsConnected)
+            await OpenAsync();
+
         await _cameraLock.WaitAsync();
         try
         {
             Logger.Debug($"相机 {CameraId} 正在开启硬触发模式...");
-
-            if (!_device.IsConnected)
-                await OpenAsync();
 
             // 确保进入安全状态
             await ResetToSafeState();
@@ -337,12 +340,12 @@ public class HikCamera : ICamera
         if (!IsReady)
             throw new InvalidOperationException($"相机 {CameraId} 未准备好，无法启动软件触发");
 
+        if (!_device.IsConnected)
+            await OpenAsync();
+
         await _cameraLock.WaitAsync();
         try
         {
-            if (!_device.IsConnected)
-                await OpenAsync();
-
             Logger.Debug($"相机 {CameraId} 正在开启软触发模式...");
 
             // 确保进入安全状态
@@ -457,6 +460,8 @@ public class HikCamera : ICamera
         // running on entry, even if a step in the try fails.
         var isGrabbing = IsGrabbing;
         var originalMode = AcquisitionMode.Continuous;
+        // The trigger mode on entry is written back in the finally block.
+        var originalTrigger = Parameters.Cache.TriggerMode ?? TriggerMode.Off;
 
         try
         {
@@ -488,27 +493,36 @@ public class HikCamera : ICamera
             await Task.Delay(20);
 
             await Parameters.SetExposureTimeAsync(exposureTimeMiuS);
-
+            // A rejected write is only logged there; the cache takes the value only once written.
+            if (Parameters.Cache.ExposureTime != exposureTimeMiuS)
+                throw new Exception($"相机 {CameraId} 曝光时间 {exposureTimeMiuS} 未生效");
 
             Logger.Debug($"设置曝光时间：{exposureTimeMiuS}");
         }
         catch (Exception)
         {
             Logger.Error($"相机 {CameraId} 设置曝光时间失败");
+            throw;
         }
         finally
         {
-            // The original acquisition mode is restored before grabbing restarts. Trigger mode is
-            // left Off here, so a camera that was hardware or software triggered comes back
-            // free-running.
-            if (isGrabbing)
+            // The original trigger mode and acquisition mode are restored before grabbing
+            // restarts, so a camera that was hardware or software triggered comes back triggered.
+            // The lock is released even when a restore step throws.
+            try
             {
-                await Parameters.SetAcquisitionModeAsync(originalMode);
-                await ImageGrabber.StartGrabbingAsync();
-                Logger.Debug("重新进入采集成功");
+                await Parameters.SetTriggerModeAsync(originalTrigger);
+                if (isGrabbing)
+                {
+                    await Parameters.SetAcquisitionModeAsync(originalMode);
+                    await ImageGrabber.StartGrabbingAsync();
+                    Logger.Debug("重新进入采集成功");
+                }
             }
-
-            _cameraLock.Release();
+            finally
+            {
+                _cameraLock.Release();
+            }
         }
     }
 
@@ -534,6 +548,8 @@ public class HikCamera : ICamera
         // must be restarted through one of the Start methods.
         await ResetToSafeState();
         await Parameters.SetExposureTimeAsync(cameraRecipe.ExposureTime);
+        if (Parameters.Cache.ExposureTime != cameraRecipe.ExposureTime)
+            throw new Exception($"相机 {CameraId} 曝光时间 {cameraRecipe.ExposureTime} 未生效");
     }
 
     /// <summary>

@@ -21,6 +21,7 @@ public class HikImageGrabber : IImageGrabber
     /// </summary>
     private readonly SemaphoreSlim _grabLock = new(1, 1);
     private EventHandler<FrameGrabbedEventArgs> _grabEventHandler;
+    private EventHandler<StreamExceptionEventArgs> _exceptionEventHandler;
 
     /// <summary>
     /// 当前采集步骤意图
@@ -61,8 +62,7 @@ public class HikImageGrabber : IImageGrabber
         await Task.Run(() =>
         {
             var callbackProcessing = new ExceptionProcessing(CameraId);
-            // A new handler is added on every call and is never removed, so calling this twice
-            // delivers each stream exception twice.
+            // The handler of an earlier call is replaced, so each stream exception is delivered once.
             RegisterExceptionEvent(callbackProcessing.OnStreamException);
         });
     }
@@ -187,10 +187,10 @@ public class HikImageGrabber : IImageGrabber
         if (nRet != 0)
         {
             Logger.Error("获取有效图像数失败：" + HikReturnCode.ToErrorMessage(nRet));
+            // A failure is thrown, so it is not taken for an empty buffer.
+            throw new Exception("获取有效图像数失败：" + HikReturnCode.ToErrorMessage(nRet));
         }
 
-        // On failure the error is only logged, and the result is whatever the out value holds, 0
-        // if the SDK left it unset.
         return (int)nValidImageNum;
     }
 
@@ -257,9 +257,11 @@ public class HikImageGrabber : IImageGrabber
             {
                 try
                 {
-                    // Only an exception counts as failure here; a non-zero return code from
-                    // StopGrabbing is treated as success.
-                    await Task.Run(() => _streamGrabber.StopGrabbing()).ConfigureAwait(false);
+                    // A non-zero return code from StopGrabbing is thrown, so it is retried like an
+                    // exception.
+                    var stopResult = await Task.Run(() => _streamGrabber.StopGrabbing()).ConfigureAwait(false);
+                    if (stopResult != 0)
+                        throw new Exception("停止取流失败: " + HikReturnCode.ToErrorMessage(stopResult));
                     
                     // The 150 ms pause after stopping gives the stream time to settle before the
                     // buffer is cleared.
@@ -421,7 +423,9 @@ public class HikImageGrabber : IImageGrabber
             return;
         }
 
-        _streamGrabber.StreamExceptionEvent += (sender, args) =>
+        if (_exceptionEventHandler != null)
+            _streamGrabber.StreamExceptionEvent -= _exceptionEventHandler;
+        _streamGrabber.StreamExceptionEvent += _exceptionEventHandler = (sender, args) =>
         {
             try
             {
@@ -442,13 +446,15 @@ public class HikImageGrabber : IImageGrabber
     {
         if (_disposed) return;
 
-        // Only the frame handler is detached here; the stream-exception handler stays attached to
-        // the SDK grabber.
+        // The frame handler and the stream-exception handler are both detached from the SDK grabber.
         if (_grabEventHandler != null)
         {
             _streamGrabber.FrameGrabedEvent -= _grabEventHandler;
             _grabEventHandler = null;
         }
+
+        if (_exceptionEventHandler != null)
+            _streamGrabber.StreamExceptionEvent -= _exceptionEventHandler;
 
         _imageProcessing?.ClearQueue();
 

@@ -70,11 +70,11 @@ namespace ObveTor.Core.Ai.ModelProcess
 				{
 					// A circle label overlapping the centre box wins over a defect label, so the
 					// crop is always taken around a circle when one overlaps.
-					var ncenter = detections.FirstOrDefault(d => BaseEnum.OfCode<DefectType>(d.Name.Name) == DefectType.Circle && d.Bounds.IntersectsWith(centerCircle.Bounds));
-					if (ncenter != null)
+					var overlappingCircle = detections.FirstOrDefault(d => BaseEnum.OfCode<DefectType>(d.Name.Name) == DefectType.Circle && d.Bounds.IntersectsWith(centerCircle.Bounds));
+					if (overlappingCircle != null)
 					{
 						Logger.Warning($"最中心检测为 {type}，但发现重叠的圆标签，以圆为准");
-						centerCircle = ncenter;
+						centerCircle = overlappingCircle;
 					}
 				}
 				// 裁剪获取出来的正方形区域

@@ -44,7 +44,7 @@ public class YoloPostprecessor : IYoloPostprecessor
         return _detectionFilter.ClearTinyDetect(detections, new HashSet<DefectType> { DefectType.Dot });
     }
 
-    public List<Detection> ProcessEx(float[] output, LetterboxInfo letter, double filterDiameter)
+    public List<Detection> ProcessEx(float[] output, LetterboxInfo letterbox, double filterDiameter)
     {
         if (output == null)
         {
@@ -52,7 +52,7 @@ public class YoloPostprecessor : IYoloPostprecessor
             return [];
         }
 
-        return DecodeDetections(output, letter, filterDiameter);
+        return DecodeDetections(output, letterbox, filterDiameter);
     }
 
     /// <summary>
@@ -184,7 +184,7 @@ public class YoloPostprecessor : IYoloPostprecessor
         // Squared distances avoid a square root. Example with the 520 fallback: a centre 600 px
         // from the image centre gives 360000 > 270400, so the box is dropped.
         var maxDist = usedDiameter * usedDiameter;
-        var hasOutliers = new List<Detection>();
+        var outliers = new List<Detection>();
         if (results.Count > 0)
             foreach (var item in results)
             {
@@ -196,11 +196,11 @@ public class YoloPostprecessor : IYoloPostprecessor
                 if (distSq > maxDist)
                 {
                     Logger.Error($"点缺陷超出中心半径{usedDiameter}px，距离平方:{distSq:F2} 框坐标:{item.Bounds}");
-                    hasOutliers.Add(item);
+                    outliers.Add(item);
                 }
             }
 
-        foreach (var item in hasOutliers) results.Remove(item);
+        foreach (var item in outliers) results.Remove(item);
         // Class 0 boxes whose longer side is strictly between 8 and 11, i.e. 9 or 10 when sizes
         // are integers.
         var pointDetects = results.FindAll(u => u.Name.Id == 0 &&
@@ -259,12 +259,12 @@ public class YoloPostprecessor : IYoloPostprecessor
 
         foreach (var kvp in byClass)
         {
-            var cls = kvp.Value;
+            var classBoxes = kvp.Value;
             // Descending confidence order makes each kept box the strongest one not yet suppressed
             // in its class.
-            cls.Sort((a, b) => b.Confidence.CompareTo(a.Confidence));
+            classBoxes.Sort((a, b) => b.Confidence.CompareTo(a.Confidence));
 
-            var n = cls.Count;
+            var n = classBoxes.Count;
             var suppressed = new bool[n];
             var kept = 0;
 
@@ -274,14 +274,14 @@ public class YoloPostprecessor : IYoloPostprecessor
                 if (maxPerClass > 0 && kept >= maxPerClass) break;
 
                 // 用 struct 拷贝当基准（24B，保证 i 指向的元素在 j 循环里不可变）
-                var bi = cls[i];
+                var bi = classBoxes[i];
                 result.Add(bi);
                 kept++;
 
                 for (var j = i + 1; j < n; j++)
                 {
                     if (suppressed[j]) continue;
-                    var bj = cls[j];
+                    var bj = classBoxes[j];
                     // Only overlap strictly above iouThresh suppresses a box.
                     if (ComputeIoU(in bi, in bj) > iouThresh)
                         suppressed[j] = true;

@@ -132,8 +132,8 @@ public class RaynovaPreprocessorGpu : IRaynovaPreprocessor
                 // Rows that fall in the top or bottom padding give indices outside the image. The
                 // clamp maps them to the first or last source row, so the padding repeats edge
                 // pixels.
-                int emptyY = (int)Math.Floor((dy - padTop) * invScale);
-                srcRows[dy] = Math.Clamp(emptyY, 0, srcH - 1);
+                int srcY = (int)Math.Floor((dy - padTop) * invScale);
+                srcRows[dy] = Math.Clamp(srcY, 0, srcH - 1);
             }
 
             for (int dy = 0; dy < dstSize; dy++)

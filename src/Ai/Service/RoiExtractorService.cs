@@ -71,28 +71,28 @@ public class RoiExtractorService
             roiValue = _detectionResultManager.GetROI();
             // A cached box skips inference entirely, so both surfaces reuse the position stored
             // from the front side.
-            var centerPoint = _detectionResultManager.GetSlotBounds(workpieceIndex);
-            if (centerPoint != null)
+            var cachedBounds = _detectionResultManager.GetSlotBounds(workpieceIndex);
+            if (cachedBounds != null)
             {
                 Logger.Debug(
-                    $"取到缓存的中心点位置 ({centerPoint.Value.X}, {centerPoint.Value.Y})",
+                    $"取到缓存的中心点位置 ({cachedBounds.Value.X}, {cachedBounds.Value.Y})",
                     prefix
                 );
                 // The box width is used as the circle diameter, so the cached box is assumed to be
                 // square.
-                targetSize = centerPoint.Value.Width;
+                targetSize = cachedBounds.Value.Width;
                 croppedImage = ImageCutUtils.CropCircle(
                     imageBytes,
                     pixelType,
                     width,
                     height,
-                    Rectangle.Center(centerPoint.Value),
+                    Rectangle.Center(cachedBounds.Value),
                     targetSize
                 );
                 return new YoloResult<Detection>([
                     new Detection
                     {
-                        Bounds = centerPoint.Value,
+                        Bounds = cachedBounds.Value,
                         Name = new YoloName(-1, DefectType.Circle.Code),
                         Confidence = 1f,
                     },

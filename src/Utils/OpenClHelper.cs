@@ -315,12 +315,12 @@ public sealed class OpenClHelper : IDisposable
 			CheckError(err, "创建程序");
 
 			var device = _clInfo.Device;
-			var device_ptr = &device;
+			var devicePtr = &device;
 			var optionsBytes = Encoding.UTF8.GetBytes(buildOptions + "\0");
 			fixed (byte* optionsPtr = optionsBytes)
 			{
 				// Build is for the single selected device only.
-				err = _api.BuildProgram(program, 1, device_ptr, optionsPtr, null, null);
+				err = _api.BuildProgram(program, 1, devicePtr, optionsPtr, null, null);
 			}
 
 			// On failure the log is read before the program is released, since the log belongs to

@@ -83,12 +83,11 @@ namespace ObveTor.Core.Ai.ModelProcess
 				// crop centred on the box.
 				croppedImage = ImageCutUtils.CropCircle(imageBytes, pixelType, width, height, Rectangle.Center(centerCircle.Bounds), targetSize);
 				// 封装裁剪后的图像的标注结果
-				var result = new YoloResult<Detection>([centerCircle])
+				return new YoloResult<Detection>([centerCircle])
 				{
 					ImageSize = new(targetSize, targetSize),
 					Speed = detections.Speed
 				};
-				return result;
 
 			}
 			catch (Exception ex)

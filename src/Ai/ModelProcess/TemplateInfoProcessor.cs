@@ -55,8 +55,7 @@ namespace ObveTor.Core.Ai.ModelProcess
 
 			// The template stores the raw average, which may be 0, not the fallback diameter used
 			// for the pitch.
-			var info = new TemplateInfo(gridCols, gridRows, avgDiameter, pitchX, pitchY, _unitPixelSize);
-			return info;
+			return new TemplateInfo(gridCols, gridRows, avgDiameter, pitchX, pitchY, _unitPixelSize);
 		}
 	}
 }

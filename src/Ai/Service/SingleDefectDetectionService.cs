@@ -158,7 +158,7 @@ public class SingleDefectDetectionService
         catch (Exception e)
         {
             Logger.Error($"缺陷检测失败: {e.Message}", nameof(DetectTest));
-            var result = new YoloResult<Detection>([
+            return new YoloResult<Detection>([
                 new Detection
                 {
                     Bounds = new Rectangle(0, 0, targetSize, targetSize),
@@ -170,7 +170,6 @@ public class SingleDefectDetectionService
                 ImageSize = new Size(targetSize, targetSize),
                 Speed = new SpeedResult(TimeSpan.Zero, TimeSpan.Zero, TimeSpan.Zero),
             };
-            return result;
         }
     }
 

@@ -98,7 +98,7 @@ public sealed class OpenClHelper : IDisposable
 		}
 	}
 
-	public nint CreateCommandQueue(CommandQueueProperties properties = 0)
+	public nint CreateCommandQueue(CommandQueueProperties properties = CommandQueueProperties.None)
 	{
 		EnsureInitialized();
 
@@ -325,7 +325,7 @@ public sealed class OpenClHelper : IDisposable
 
 			// On failure the log is read before the program is released, since the log belongs to
 			// the program.
-			if (err != 0)
+			if (err != (int)ErrorCodes.Success)
 			{
 				var log = GetProgramBuildLog(program, _clInfo.Device);
 				_api.ReleaseProgram(program);
@@ -466,7 +466,7 @@ public sealed class OpenClHelper : IDisposable
 	/// </summary>
 	public static void CheckError(int error, string operation)
 	{
-		if (error != 0)
+		if (error != (int)ErrorCodes.Success)
 			throw new InvalidOperationException($"OpenCL错误 [{operation}]: {error}");
 	}
 }

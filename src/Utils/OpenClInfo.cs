@@ -39,11 +39,11 @@ internal sealed partial class OpenClInfo
 		{
 			uint deviceCount = 0;
 			// A platform without a device of this type answers DeviceNotFound; it is skipped.
-			if (_api.GetDeviceIDs(platform, deviceType, 0, null, &deviceCount) != 0 || deviceCount == 0)
+			if (_api.GetDeviceIDs(platform, deviceType, 0, null, &deviceCount) != (int)ErrorCodes.Success || deviceCount == 0)
 				continue;
 
 			nint device;
-			if (_api.GetDeviceIDs(platform, deviceType, 1, &device, null) == 0)
+			if (_api.GetDeviceIDs(platform, deviceType, 1, &device, null) == (int)ErrorCodes.Success)
 				return device;
 		}
 

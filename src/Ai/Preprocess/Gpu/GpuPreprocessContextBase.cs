@@ -41,10 +41,10 @@ namespace ObveTor.Core.Ai.Preprocess.Gpu
                 throw new InvalidOperationException(
                     "Create kernel failed:" + kernelName);
 
-            // Properties 0 gives an in-order queue, so the write, the kernel run and the read
+            // No properties gives an in-order queue, so the write, the kernel run and the read
             // below run in the order they are enqueued.
             Queue = OpenCl.CreateCommandQueue(
-                (CommandQueueProperties)0);
+                CommandQueueProperties.None);
 
             if (Queue == IntPtr.Zero)
                 throw new InvalidOperationException("Create command queue failed");

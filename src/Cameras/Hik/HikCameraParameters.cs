@@ -82,12 +82,12 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
         if (autoMode != ExposureAutoMode.Off) return;
         // The long value widens to float, so the validator sees microseconds in the range (0,
         // 10,000,000].
-        var exposureFlag = await SetAsync<float>(
+        var written = await SetAsync<float>(
             key: "ExposureTime",
             value: exposureTime,
             name: "曝光时间",
             validator: v => v is > 0f and <= 10000000f);
-        if (exposureFlag)
+        if (written)
         {
             Cache.ExposureTime = exposureTime;
             // This waits for one exposure to pass before returning, with at least 30 ms. For
@@ -105,12 +105,12 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
         // Gain is skipped unless auto exposure is Off, just as exposure time is.
         var autoMode = await GetExposureAutoModeAsync();
         if (autoMode != ExposureAutoMode.Off) return;
-        var gainFlag = await SetAsync(
+        var written = await SetAsync(
             key: "Gain",
             value: gain,
             name: "增益",
             validator: v => v is > 0 and <= 60);
-        if (gainFlag)
+        if (written)
         {
             Cache.Gain = gain;
         }
@@ -126,11 +126,11 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
         // Polarity only matters in trigger mode, so nothing is written when the mode is Off or
         // unreadable.
         if (oldTriggerFlag != TriggerMode.On) return;
-        var flag = await SetAsync(
+        var written = await SetAsync(
             key: "TriggerPolarity",
             value: polarity,
             name: "触发极性");
-        if (flag)
+        if (written)
         {
             Cache.TriggerPolarity = polarity;
         }
@@ -165,12 +165,12 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
         // before the write. A failed selection is only logged, and the debounce write still goes
         // ahead.
         await SetEnumValueByStringAsync("LineSelector", "Line0");
-        var flag = await SetAsync(
+        var written = await SetAsync(
             key: "LineDebouncerTime",
             value: filter,
             name: "触发滤波",
             validator: v => v is >= 0 and <= 2000);
-        if (flag)
+        if (written)
         {
             Cache.TriggerFilter = filter;
         }
@@ -184,12 +184,12 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
     {
         var mode = await GetTriggerModeAsync();
         if (mode != TriggerMode.On) return;
-        var flag = await SetAsync(
+        var written = await SetAsync(
             key: "TriggerDelay",
             value: delay,
             name: "触发延时",
             validator: v => v is >= 0 and <= 10000);
-        if (flag)
+        if (written)
         {
             Cache.TriggerDelay = delay;
         }
@@ -201,11 +201,11 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
     /// <param name="mode">期望采集模式</param>
     public async Task SetAcquisitionModeAsync(AcquisitionMode mode)
     {
-        var flag = await SetAsync(
+        var written = await SetAsync(
             key: "AcquisitionMode",
             value: mode,
             name: "采集模式");
-        if (flag)
+        if (written)
         {
             Cache.AcquisitionMode = mode;
         }
@@ -217,11 +217,11 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
     /// <param name="type">期望像素格式</param>
     public async Task SetPixelTypeAsync(PixelType type)
     {
-        var flag = await SetAsync(
+        var written = await SetAsync(
             key: "PixelFormat",
             value: type,
             name: "像素格式");
-        if (flag)
+        if (written)
         {
             Cache.PixelType = type;
         }
@@ -233,11 +233,11 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
     /// <param name="mode">期望自动曝光</param>
     public async Task SetExposureAutoModeAsync(ExposureAutoMode mode)
     {
-        var flag = await SetAsync(
+        var written = await SetAsync(
             key: "ExposureAuto",
             value: mode,
             name: "自动曝光模式");
-        if (flag)
+        if (written)
         {
             Cache.ExposureAutoMode = mode;
         }
@@ -249,11 +249,11 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
     /// <param name="mode">期望触发模式</param>
     public async Task SetTriggerModeAsync(TriggerMode mode)
     {
-        var flag = await SetAsync(
+        var written = await SetAsync(
             key: "TriggerMode",
             value: mode,
             name: "触发模式");
-        if (flag)
+        if (written)
         {
             Cache.TriggerMode = mode;
         }
@@ -267,8 +267,8 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
     {
         // The cache is updated only when the write succeeds. The counter source below is synced
         // even when the trigger source write failed.
-        var flag = await SetAsync("TriggerSource", source, "触发源");
-        if (flag)
+        var written = await SetAsync("TriggerSource", source, "触发源");
+        if (written)
         {
             Cache.TriggerSource = source;
         }
@@ -305,11 +305,11 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
         // false, so nothing is written.
         var enableFrameRate = await GetAcquisitionFrameRateEnableAsync();
         if (!enableFrameRate) return;
-        var flag = await SetAsync(
+        var written = await SetAsync(
             key: "AcquisitionFrameRate",
             value: frameRate,
             name: "帧率");
-        if (flag)
+        if (written)
         {
             Cache.AcquisitionFrameRate = frameRate;
         }
@@ -321,11 +321,11 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
     /// <param name="size">期望包大小</param>
     public async Task SetPacketSizeAsync(int size)
     {
-        var flag = await SetAsync(
+        var written = await SetAsync(
             key: "GevSCPSPacketSize",
             value: size,
             name: "网络包大小");
-        if (flag)
+        if (written)
         {
             Cache.PackageSize = size;
         }
@@ -343,11 +343,11 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
         {
             timeout = 5000;
         }
-        var flag = await SetAsync(
+        var written = await SetAsync(
             key: "GevHeartbeatTimeout",
             value: timeout,
             name: "心跳超时时间");
-        if (flag)
+        if (written)
         {
             Cache.HeartbeatTimeout = timeout;
         }

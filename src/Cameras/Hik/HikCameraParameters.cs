@@ -122,10 +122,10 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
     /// <param name="polarity">期望极性</param>
     public async Task SetTriggerPolarityAsync(TriggerPolarity polarity)
     {
-        var oldTriggerFlag = await GetTriggerModeAsync();
+        var oldTriggerMode = await GetTriggerModeAsync();
         // Polarity only matters in trigger mode, so nothing is written when the mode is Off or
         // unreadable.
-        if (oldTriggerFlag != TriggerMode.On) return;
+        if (oldTriggerMode != TriggerMode.On) return;
         var written = await SetAsync(
             key: "TriggerPolarity",
             value: polarity,
@@ -406,11 +406,11 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
     public async Task<TriggerPolarity?> GetTriggerPolarityAsync()
     {
         // When not in trigger mode this returns null and leaves the cached polarity unchanged.
-        var oldTriggerFlag = await GetTriggerModeAsync();
-        if (oldTriggerFlag != TriggerMode.On) return null;
-        var ret = await GetValueAsync<IEnumEntry>("TriggerPolarity", "触发极性");
+        var triggerMode = await GetTriggerModeAsync();
+        if (triggerMode != TriggerMode.On) return null;
+        var entry = await GetValueAsync<IEnumEntry>("TriggerPolarity", "触发极性");
         // A failed read returns a null entry, which stores null in the cache.
-        return Cache.TriggerPolarity = ret != null ? ((MV_CAM_TRIGGER_POLARITY_TYPE)ret.Value).ToRaynova() : null;
+        return Cache.TriggerPolarity = entry != null ? ((MV_CAM_TRIGGER_POLARITY_TYPE)entry.Value).ToRaynova() : null;
     }
 
     public async Task<int> GetTriggerFilterAsync()
@@ -444,9 +444,9 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
     /// </summary>
     public async Task<AcquisitionMode> GetAcquisitionModeAsync()
     {
-        var ret = await GetValueAsync<IEnumEntry>("AcquisitionMode", "采集模式");
+        var entry = await GetValueAsync<IEnumEntry>("AcquisitionMode", "采集模式");
         // On a failed read the cache and the return value become null.
-        return Cache.AcquisitionMode = ret != null ? ((MV_CAM_ACQUISITION_MODE)(int)ret.Value).ToRaynova() : null;
+        return Cache.AcquisitionMode = entry != null ? ((MV_CAM_ACQUISITION_MODE)(int)entry.Value).ToRaynova() : null;
     }
 
     /// <summary>
@@ -454,8 +454,8 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
     /// </summary>
     public async Task<PixelType> GetPixelTypeAsync()
     {
-        var ret = await GetValueAsync<IEnumEntry>("PixelFormat", "像素格式");
-        return Cache.PixelType = ret != null ? ((MvGvspPixelType)(int)ret.Value).ToRaynova() : null;
+        var entry = await GetValueAsync<IEnumEntry>("PixelFormat", "像素格式");
+        return Cache.PixelType = entry != null ? ((MvGvspPixelType)(int)entry.Value).ToRaynova() : null;
     }
 
     /// <summary>
@@ -463,8 +463,8 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
     /// </summary>
     public async Task<TriggerMode> GetTriggerModeAsync()
     {
-        var ret = await GetValueAsync<IEnumEntry>("TriggerMode", "触发模式");
-        return Cache.TriggerMode = ret != null ? ((MV_CAM_TRIGGER_MODE)(int)ret.Value).ToRaynova() : null;
+        var entry = await GetValueAsync<IEnumEntry>("TriggerMode", "触发模式");
+        return Cache.TriggerMode = entry != null ? ((MV_CAM_TRIGGER_MODE)(int)entry.Value).ToRaynova() : null;
     }
 
     /// <summary>
@@ -472,8 +472,8 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
     /// </summary>
     public async Task<TriggerSource> GetTriggerSourceAsync()
     {
-        var ret = await GetValueAsync<IEnumEntry>("TriggerSource", "触发源");
-        return Cache.TriggerSource = ret != null ? ((MV_CAM_TRIGGER_SOURCE)(int)ret.Value).ToRaynova() : null;
+        var entry = await GetValueAsync<IEnumEntry>("TriggerSource", "触发源");
+        return Cache.TriggerSource = entry != null ? ((MV_CAM_TRIGGER_SOURCE)(int)entry.Value).ToRaynova() : null;
     }
 
     /// <summary>
@@ -507,8 +507,8 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
     /// </summary>
     public async Task<ExposureAutoMode> GetExposureAutoModeAsync()
     {
-        var ret = await GetValueAsync<IEnumEntry>("ExposureAuto", "自动曝光");
-        return Cache.ExposureAutoMode = ret != null ? ((MV_CAM_EXPOSURE_AUTO_MODE)(int)ret.Value).ToRaynova() : null;
+        var entry = await GetValueAsync<IEnumEntry>("ExposureAuto", "自动曝光");
+        return Cache.ExposureAutoMode = entry != null ? ((MV_CAM_EXPOSURE_AUTO_MODE)(int)entry.Value).ToRaynova() : null;
     }
 
     /// <summary>
@@ -803,11 +803,11 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
     /// This throws on failure and does not take the lock, so callers outside SetValueAsync must
     /// handle exceptions themselves.
     /// </summary>
-    public async Task SetCommandAsync(string strKey)
+    public async Task SetCommandAsync(string key)
     {
         await Task.Run(() =>
         {
-            var ret = parameters.SetCommandValue(strKey);
+            var ret = parameters.SetCommandValue(key);
             if (ret != 0)
             {
                 throw new InvalidOperationException(HikReturnCode.ToErrorMessage(ret));
@@ -822,7 +822,7 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
         if (validator != null && !validator(value)) return false;
         // Library enum wrappers are mapped to SDK values here. Everything else passes through
         // unchanged.
-        object? val = value switch
+        object? sdkValue = value switch
         {
             TriggerPolarity trigger => trigger.ToMv(),
             AcquisitionMode acquisition => acquisition.ToMv(),
@@ -834,7 +834,7 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
             GrabStrategy grabStrategy => grabStrategy.ToMv(),
             _ => value
         };
-        var res = await SetValueAsync(key, val, name);
+        var res = await SetValueAsync(key, sdkValue, name);
         return res;
     }
 
@@ -847,53 +847,53 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
         {
             if (typeof(T) == typeof(long))
             {
-                var ret = await GetIntValueAsync(key);
+                var value = await GetIntValueAsync(key);
                 // Integer nodes are read through the int path, so long and short results carry
                 // only the int range.
-                return (T)(object)(long)ret;
+                return (T)(object)(long)value;
             }
 
             if (typeof(T) == typeof(int))
             {
-                var ret = await GetIntValueAsync(key);
-                return (T)(object)ret;
+                var value = await GetIntValueAsync(key);
+                return (T)(object)value;
             }
 
             if (typeof(T) == typeof(short))
             {
-                var ret = await GetIntValueAsync(key);
-                return (T)(object)(short)ret;
+                var value = await GetIntValueAsync(key);
+                return (T)(object)(short)value;
             }
 
             if (typeof(T) == typeof(float))
             {
-                var ret = await GetFloatValueAsync(key);
-                return (T)(object)ret;
+                var value = await GetFloatValueAsync(key);
+                return (T)(object)value;
             }
 
             if (typeof(T) == typeof(double))
             {
-                var ret = await GetFloatValueAsync(key);
+                var value = await GetFloatValueAsync(key);
                 // Doubles come from a float read and carry only float precision.
-                return (T)(object)(double)ret;
+                return (T)(object)(double)value;
             }
 
             if (typeof(T) == typeof(bool))
             {
-                var ret = await GetBoolValueAsync(key);
-                return (T)(object)ret;
+                var value = await GetBoolValueAsync(key);
+                return (T)(object)value;
             }
 
             if (typeof(T) == typeof(string))
             {
-                var ret = await GetStringValueAsync(key);
-                return (T)(object)ret;
+                var value = await GetStringValueAsync(key);
+                return (T)(object)value;
             }
 
             if (typeof(T) == typeof(IEnumEntry))
             {
-                var ret = await GetEnumValueAsync(key);
-                return (T)(object)ret;
+                var value = await GetEnumValueAsync(key);
+                return (T)(object)value;
             }
 
             throw new NotSupportedException($"不支持的类型 {typeof(T)}");

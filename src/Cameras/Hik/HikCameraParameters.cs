@@ -20,7 +20,7 @@ namespace ObveTor.Core.Cameras.Hik;
 /// write and read is logged on failure rather than thrown, except for commands and the frame
 /// counter methods.
 /// </summary>
-public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICameraParameters
+public class HikCameraParameters(IParameters parameters, int cameraId) : ICameraParameters
 {
     /// <summary>
     /// Serializes typed writes made through SetValueAsync. Reads and direct SetCommandAsync calls
@@ -148,7 +148,7 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
         }
         catch (InvalidOperationException ex)
         {
-            Logger.Warning($"同步相机 {cameraIndex} 的CounterTriggerActivation " +
+            Logger.Warning($"同步相机 {cameraId} 的CounterTriggerActivation " +
                            $"失败（可能不支持）：{ex.Message}");
         }
     }
@@ -280,7 +280,7 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
         }
         catch (Exception exception)
         {
-            Logger.Warning($"同步相机 {cameraIndex} 计数器源失败（可能不支持）：{exception.Message}");
+            Logger.Warning($"同步相机 {cameraId} 计数器源失败（可能不支持）：{exception.Message}");
         }
     }
 
@@ -381,7 +381,7 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
             HeartbeatTimeout = await GetHeartbeatTimeoutAsync()
         };
 
-        Logger.Information($"=========== 相机 {cameraIndex} 参数信息 ===========\n");
+        Logger.Information($"=========== 相机 {cameraId} 参数信息 ===========\n");
         Logger.Information(cameraParameter.ToDetailString());
         Logger.Information($"====================================");
 
@@ -574,11 +574,11 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
             await SetEnumValueByStringAsync("CounterSelector", "Counter0");
             await SetEnumValueByStringAsync("CounterResetSource", "Software");
             await ResetFrameCounterAsync();
-            Logger.Information($"相机 {cameraIndex}: 初始化帧计数器完成");
+            Logger.Information($"相机 {cameraId}: 初始化帧计数器完成");
         }
         catch (Exception)
         {
-            Logger.Error($"相机 {cameraIndex}: 初始化帧计数器失败");
+            Logger.Error($"相机 {cameraId}: 初始化帧计数器失败");
             throw;
         }
     }
@@ -595,16 +595,16 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
             var resetSource = await GetEnumValueAsStringAsync("CounterResetSource");
             if (resetSource != "Software")
             {
-                Logger.Warning($"相机 {cameraIndex}: CounterResetSource 不是 Software，无法复位计数器");
+                Logger.Warning($"相机 {cameraId}: CounterResetSource 不是 Software，无法复位计数器");
                 return;
             }
             // Commands throw on a nonzero code. The exception is logged and then rethrown.
             await SetCommandAsync("CounterReset");
-            Logger.Debug($"重置相机 {cameraIndex} 计数器成功");
+            Logger.Debug($"重置相机 {cameraId} 计数器成功");
         }
         catch (Exception)
         {
-            Logger.Error($"重置相机 {cameraIndex} 计数器失败");
+            Logger.Error($"重置相机 {cameraId} 计数器失败");
             throw;
         }
     }
@@ -667,7 +667,7 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
         }
         catch (Exception e)
         {
-            Logger.Error($"设置相机{cameraIndex}的 {name} 失败：{e.Message}");
+            Logger.Error($"设置相机{cameraId}的 {name} 失败：{e.Message}");
             return false;
         }
         finally
@@ -774,11 +774,11 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
 
             if (ShouldIgnoreParameterError(ret))
             {
-                Logger.Warning($"相机 {cameraIndex}: 不支持枚举参数 {key}={value}");
+                Logger.Warning($"相机 {cameraId}: 不支持枚举参数 {key}={value}");
                 return;
             }
 
-            Logger.Warning($"相机 {cameraIndex}: SetEnumValueByString 失败 key={key}, value={value}, ret={HikReturnCode.ToErrorMessage(ret)}");
+            Logger.Warning($"相机 {cameraId}: SetEnumValueByString 失败 key={key}, value={value}, ret={HikReturnCode.ToErrorMessage(ret)}");
         });
     }
 
@@ -791,11 +791,11 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
 
             if (ShouldIgnoreParameterError(ret))
             {
-                Logger.Warning($"相机 {cameraIndex}: 不支持枚举参数 {key}");
+                Logger.Warning($"相机 {cameraId}: 不支持枚举参数 {key}");
                 return;
             }
 
-            Logger.Warning($"相机 {cameraIndex}: SetEnumValue 失败 key={key}, ret={HikReturnCode.ToErrorMessage(ret)}");
+            Logger.Warning($"相机 {cameraId}: SetEnumValue 失败 key={key}, ret={HikReturnCode.ToErrorMessage(ret)}");
         });
     }
 
@@ -900,7 +900,7 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
         }
         catch (Exception e)
         {
-            Logger.Error($"读取相机 {cameraIndex}的{name} 失败：{e.Message}");
+            Logger.Error($"读取相机 {cameraId}的{name} 失败：{e.Message}");
         }
 
         return default;
@@ -991,12 +991,12 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
                     return value.CurEnumEntry.Symbolic;
                 }
 
-                Logger.Warning($"读取相机 {cameraIndex} 的枚举节点 {key}({name}) 失败: {HikReturnCode.ToErrorMessage(ret)}");
+                Logger.Warning($"读取相机 {cameraId} 的枚举节点 {key}({name}) 失败: {HikReturnCode.ToErrorMessage(ret)}");
                 return string.Empty;
             }
             catch (Exception)
             {
-                Logger.Error($"读取相机 {cameraIndex} 的枚举节点 {key}({name}) 异常");
+                Logger.Error($"读取相机 {cameraId} 的枚举节点 {key}({name}) 异常");
                 return string.Empty;
             }
         });

@@ -423,9 +423,7 @@ public class HikCamera : ICamera
         if (!IsReady)
             throw new InvalidOperationException($"相机 {CameraId} 未准备好，无法获取图像数据");
 
-        var frame = await ImageGrabber.GetImageBufferAsync(timeoutInMs);
-
-        return frame;
+        return await ImageGrabber.GetImageBufferAsync(timeoutInMs);
     }
 
     /// <summary>

@@ -482,10 +482,9 @@ public class HikCameraParameters(IParameters parameters, int cameraId) : ICamera
     public async Task<bool> GetAcquisitionFrameRateEnableAsync()
     {
         // A failed read returns default(bool), which is false.
-        var enable = await GetValueAsync<bool>(
+        return await GetValueAsync<bool>(
             "AcquisitionFrameRateEnable",
             "开启采集帧率");
-        return enable;
     }
 
     /// <summary>
@@ -702,8 +701,7 @@ public class HikCameraParameters(IParameters parameters, int cameraId) : ICamera
         try
         {
             // The validator accepts everything, so the result reflects only the write itself.
-            var val = await SetAsync(key, currentValue, $"{key} 写可用性检测", _ => true);
-            return val;
+            return await SetAsync(key, currentValue, $"{key} 写可用性检测", _ => true);
         }
         catch
         {
@@ -834,8 +832,7 @@ public class HikCameraParameters(IParameters parameters, int cameraId) : ICamera
             GrabStrategy grabStrategy => grabStrategy.ToMv(),
             _ => value
         };
-        var res = await SetValueAsync(key, sdkValue, name);
-        return res;
+        return await SetValueAsync(key, sdkValue, name);
     }
 
     /// <summary>

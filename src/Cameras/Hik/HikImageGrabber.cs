@@ -180,8 +180,7 @@ public class HikImageGrabber : IImageGrabber
         uint nValidImageNum = 0;
         var nRet = await Task.Run(() =>
         {
-            var ret = _streamGrabber.GetValidImageNum(out nValidImageNum);
-            return ret;
+            return _streamGrabber.GetValidImageNum(out nValidImageNum);
         });
 
         if (nRet != 0)
@@ -343,7 +342,7 @@ public class HikImageGrabber : IImageGrabber
     {
         // If the call fails an exception is thrown, so callers get a frame only on success and
         // must free it with FreeImageBufferAsync.
-        var frame = await Task.Run(() =>
+        return await Task.Run(() =>
         {
             var nRet = _streamGrabber.GetImageBuffer((uint)timeoutInMs, out var pFrame);
             if (nRet == 0)
@@ -354,8 +353,6 @@ public class HikImageGrabber : IImageGrabber
             Logger.Error("获取图像缓存失败: " + HikReturnCode.ToErrorMessage(nRet));
             throw new Exception("获取图像缓存失败: " + HikReturnCode.ToErrorMessage(nRet));
         });
-
-        return frame;
     }
 
     /// <summary>

@@ -30,7 +30,7 @@ public class HikCameraFrame : ICameraFrame
     /// </summary>
     public int FrameNum => (int)FrameOut.FrameNum;
     public long DevTimeStamp => (long)FrameOut.DevTimeStamp;
-    public long HostTimeStamp => (long)FrameOut.HostTimeStamp;
+    public long HostTimeStamp => FrameOut.HostTimeStamp;
     public long FrameLen => (long)FrameOut.FrameLen;
     public int SecondCount => (int)FrameOut.SecondCount;
     public int CycleCount => (int)FrameOut.CycleCount;

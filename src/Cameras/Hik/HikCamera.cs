@@ -98,7 +98,7 @@ public class HikCamera : ICamera
 
         var nRet = ethDevice.GetOptimalPacketSize(out var packetSize);
 
-        if (nRet == 0)
+        if (nRet == HikReturnCode.Ok.Value)
             return Task.FromResult(packetSize);
 
         Logger.Error($"获取通讯包大小失败: {HikReturnCode.ToErrorMessage(nRet)}");
@@ -132,7 +132,7 @@ public class HikCamera : ICamera
             for (var i = 0; i < _maxOpenTime; i++)
             {
                 var result = _device.Open(AccessMode.ToMv());
-                if (result == 0)
+                if (result == HikReturnCode.Ok.Value)
                 {
                     Logger.Debug($"第 {i + 1} 次打开相机{CameraId}成功");
                     opened = true;
@@ -189,7 +189,7 @@ public class HikCamera : ICamera
             }
 
             var result = await Task.Run(() => _device.Close());
-            if (result != 0)
+            if (result != HikReturnCode.Ok.Value)
             {
                 Logger.Error($"相机 {CameraId} 关闭设备失败: {HikReturnCode.ToErrorMessage(result)}");
                 throw new Exception("关闭设备失败");
@@ -581,7 +581,7 @@ public class HikCamera : ICamera
     public async Task EventNotificationOn(string eventName)
     {
         var result = await Task.Run(() => _device.EventNotificationOn(eventName));
-        if (result == 0)
+        if (result == HikReturnCode.Ok.Value)
             return;
         Logger.Error("开启设备指定事件失败: " + HikReturnCode.ToErrorMessage(result));
         throw new Exception("开启设备指定事件失败: " + HikReturnCode.ToErrorMessage(result));
@@ -596,7 +596,7 @@ public class HikCamera : ICamera
     public async Task EventNotificationOff(string eventName)
     {
         var result = await Task.Run(() => _device.EventNotificationOff(eventName));
-        if (result == 0)
+        if (result == HikReturnCode.Ok.Value)
             return;
         Logger.Error("关闭设备指定事件失败: " + HikReturnCode.ToErrorMessage(result));
         throw new Exception("关闭设备指定事件失败: " + HikReturnCode.ToErrorMessage(result));
@@ -677,7 +677,7 @@ public class HikCamera : ICamera
                 if (_device.IsConnected)
                 {
                     var result = _device.Close();
-                    if (result != 0)
+                    if (result != HikReturnCode.Ok.Value)
                     {
                         Logger.Warning($"关闭相机 {CameraId} 返回 {result}");
                     }

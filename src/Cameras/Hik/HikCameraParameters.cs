@@ -718,7 +718,7 @@ public class HikCameraParameters(IParameters parameters, int cameraId) : ICamera
         return Task.Run(() =>
         {
             var ret = parameters.SetIntValue(key, value);
-            if (ret != 0)
+            if (ret != HikReturnCode.Ok.Value)
             {
                 throw new InvalidOperationException(HikReturnCode.ToErrorMessage(ret));
             }
@@ -730,7 +730,7 @@ public class HikCameraParameters(IParameters parameters, int cameraId) : ICamera
         return Task.Run(() =>
         {
             var ret = parameters.SetFloatValue(key, value);
-            if (ret != 0)
+            if (ret != HikReturnCode.Ok.Value)
             {
                 throw new InvalidOperationException(HikReturnCode.ToErrorMessage(ret));
             }
@@ -742,7 +742,7 @@ public class HikCameraParameters(IParameters parameters, int cameraId) : ICamera
         return Task.Run(() =>
         {
             var ret = parameters.SetBoolValue(key, value);
-            if (ret != 0)
+            if (ret != HikReturnCode.Ok.Value)
             {
                 throw new InvalidOperationException(HikReturnCode.ToErrorMessage(ret));
             }
@@ -754,7 +754,7 @@ public class HikCameraParameters(IParameters parameters, int cameraId) : ICamera
         return Task.Run(() =>
         {
             var ret = parameters.SetStringValue(key, value);
-            if (ret != 0)
+            if (ret != HikReturnCode.Ok.Value)
             {
                 throw new InvalidOperationException(HikReturnCode.ToErrorMessage(ret));
             }
@@ -768,7 +768,7 @@ public class HikCameraParameters(IParameters parameters, int cameraId) : ICamera
             var ret = parameters.SetEnumValueByString(key, value);
             // Unlike the other setters, enum writes never throw on a nonzero code. They only log,
             // so callers see success.
-            if (ret == 0) return;
+            if (ret == HikReturnCode.Ok.Value) return;
 
             if (ShouldIgnoreParameterError(ret))
             {
@@ -785,7 +785,7 @@ public class HikCameraParameters(IParameters parameters, int cameraId) : ICamera
         return Task.Run(() =>
         {
             var ret = parameters.SetEnumValue(key, value);
-            if (ret == 0) return;
+            if (ret == HikReturnCode.Ok.Value) return;
 
             if (ShouldIgnoreParameterError(ret))
             {
@@ -806,7 +806,7 @@ public class HikCameraParameters(IParameters parameters, int cameraId) : ICamera
         await Task.Run(() =>
         {
             var ret = parameters.SetCommandValue(key);
-            if (ret != 0)
+            if (ret != HikReturnCode.Ok.Value)
             {
                 throw new InvalidOperationException(HikReturnCode.ToErrorMessage(ret));
             }
@@ -908,7 +908,7 @@ public class HikCameraParameters(IParameters parameters, int cameraId) : ICamera
         return Task.Run(() =>
         {
             var ret = parameters.GetIntValue(key, out var value);
-            if (ret != 0)
+            if (ret != HikReturnCode.Ok.Value)
             {
                 throw new InvalidOperationException(HikReturnCode.ToErrorMessage(ret));
             }
@@ -923,7 +923,7 @@ public class HikCameraParameters(IParameters parameters, int cameraId) : ICamera
         return Task.Run(() =>
         {
             var ret = parameters.GetFloatValue(key, out var value);
-            if (ret != 0)
+            if (ret != HikReturnCode.Ok.Value)
             {
                 throw new InvalidOperationException(HikReturnCode.ToErrorMessage(ret));
             }
@@ -937,7 +937,7 @@ public class HikCameraParameters(IParameters parameters, int cameraId) : ICamera
         return Task.Run(() =>
         {
             var ret = parameters.GetBoolValue(key, out var value);
-            if (ret != 0)
+            if (ret != HikReturnCode.Ok.Value)
             {
                 throw new InvalidOperationException(HikReturnCode.ToErrorMessage(ret));
             }
@@ -951,7 +951,7 @@ public class HikCameraParameters(IParameters parameters, int cameraId) : ICamera
         return Task.Run(() =>
         {
             var ret = parameters.GetStringValue(key, out var value);
-            if (ret != 0)
+            if (ret != HikReturnCode.Ok.Value)
             {
                 throw new InvalidOperationException(HikReturnCode.ToErrorMessage(ret));
             }
@@ -965,7 +965,7 @@ public class HikCameraParameters(IParameters parameters, int cameraId) : ICamera
         return Task.Run(() =>
         {
             var ret = parameters.GetEnumValue(key, out var value);
-            if (ret != 0)
+            if (ret != HikReturnCode.Ok.Value)
             {
                 throw new InvalidOperationException(HikReturnCode.ToErrorMessage(ret));
             }
@@ -981,7 +981,7 @@ public class HikCameraParameters(IParameters parameters, int cameraId) : ICamera
             try
             {
                 var ret = parameters.GetEnumValue(key, out var value);
-                if (ret == 0)
+                if (ret == HikReturnCode.Ok.Value)
                 {
                     // The symbolic name is returned, so callers compare against strings such as
                     // "Software".

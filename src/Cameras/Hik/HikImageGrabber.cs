@@ -164,12 +164,12 @@ public class HikImageGrabber : IImageGrabber
     {
         // A negative num wraps to a large uint in this cast; a return of 0 means success.
         var nRet = await Task.Run(() => { return _streamGrabber.SetImageNodeNum((uint)num); });
-        if (nRet != 0)
+        if (nRet != HikReturnCode.Ok.Value)
         {
             Logger.Error("设置图像节点数失败：" + HikReturnCode.ToErrorMessage(nRet));
         }
 
-        return nRet == 0;
+        return nRet == HikReturnCode.Ok.Value;
     }
 
     /// <summary>
@@ -183,7 +183,7 @@ public class HikImageGrabber : IImageGrabber
             return _streamGrabber.GetValidImageNum(out nValidImageNum);
         });
 
-        if (nRet != 0)
+        if (nRet != HikReturnCode.Ok.Value)
         {
             Logger.Error("获取有效图像数失败：" + HikReturnCode.ToErrorMessage(nRet));
             // A failure is thrown, so it is not taken for an empty buffer.
@@ -218,7 +218,7 @@ public class HikImageGrabber : IImageGrabber
                 ? _streamGrabber.StartGrabbing(strategy.ToMv())
                 : _streamGrabber.StartGrabbing();
 
-            if (startResult != 0)
+            if (startResult != HikReturnCode.Ok.Value)
             {
                 IsGrabbing = false;
                 Logger.Error("开启取流失败: " + HikReturnCode.ToErrorMessage(startResult));
@@ -259,7 +259,7 @@ public class HikImageGrabber : IImageGrabber
                     // A non-zero return code from StopGrabbing is thrown, so it is retried like an
                     // exception.
                     var stopResult = await Task.Run(() => _streamGrabber.StopGrabbing()).ConfigureAwait(false);
-                    if (stopResult != 0)
+                    if (stopResult != HikReturnCode.Ok.Value)
                         throw new Exception("停止取流失败: " + HikReturnCode.ToErrorMessage(stopResult));
                     
                     // The 150 ms pause after stopping gives the stream time to settle before the
@@ -325,12 +325,12 @@ public class HikImageGrabber : IImageGrabber
     public async Task<bool> SetOutputQueueSizeAsync(int size)
     {
         var nRet = await Task.Run(() => { return _streamGrabber.SetOutputQueueSize((uint)size); });
-        if (nRet != 0)
+        if (nRet != HikReturnCode.Ok.Value)
         {
             Logger.Error("设置输出缓存个数失败: " + HikReturnCode.ToErrorMessage(nRet));
         }
 
-        return nRet == 0;
+        return nRet == HikReturnCode.Ok.Value;
     }
 
     /// <summary>
@@ -345,7 +345,7 @@ public class HikImageGrabber : IImageGrabber
         return await Task.Run(() =>
         {
             var nRet = _streamGrabber.GetImageBuffer((uint)timeoutInMs, out var pFrame);
-            if (nRet == 0)
+            if (nRet == HikReturnCode.Ok.Value)
             {
                 return new HikCameraFrame(pFrame);
             }
@@ -367,7 +367,7 @@ public class HikImageGrabber : IImageGrabber
             // The cast requires a frame from this grabber type; passing any other ICameraFrame
             // throws InvalidCastException.
             var nRet = _streamGrabber.FreeImageBuffer(((HikCameraFrame)frame).FrameOut);
-            if (nRet != 0)
+            if (nRet != HikReturnCode.Ok.Value)
             {
                 Logger.Error("释放图像缓存失败: " + HikReturnCode.ToErrorMessage(nRet));
                 throw new Exception("释放图像缓存失败: " + HikReturnCode.ToErrorMessage(nRet));
@@ -384,18 +384,18 @@ public class HikImageGrabber : IImageGrabber
         // This runs synchronously on the caller's thread, tries a second time only if the first
         // attempt fails, and never throws on failure.
         var nRet = _streamGrabber.ClearImageBuffer();
-        if (nRet != 0)
+        if (nRet != HikReturnCode.Ok.Value)
         {
             Logger.Error("第一次清除图像缓存失败: " + HikReturnCode.ToErrorMessage(nRet));
         }
 
-        if (nRet == 0)
+        if (nRet == HikReturnCode.Ok.Value)
         {
             return Task.CompletedTask;
         }
 
         nRet = _streamGrabber.ClearImageBuffer();
-        if (nRet != 0)
+        if (nRet != HikReturnCode.Ok.Value)
         {
             Logger.Error("第二次清除图像缓存失败: " + HikReturnCode.ToErrorMessage(nRet));
         }

@@ -28,7 +28,7 @@ public class HikUpdateManage: IUpdateManage
         // This call blocks until the SDK returns; progress can be polled from another thread with
         // GetUpgradeProcess.
         var nRet = _device.LocalUpgrade(filePath);
-        if (nRet != 0)
+        if (nRet != HikReturnCode.Ok.Value)
         {
             Logger.Error("本地升级设备失败: " + HikReturnCode.ToErrorMessage(nRet));
             throw new Exception("本地升级设备失败: " + HikReturnCode.ToErrorMessage(nRet));
@@ -41,7 +41,7 @@ public class HikUpdateManage: IUpdateManage
     public int GetUpgradeProcess()
     {
         var nRet = _device.GetUpgradeProcess(out var pnProcess);
-        if (nRet != 0)
+        if (nRet != HikReturnCode.Ok.Value)
         {
             Logger.Error("获取本地升级设备进度失败: " + HikReturnCode.ToErrorMessage(nRet));
             throw new Exception("获取本地升级设备进度失败: " + HikReturnCode.ToErrorMessage(nRet));

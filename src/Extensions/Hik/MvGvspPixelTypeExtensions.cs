@@ -170,13 +170,13 @@ public static class MvGvspPixelTypeExtensions
     /// same format. A round trip x.ToRaynova().ToMv() returns x only if that catalogue entry's
     /// Code equals nameof of x. Otherwise the trip ends at Undefined even though both arms exist.
     /// </summary>
-    public static PixelType ToRaynova(this MvGvspPixelType mvMvGvspPixelType)
+    public static PixelType ToRaynova(this MvGvspPixelType mvPixelType)
     {
         // This switches on the enum value itself. Any value without an arm maps to Undefined. That
         // covers SDK members not listed here and raw numbers cast to MvGvspPixelType. The listed
         // set matches the one in ToMv, so new formats must be added to both methods together,
         // keeping the same member in each.
-        return mvMvGvspPixelType switch
+        return mvPixelType switch
         {
             MvGvspPixelType.PixelType_Gvsp_Undefined => PixelType.Undefined,
             MvGvspPixelType.PixelType_Gvsp_Mono1p => PixelType.Mono1P,

@@ -20,7 +20,7 @@ namespace ObveTor.Core.Cameras.Hik;
 /// write and read is logged on failure rather than thrown, except for commands and the frame
 /// counter methods.
 /// </summary>
-public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICameraParameters
+public class HikCameraParameters(IParameters parameters, int cameraId) : ICameraParameters
 {
     /// <summary>
     /// Serializes typed writes made through SetValueAsync. Reads and direct SetCommandAsync calls
@@ -82,12 +82,12 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
         if (autoMode != ExposureAutoMode.Off) return;
         // The long value widens to float, so the validator sees microseconds in the range (0,
         // 10,000,000].
-        var exposureFlag = await SetAsync<float>(
+        var written = await SetAsync<float>(
             key: "ExposureTime",
             value: exposureTime,
             name: "曝光时间",
             validator: v => v is > 0f and <= 10000000f);
-        if (exposureFlag)
+        if (written)
         {
             Cache.ExposureTime = exposureTime;
             // This waits for one exposure to pass before returning, with at least 30 ms. For
@@ -105,12 +105,12 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
         // Gain is skipped unless auto exposure is Off, just as exposure time is.
         var autoMode = await GetExposureAutoModeAsync();
         if (autoMode != ExposureAutoMode.Off) return;
-        var gainFlag = await SetAsync(
+        var written = await SetAsync(
             key: "Gain",
             value: gain,
             name: "增益",
             validator: v => v is > 0 and <= 60);
-        if (gainFlag)
+        if (written)
         {
             Cache.Gain = gain;
         }
@@ -122,15 +122,15 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
     /// <param name="polarity">期望极性</param>
     public async Task SetTriggerPolarityAsync(TriggerPolarity polarity)
     {
-        var oldTriggerFlag = await GetTriggerModeAsync();
+        var oldTriggerMode = await GetTriggerModeAsync();
         // Polarity only matters in trigger mode, so nothing is written when the mode is Off or
         // unreadable.
-        if (oldTriggerFlag != TriggerMode.On) return;
-        var flag = await SetAsync(
+        if (oldTriggerMode != TriggerMode.On) return;
+        var written = await SetAsync(
             key: "TriggerPolarity",
             value: polarity,
             name: "触发极性");
-        if (flag)
+        if (written)
         {
             Cache.TriggerPolarity = polarity;
         }
@@ -148,7 +148,7 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
         }
         catch (InvalidOperationException ex)
         {
-            Logger.Warning($"同步相机 {cameraIndex} 的CounterTriggerActivation " +
+            Logger.Warning($"同步相机 {cameraId} 的CounterTriggerActivation " +
                            $"失败（可能不支持）：{ex.Message}");
         }
     }
@@ -165,12 +165,12 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
         // before the write. A failed selection is only logged, and the debounce write still goes
         // ahead.
         await SetEnumValueByStringAsync("LineSelector", "Line0");
-        var flag = await SetAsync(
+        var written = await SetAsync(
             key: "LineDebouncerTime",
             value: filter,
             name: "触发滤波",
             validator: v => v is >= 0 and <= 2000);
-        if (flag)
+        if (written)
         {
             Cache.TriggerFilter = filter;
         }
@@ -184,12 +184,12 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
     {
         var mode = await GetTriggerModeAsync();
         if (mode != TriggerMode.On) return;
-        var flag = await SetAsync(
+        var written = await SetAsync(
             key: "TriggerDelay",
             value: delay,
             name: "触发延时",
             validator: v => v is >= 0 and <= 10000);
-        if (flag)
+        if (written)
         {
             Cache.TriggerDelay = delay;
         }
@@ -201,11 +201,11 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
     /// <param name="mode">期望采集模式</param>
     public async Task SetAcquisitionModeAsync(AcquisitionMode mode)
     {
-        var flag = await SetAsync(
+        var written = await SetAsync(
             key: "AcquisitionMode",
             value: mode,
             name: "采集模式");
-        if (flag)
+        if (written)
         {
             Cache.AcquisitionMode = mode;
         }
@@ -217,11 +217,11 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
     /// <param name="type">期望像素格式</param>
     public async Task SetPixelTypeAsync(PixelType type)
     {
-        var flag = await SetAsync(
+        var written = await SetAsync(
             key: "PixelFormat",
             value: type,
             name: "像素格式");
-        if (flag)
+        if (written)
         {
             Cache.PixelType = type;
         }
@@ -233,11 +233,11 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
     /// <param name="mode">期望自动曝光</param>
     public async Task SetExposureAutoModeAsync(ExposureAutoMode mode)
     {
-        var flag = await SetAsync(
+        var written = await SetAsync(
             key: "ExposureAuto",
             value: mode,
             name: "自动曝光模式");
-        if (flag)
+        if (written)
         {
             Cache.ExposureAutoMode = mode;
         }
@@ -249,11 +249,11 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
     /// <param name="mode">期望触发模式</param>
     public async Task SetTriggerModeAsync(TriggerMode mode)
     {
-        var flag = await SetAsync(
+        var written = await SetAsync(
             key: "TriggerMode",
             value: mode,
             name: "触发模式");
-        if (flag)
+        if (written)
         {
             Cache.TriggerMode = mode;
         }
@@ -267,8 +267,8 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
     {
         // The cache is updated only when the write succeeds. The counter source below is synced
         // even when the trigger source write failed.
-        var flag = await SetAsync("TriggerSource", source, "触发源");
-        if (flag)
+        var written = await SetAsync("TriggerSource", source, "触发源");
+        if (written)
         {
             Cache.TriggerSource = source;
         }
@@ -280,7 +280,7 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
         }
         catch (Exception exception)
         {
-            Logger.Warning($"同步相机 {cameraIndex} 计数器源失败（可能不支持）：{exception.Message}");
+            Logger.Warning($"同步相机 {cameraId} 计数器源失败（可能不支持）：{exception.Message}");
         }
     }
 
@@ -305,11 +305,11 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
         // false, so nothing is written.
         var enableFrameRate = await GetAcquisitionFrameRateEnableAsync();
         if (!enableFrameRate) return;
-        var flag = await SetAsync(
+        var written = await SetAsync(
             key: "AcquisitionFrameRate",
             value: frameRate,
             name: "帧率");
-        if (flag)
+        if (written)
         {
             Cache.AcquisitionFrameRate = frameRate;
         }
@@ -321,11 +321,11 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
     /// <param name="size">期望包大小</param>
     public async Task SetPacketSizeAsync(int size)
     {
-        var flag = await SetAsync(
+        var written = await SetAsync(
             key: "GevSCPSPacketSize",
             value: size,
             name: "网络包大小");
-        if (flag)
+        if (written)
         {
             Cache.PackageSize = size;
         }
@@ -343,11 +343,11 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
         {
             timeout = 5000;
         }
-        var flag = await SetAsync(
+        var written = await SetAsync(
             key: "GevHeartbeatTimeout",
             value: timeout,
             name: "心跳超时时间");
-        if (flag)
+        if (written)
         {
             Cache.HeartbeatTimeout = timeout;
         }
@@ -381,7 +381,7 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
             HeartbeatTimeout = await GetHeartbeatTimeoutAsync()
         };
 
-        Logger.Information($"=========== 相机 {cameraIndex} 参数信息 ===========\n");
+        Logger.Information($"=========== 相机 {cameraId} 参数信息 ===========\n");
         Logger.Information(cameraParameter.ToDetailString());
         Logger.Information($"====================================");
 
@@ -406,11 +406,11 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
     public async Task<TriggerPolarity?> GetTriggerPolarityAsync()
     {
         // When not in trigger mode this returns null and leaves the cached polarity unchanged.
-        var oldTriggerFlag = await GetTriggerModeAsync();
-        if (oldTriggerFlag != TriggerMode.On) return null;
-        var ret = await GetValueAsync<IEnumEntry>("TriggerPolarity", "触发极性");
+        var triggerMode = await GetTriggerModeAsync();
+        if (triggerMode != TriggerMode.On) return null;
+        var entry = await GetValueAsync<IEnumEntry>("TriggerPolarity", "触发极性");
         // A failed read returns a null entry, which stores null in the cache.
-        return Cache.TriggerPolarity = ret != null ? ((MV_CAM_TRIGGER_POLARITY_TYPE)ret.Value).ToRaynova() : null;
+        return Cache.TriggerPolarity = entry != null ? ((MV_CAM_TRIGGER_POLARITY_TYPE)entry.Value).ToRaynova() : null;
     }
 
     public async Task<int> GetTriggerFilterAsync()
@@ -444,9 +444,9 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
     /// </summary>
     public async Task<AcquisitionMode> GetAcquisitionModeAsync()
     {
-        var ret = await GetValueAsync<IEnumEntry>("AcquisitionMode", "采集模式");
+        var entry = await GetValueAsync<IEnumEntry>("AcquisitionMode", "采集模式");
         // On a failed read the cache and the return value become null.
-        return Cache.AcquisitionMode = ret != null ? ((MV_CAM_ACQUISITION_MODE)(int)ret.Value).ToRaynova() : null;
+        return Cache.AcquisitionMode = entry != null ? ((MV_CAM_ACQUISITION_MODE)(int)entry.Value).ToRaynova() : null;
     }
 
     /// <summary>
@@ -454,8 +454,8 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
     /// </summary>
     public async Task<PixelType> GetPixelTypeAsync()
     {
-        var ret = await GetValueAsync<IEnumEntry>("PixelFormat", "像素格式");
-        return Cache.PixelType = ret != null ? ((MvGvspPixelType)(int)ret.Value).ToRaynova() : null;
+        var entry = await GetValueAsync<IEnumEntry>("PixelFormat", "像素格式");
+        return Cache.PixelType = entry != null ? ((MvGvspPixelType)(int)entry.Value).ToRaynova() : null;
     }
 
     /// <summary>
@@ -463,8 +463,8 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
     /// </summary>
     public async Task<TriggerMode> GetTriggerModeAsync()
     {
-        var ret = await GetValueAsync<IEnumEntry>("TriggerMode", "触发模式");
-        return Cache.TriggerMode = ret != null ? ((MV_CAM_TRIGGER_MODE)(int)ret.Value).ToRaynova() : null;
+        var entry = await GetValueAsync<IEnumEntry>("TriggerMode", "触发模式");
+        return Cache.TriggerMode = entry != null ? ((MV_CAM_TRIGGER_MODE)(int)entry.Value).ToRaynova() : null;
     }
 
     /// <summary>
@@ -472,8 +472,8 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
     /// </summary>
     public async Task<TriggerSource> GetTriggerSourceAsync()
     {
-        var ret = await GetValueAsync<IEnumEntry>("TriggerSource", "触发源");
-        return Cache.TriggerSource = ret != null ? ((MV_CAM_TRIGGER_SOURCE)(int)ret.Value).ToRaynova() : null;
+        var entry = await GetValueAsync<IEnumEntry>("TriggerSource", "触发源");
+        return Cache.TriggerSource = entry != null ? ((MV_CAM_TRIGGER_SOURCE)(int)entry.Value).ToRaynova() : null;
     }
 
     /// <summary>
@@ -482,10 +482,9 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
     public async Task<bool> GetAcquisitionFrameRateEnableAsync()
     {
         // A failed read returns default(bool), which is false.
-        var enable = await GetValueAsync<bool>(
+        return await GetValueAsync<bool>(
             "AcquisitionFrameRateEnable",
             "开启采集帧率");
-        return enable;
     }
 
     /// <summary>
@@ -507,8 +506,8 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
     /// </summary>
     public async Task<ExposureAutoMode> GetExposureAutoModeAsync()
     {
-        var ret = await GetValueAsync<IEnumEntry>("ExposureAuto", "自动曝光");
-        return Cache.ExposureAutoMode = ret != null ? ((MV_CAM_EXPOSURE_AUTO_MODE)(int)ret.Value).ToRaynova() : null;
+        var entry = await GetValueAsync<IEnumEntry>("ExposureAuto", "自动曝光");
+        return Cache.ExposureAutoMode = entry != null ? ((MV_CAM_EXPOSURE_AUTO_MODE)(int)entry.Value).ToRaynova() : null;
     }
 
     /// <summary>
@@ -574,11 +573,11 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
             await SetEnumValueByStringAsync("CounterSelector", "Counter0");
             await SetEnumValueByStringAsync("CounterResetSource", "Software");
             await ResetFrameCounterAsync();
-            Logger.Information($"相机 {cameraIndex}: 初始化帧计数器完成");
+            Logger.Information($"相机 {cameraId}: 初始化帧计数器完成");
         }
         catch (Exception)
         {
-            Logger.Error($"相机 {cameraIndex}: 初始化帧计数器失败");
+            Logger.Error($"相机 {cameraId}: 初始化帧计数器失败");
             throw;
         }
     }
@@ -595,16 +594,16 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
             var resetSource = await GetEnumValueAsStringAsync("CounterResetSource");
             if (resetSource != "Software")
             {
-                Logger.Warning($"相机 {cameraIndex}: CounterResetSource 不是 Software，无法复位计数器");
+                Logger.Warning($"相机 {cameraId}: CounterResetSource 不是 Software，无法复位计数器");
                 return;
             }
             // Commands throw on a nonzero code. The exception is logged and then rethrown.
             await SetCommandAsync("CounterReset");
-            Logger.Debug($"重置相机 {cameraIndex} 计数器成功");
+            Logger.Debug($"重置相机 {cameraId} 计数器成功");
         }
         catch (Exception)
         {
-            Logger.Error($"重置相机 {cameraIndex} 计数器失败");
+            Logger.Error($"重置相机 {cameraId} 计数器失败");
             throw;
         }
     }
@@ -667,7 +666,7 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
         }
         catch (Exception e)
         {
-            Logger.Error($"设置相机{cameraIndex}的 {name} 失败：{e.Message}");
+            Logger.Error($"设置相机{cameraId}的 {name} 失败：{e.Message}");
             return false;
         }
         finally
@@ -702,8 +701,7 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
         try
         {
             // The validator accepts everything, so the result reflects only the write itself.
-            var val = await SetAsync(key, currentValue, $"{key} 写可用性检测", _ => true);
-            return val;
+            return await SetAsync(key, currentValue, $"{key} 写可用性检测", _ => true);
         }
         catch
         {
@@ -720,7 +718,7 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
         return Task.Run(() =>
         {
             var ret = parameters.SetIntValue(key, value);
-            if (ret != 0)
+            if (ret != HikReturnCode.Ok.Value)
             {
                 throw new InvalidOperationException(HikReturnCode.ToErrorMessage(ret));
             }
@@ -732,7 +730,7 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
         return Task.Run(() =>
         {
             var ret = parameters.SetFloatValue(key, value);
-            if (ret != 0)
+            if (ret != HikReturnCode.Ok.Value)
             {
                 throw new InvalidOperationException(HikReturnCode.ToErrorMessage(ret));
             }
@@ -744,7 +742,7 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
         return Task.Run(() =>
         {
             var ret = parameters.SetBoolValue(key, value);
-            if (ret != 0)
+            if (ret != HikReturnCode.Ok.Value)
             {
                 throw new InvalidOperationException(HikReturnCode.ToErrorMessage(ret));
             }
@@ -756,7 +754,7 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
         return Task.Run(() =>
         {
             var ret = parameters.SetStringValue(key, value);
-            if (ret != 0)
+            if (ret != HikReturnCode.Ok.Value)
             {
                 throw new InvalidOperationException(HikReturnCode.ToErrorMessage(ret));
             }
@@ -770,15 +768,15 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
             var ret = parameters.SetEnumValueByString(key, value);
             // Unlike the other setters, enum writes never throw on a nonzero code. They only log,
             // so callers see success.
-            if (ret == 0) return;
+            if (ret == HikReturnCode.Ok.Value) return;
 
             if (ShouldIgnoreParameterError(ret))
             {
-                Logger.Warning($"相机 {cameraIndex}: 不支持枚举参数 {key}={value}");
+                Logger.Warning($"相机 {cameraId}: 不支持枚举参数 {key}={value}");
                 return;
             }
 
-            Logger.Warning($"相机 {cameraIndex}: SetEnumValueByString 失败 key={key}, value={value}, ret={HikReturnCode.ToErrorMessage(ret)}");
+            Logger.Warning($"相机 {cameraId}: SetEnumValueByString 失败 key={key}, value={value}, ret={HikReturnCode.ToErrorMessage(ret)}");
         });
     }
 
@@ -787,15 +785,15 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
         return Task.Run(() =>
         {
             var ret = parameters.SetEnumValue(key, value);
-            if (ret == 0) return;
+            if (ret == HikReturnCode.Ok.Value) return;
 
             if (ShouldIgnoreParameterError(ret))
             {
-                Logger.Warning($"相机 {cameraIndex}: 不支持枚举参数 {key}");
+                Logger.Warning($"相机 {cameraId}: 不支持枚举参数 {key}");
                 return;
             }
 
-            Logger.Warning($"相机 {cameraIndex}: SetEnumValue 失败 key={key}, ret={HikReturnCode.ToErrorMessage(ret)}");
+            Logger.Warning($"相机 {cameraId}: SetEnumValue 失败 key={key}, ret={HikReturnCode.ToErrorMessage(ret)}");
         });
     }
 
@@ -803,12 +801,12 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
     /// This throws on failure and does not take the lock, so callers outside SetValueAsync must
     /// handle exceptions themselves.
     /// </summary>
-    public async Task SetCommandAsync(string strKey)
+    public async Task SetCommandAsync(string key)
     {
         await Task.Run(() =>
         {
-            var ret = parameters.SetCommandValue(strKey);
-            if (ret != 0)
+            var ret = parameters.SetCommandValue(key);
+            if (ret != HikReturnCode.Ok.Value)
             {
                 throw new InvalidOperationException(HikReturnCode.ToErrorMessage(ret));
             }
@@ -822,7 +820,7 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
         if (validator != null && !validator(value)) return false;
         // Library enum wrappers are mapped to SDK values here. Everything else passes through
         // unchanged.
-        object? val = value switch
+        object? sdkValue = value switch
         {
             TriggerPolarity trigger => trigger.ToMv(),
             AcquisitionMode acquisition => acquisition.ToMv(),
@@ -834,8 +832,7 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
             GrabStrategy grabStrategy => grabStrategy.ToMv(),
             _ => value
         };
-        var res = await SetValueAsync(key, val, name);
-        return res;
+        return await SetValueAsync(key, sdkValue, name);
     }
 
     /// <summary>
@@ -847,60 +844,60 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
         {
             if (typeof(T) == typeof(long))
             {
-                var ret = await GetIntValueAsync(key);
+                var value = await GetIntValueAsync(key);
                 // Integer nodes are read through the int path, so long and short results carry
                 // only the int range.
-                return (T)(object)(long)ret;
+                return (T)(object)(long)value;
             }
 
             if (typeof(T) == typeof(int))
             {
-                var ret = await GetIntValueAsync(key);
-                return (T)(object)ret;
+                var value = await GetIntValueAsync(key);
+                return (T)(object)value;
             }
 
             if (typeof(T) == typeof(short))
             {
-                var ret = await GetIntValueAsync(key);
-                return (T)(object)(short)ret;
+                var value = await GetIntValueAsync(key);
+                return (T)(object)(short)value;
             }
 
             if (typeof(T) == typeof(float))
             {
-                var ret = await GetFloatValueAsync(key);
-                return (T)(object)ret;
+                var value = await GetFloatValueAsync(key);
+                return (T)(object)value;
             }
 
             if (typeof(T) == typeof(double))
             {
-                var ret = await GetFloatValueAsync(key);
+                var value = await GetFloatValueAsync(key);
                 // Doubles come from a float read and carry only float precision.
-                return (T)(object)(double)ret;
+                return (T)(object)(double)value;
             }
 
             if (typeof(T) == typeof(bool))
             {
-                var ret = await GetBoolValueAsync(key);
-                return (T)(object)ret;
+                var value = await GetBoolValueAsync(key);
+                return (T)(object)value;
             }
 
             if (typeof(T) == typeof(string))
             {
-                var ret = await GetStringValueAsync(key);
-                return (T)(object)ret;
+                var value = await GetStringValueAsync(key);
+                return (T)(object)value;
             }
 
             if (typeof(T) == typeof(IEnumEntry))
             {
-                var ret = await GetEnumValueAsync(key);
-                return (T)(object)ret;
+                var value = await GetEnumValueAsync(key);
+                return (T)(object)value;
             }
 
             throw new NotSupportedException($"不支持的类型 {typeof(T)}");
         }
         catch (Exception e)
         {
-            Logger.Error($"读取相机 {cameraIndex}的{name} 失败：{e.Message}");
+            Logger.Error($"读取相机 {cameraId}的{name} 失败：{e.Message}");
         }
 
         return default;
@@ -911,7 +908,7 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
         return Task.Run(() =>
         {
             var ret = parameters.GetIntValue(key, out var value);
-            if (ret != 0)
+            if (ret != HikReturnCode.Ok.Value)
             {
                 throw new InvalidOperationException(HikReturnCode.ToErrorMessage(ret));
             }
@@ -926,7 +923,7 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
         return Task.Run(() =>
         {
             var ret = parameters.GetFloatValue(key, out var value);
-            if (ret != 0)
+            if (ret != HikReturnCode.Ok.Value)
             {
                 throw new InvalidOperationException(HikReturnCode.ToErrorMessage(ret));
             }
@@ -940,7 +937,7 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
         return Task.Run(() =>
         {
             var ret = parameters.GetBoolValue(key, out var value);
-            if (ret != 0)
+            if (ret != HikReturnCode.Ok.Value)
             {
                 throw new InvalidOperationException(HikReturnCode.ToErrorMessage(ret));
             }
@@ -954,7 +951,7 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
         return Task.Run(() =>
         {
             var ret = parameters.GetStringValue(key, out var value);
-            if (ret != 0)
+            if (ret != HikReturnCode.Ok.Value)
             {
                 throw new InvalidOperationException(HikReturnCode.ToErrorMessage(ret));
             }
@@ -968,7 +965,7 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
         return Task.Run(() =>
         {
             var ret = parameters.GetEnumValue(key, out var value);
-            if (ret != 0)
+            if (ret != HikReturnCode.Ok.Value)
             {
                 throw new InvalidOperationException(HikReturnCode.ToErrorMessage(ret));
             }
@@ -984,19 +981,19 @@ public class HikCameraParameters(IParameters parameters, int cameraIndex) : ICam
             try
             {
                 var ret = parameters.GetEnumValue(key, out var value);
-                if (ret == 0)
+                if (ret == HikReturnCode.Ok.Value)
                 {
                     // The symbolic name is returned, so callers compare against strings such as
                     // "Software".
                     return value.CurEnumEntry.Symbolic;
                 }
 
-                Logger.Warning($"读取相机 {cameraIndex} 的枚举节点 {key}({name}) 失败: {HikReturnCode.ToErrorMessage(ret)}");
+                Logger.Warning($"读取相机 {cameraId} 的枚举节点 {key}({name}) 失败: {HikReturnCode.ToErrorMessage(ret)}");
                 return string.Empty;
             }
             catch (Exception)
             {
-                Logger.Error($"读取相机 {cameraIndex} 的枚举节点 {key}({name}) 异常");
+                Logger.Error($"读取相机 {cameraId} 的枚举节点 {key}({name}) 异常");
                 return string.Empty;
             }
         });

@@ -69,8 +69,8 @@ public class AiModule : IModule
     public Task Initialize(IServiceProvider sp)
     {
         // 校验 AI 配置
-        var ai = sp.GetService<AiSettings>();
-        ai?.Validate();
+        var aiSettings = sp.GetService<AiSettings>();
+        aiSettings?.Validate();
         return Task.CompletedTask;
     }
 

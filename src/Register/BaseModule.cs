@@ -38,16 +38,16 @@ namespace ObveTor.Core.Register
             services.AddSingleton(sp =>
             {
                 var pathManager = sp.GetRequiredService<PathManager>();
-                var commonSetting = new AiSettings(pathManager);
-                commonSetting.Load();
-                return commonSetting;
+                var aiSettings = new AiSettings(pathManager);
+                aiSettings.Load();
+                return aiSettings;
             });
             services.AddSingleton(sp =>
             {
                 var pathManager = sp.GetRequiredService<PathManager>();
-                var commonSetting = new MotionSettings(pathManager);
-                commonSetting.Load();
-                return commonSetting;
+                var motionSettings = new MotionSettings(pathManager);
+                motionSettings.Load();
+                return motionSettings;
             });
 
         
@@ -63,17 +63,17 @@ namespace ObveTor.Core.Register
             services.AddSingleton<IEncryptor, Encryptor>();
             services.AddSingleton(sp =>
             {
-                var cSettings = sp.GetRequiredService<CommonSettings>();
+                var commonSettings = sp.GetRequiredService<CommonSettings>();
                 var encryptor = sp.GetRequiredService<IEncryptor>();
                 // Login and password services share the same Users collection from CommonSettings,
                 // so a change made through one is seen by the other.
-                return new LoginService(encryptor, cSettings.Users);
+                return new LoginService(encryptor, commonSettings.Users);
             });
             services.AddSingleton(sp =>
             {
-                var cSettings = sp.GetRequiredService<CommonSettings>();
+                var commonSettings = sp.GetRequiredService<CommonSettings>();
                 var encryptor = sp.GetRequiredService<IEncryptor>();
-                return new PasswordService(encryptor,cSettings.Users,"superuser");
+                return new PasswordService(encryptor,commonSettings.Users,"superuser");
             });
             services.AddSingleton<GlobalVar>();
             services.AddSingleton<RecipeManage>();
@@ -126,12 +126,12 @@ namespace ObveTor.Core.Register
         /// </summary>
         public async Task LazyLoadAsync(IServiceProvider sp)
         {
-            var rs = sp.GetRequiredService<RecipeManage>();
-            await rs.LoadAsync();
-            var cm = sp.GetService<CameraManager>();
-            cm?.Initialize();
-            if (cm != null)
-                await cm.OpenAllAsync();
+            var recipeManage = sp.GetRequiredService<RecipeManage>();
+            await recipeManage.LoadAsync();
+            var cameraManager = sp.GetService<CameraManager>();
+            cameraManager?.Initialize();
+            if (cameraManager != null)
+                await cameraManager.OpenAllAsync();
 
         }
 

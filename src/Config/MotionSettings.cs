@@ -67,11 +67,11 @@ namespace Raynova.Baselib.Config.Motion
         {
             // MemberwiseClone copies CardId and inherited base fields such as the path manager,
             // but AxisPoints would still point at the original list.
-            var obj = (MotionSettings)MemberwiseClone();
+            var clone = (MotionSettings)MemberwiseClone();
             // Each axis is cloned separately, so edits to the clone's axes don't reach the
             // original. AxisCount then follows the new list.
-            obj.AxisPoints = AxisPoints.Select(axis => axis.Clone()).ToList();
-            return obj;
+            clone.AxisPoints = AxisPoints.Select(axis => axis.Clone()).ToList();
+            return clone;
         }
     }
 }

@@ -105,12 +105,12 @@ namespace Raynova.Baselib.Config.Optics
         {
             // MemberwiseClone copies the base fields. The four parameter groups are then replaced
             // with their own clones so the copy doesn't share them with the original.
-            var obj = (OpticsSettings)MemberwiseClone();
-            obj.Camera = Camera.Clone();
-            obj.Light = Light.Clone();
-            obj.Lens = Lens.Clone();
-            obj.Optics = Optics.Clone();
-            return obj;
+            var clone = (OpticsSettings)MemberwiseClone();
+            clone.Camera = Camera.Clone();
+            clone.Light = Light.Clone();
+            clone.Lens = Lens.Clone();
+            clone.Optics = Optics.Clone();
+            return clone;
         }
 
         /// <summary>

@@ -60,7 +60,7 @@ public class DetectionResultManager
     /// <summary>
     /// 穴位序号到穴位区域的映射
     /// </summary>
-    public ConcurrentDictionary<int, Rectangle> SlotCenters { get; set; } = new();
+    public ConcurrentDictionary<int, Rectangle> SlotBounds { get; set; } = new();
 
     /// <summary>
     /// 初始化
@@ -129,7 +129,7 @@ public class DetectionResultManager
             if (_recipeManage.Current != null &&
                 _recipeManage.Current.Id != _lastRecipeId)
             {
-                SlotCenters.Clear();
+                SlotBounds.Clear();
                 _lastRecipeId = _recipeManage.Current.Id;
             }
         }
@@ -303,14 +303,14 @@ public class DetectionResultManager
     /// <summary>
     /// 增加圆心
     /// </summary>
-    public void AddSlotCenter(int slotIndex, Rectangle bounds) => SlotCenters.TryAdd(slotIndex, bounds);
+    public void AddSlotBounds(int slotIndex, Rectangle bounds) => SlotBounds.TryAdd(slotIndex, bounds);
 
     /// <summary>
     /// 获取圆心
     /// </summary>
     public Rectangle? GetSlotBounds( int slotIndex)
     {
-        if (!SlotCenters.TryGetValue(slotIndex, out var bounds))
+        if (!SlotBounds.TryGetValue(slotIndex, out var bounds))
         {
             return null;
         }

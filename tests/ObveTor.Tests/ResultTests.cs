@@ -80,7 +80,7 @@ public class ResultTests
         Assert.Equal(247.5, manager.GetROI()); // 随附配方的托盘型号 5009AL1
 
         manager.StartDetection([1]);
-        manager.AddSlotCenter(4, new Rectangle(10, 20, 30, 30));
+        manager.AddSlotBounds(4, new Rectangle(10, 20, 30, 30));
         manager.StartDetection([1]);
 
         Assert.Equal(new Rectangle(10, 20, 30, 30), manager.GetSlotBounds(4));

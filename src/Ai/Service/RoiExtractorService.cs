@@ -203,7 +203,7 @@ public class RoiExtractorService
                     // the front position.
                     if (surfaceType == SurfaceType.Front)
                     {
-                        _detectionResultManager.AddSlotCenter(workpieceIndex, detBounds);
+                        _detectionResultManager.AddSlotBounds(workpieceIndex, detBounds);
                     }
 
                     return new YoloResult<Detection>([circleDetection])

@@ -190,9 +190,9 @@ public class DetectionResultManager
                 return;
             }
 
-            var uiMessage = _resultCache.AppendResult(detections, workstationId, trayId, workpieceIndex,
+            var inspectionResult = _resultCache.AppendResult(detections, workstationId, trayId, workpieceIndex,
                 surfaceType, takePhoto);
-            MessageDispatcher.Current.Send(new InspectionResultUiMessage(uiMessage));
+            MessageDispatcher.Current.Send(new InspectionResultUiMessage(inspectionResult));
 
             Logger.Debug($"向工位 {workstationId} 添加{surfaceType.Desc}检测结果，" +
                          $"{_resultCache.GetById(workstationId).Count} / {WorkpieceCount}");

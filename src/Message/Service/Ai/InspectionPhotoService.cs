@@ -87,7 +87,7 @@ public class InspectionPhotoService : IMessageService
             }
             else
             {
-                var detectmodel = new DetectTaskModel
+                var detectTask = new DetectTaskModel
                 {
                     CameraId = message.CameraId,
                     WorkpieceIndex = message.WorkpieceIndex,
@@ -97,9 +97,9 @@ public class InspectionPhotoService : IMessageService
                     Height = message.Height,
                     SurfaceType=message.SurfaceType
                 };
-                yoloResult = await _manager.EnqueueAndWait(detectmodel);
-                inferImage = detectmodel.WorkpieceImage;
-                targetSize = detectmodel.TargetSize;
+                yoloResult = await _manager.EnqueueAndWait(detectTask);
+                inferImage = detectTask.WorkpieceImage;
+                targetSize = detectTask.TargetSize;
                 // A single detection classed as Empty marks the hole as empty on this face; it is
                 // only logged here and still sent as a normal result.
                 if(yoloResult.Count==1 && DefectType.OfYolo(yoloResult[0])==DefectType.Empty)
@@ -200,7 +200,7 @@ public class InspectionPhotoService : IMessageService
         }
         else
         {
-            var detectmodel = new DetectTaskModel
+            var detectTask = new DetectTaskModel
             {
                 CameraId = message.CameraId,
                 WorkpieceIndex = message.WorkpieceIndex,
@@ -210,9 +210,9 @@ public class InspectionPhotoService : IMessageService
                 Height = message.Height,
                 SurfaceType = message.SurfaceType
             };
-            yoloResult = await _manager.EnqueueAndWait(detectmodel);
-            inferImage = detectmodel.WorkpieceImage;
-            targetSize = detectmodel.TargetSize;
+            yoloResult = await _manager.EnqueueAndWait(detectTask);
+            inferImage = detectTask.WorkpieceImage;
+            targetSize = detectTask.TargetSize;
             if (yoloResult.Count == 1 && DefectType.OfYolo(yoloResult[0]) == DefectType.Empty)
             {
                 Logger.Debug($"{message.SurfaceType.Desc} 检测为空位", detectObject);

@@ -179,7 +179,7 @@ public class InspectionPhotoService : IMessageService
     /// <summary>
     /// 检测方法，不兜底异常
     /// </summary>
-    public async Task InspectS(InspectionTakePhotoGrabbedMessage message)
+    public async Task InspectWithoutFallback(InspectionTakePhotoGrabbedMessage message)
     {
         var image = message.Image;
         var detectObject = $"工位{message.CameraId}的第{message.WorkpieceIndex}个孔位";

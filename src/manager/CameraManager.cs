@@ -162,7 +162,7 @@ public class CameraManager : IDisposable
             {
                 await camera.OpenAsync();
             }
-            catch (Exception _)
+            catch (Exception)
             {
                 Logger.Error($"相机 {camera.CameraId} 连接失败");
             }
@@ -181,7 +181,7 @@ public class CameraManager : IDisposable
                 await camera.CloseAsync();
                 Logger.Debug($"相机 {camera.CameraId} 已关闭");
             }
-            catch (Exception _)
+            catch (Exception)
             {
                 Logger.Error($"相机 {camera.CameraId} 关闭失败");
             }
@@ -238,7 +238,7 @@ public class CameraManager : IDisposable
 
                 Logger.Debug($"相机 {camera.CameraId} 启动检测成功");
             }
-            catch (Exception _)
+            catch (Exception)
             {
                 Logger.Error($"相机 {camera.CameraId} 启动检测失败");
             }
@@ -264,7 +264,7 @@ public class CameraManager : IDisposable
 
                 Logger.Debug($"相机 {camera.CameraId} 停止检测成功");
             }
-            catch (Exception _)
+            catch (Exception)
             {
                 Logger.Error($"相机 {camera.CameraId} 停止检测失败");
             }
@@ -305,7 +305,7 @@ public class CameraManager : IDisposable
 
                     Logger.Debug($"相机 {camera.CameraId} 已完全释放");
                 }
-                catch (Exception _)
+                catch (Exception)
                 {
                     Logger.Error($"相机 {camera.CameraId} 释放失败");
                 }
@@ -318,7 +318,7 @@ public class CameraManager : IDisposable
                 _sdk.SdkFinalize();
                 Logger.Debug("相机 SDK 已反初始化");
             }
-            catch (Exception _)
+            catch (Exception)
             {
                 Logger.Error("反初始化 SDK 失败");
             }
@@ -363,7 +363,7 @@ public class CameraManager : IDisposable
             _sdk.SdkFinalize();
             Logger.Debug("相机 SDK 清理完成");
         }
-        catch (Exception _)
+        catch (Exception)
         {
             Logger.Error("Shutdown 异步释放光学资源失败");
         }

@@ -242,8 +242,6 @@ public class CameraManager : IDisposable
             {
                 Logger.Error($"相机 {camera.CameraId} 启动检测失败");
             }
-
-            ;
         }
     }
 
@@ -268,8 +266,6 @@ public class CameraManager : IDisposable
             {
                 Logger.Error($"相机 {camera.CameraId} 停止检测失败");
             }
-
-            ;
         }
     }
 

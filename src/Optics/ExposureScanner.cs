@@ -87,19 +87,19 @@ public class ExposureScanner
 
         // 初扫步长按初扫点数均分完整 Offset 范围，且不小于配置步长
         long step = Math.Max(_exposureTimeStep, _exposureTimeOffset * 2 / (_coarseScanPoints - 1));
-        var coarseResults = await CoarseScanWithMultiSampling(camera, targetMean, centerExposure, _exposureTimeOffset, step, _coarseScanPoints, _warmupFrames, _framesPerPoint, _varianceThreshold);
-        if (coarseResults == null)
+        var coarseResult = await CoarseScanWithMultiSampling(camera, targetMean, centerExposure, _exposureTimeOffset, step, _coarseScanPoints, _warmupFrames, _framesPerPoint, _varianceThreshold);
+        if (coarseResult == null)
         {
             // Null means no exposure point produced metrics; the camera is left at the centre
             // exposure.
             return null;
         }
 
-        Logger.Information($"初扫结果: TargetMean={coarseResults.ExposureScore:F1}, 中心曝光={coarseResults.ExposureScore}μs,exposureTime:{coarseResults.ExposureTime}");
+        Logger.Information($"初扫结果: TargetMean={coarseResult.ExposureScore:F1}, 中心曝光={coarseResult.ExposureScore}μs,exposureTime:{coarseResult.ExposureTime}");
 
         // 确保相机设置为最优曝光时间
-        await camera.SetExposureTime(coarseResults.ExposureTime);
-        return coarseResults;
+        await camera.SetExposureTime(coarseResult.ExposureTime);
+        return coarseResult;
     }
 
     // ==================== 公共辅助方法 ====================
@@ -108,14 +108,14 @@ public class ExposureScanner
     /// 综合评估结果选择最优结果（用于仪器优化）
     /// </summary>
     public static ImageMetrics SelectOptimalResult(
-        List<(ImageMetrics Metrics, double VarianceThreshold)> results,
+        List<(ImageMetrics Metrics, double Variance)> results,
         double varianceThreshold,
         Func<ImageMetrics, double> scoreSelector,
         bool sortByDistance = false)
     {
         // Entries whose variance exceeds the threshold are dropped; if every entry exceeds it, all
         // are kept, so the result is never empty when the input is not.
-        var validResults = results.Where(x => x.VarianceThreshold <= varianceThreshold).ToList();
+        var validResults = results.Where(x => x.Variance <= varianceThreshold).ToList();
         if (validResults.Count == 0)
         {
             validResults = results;
@@ -173,7 +173,7 @@ public class ExposureScanner
         }
 
         // 过滤掉脏环
-        var validResults = results.Where(x => x.VarianceThreshold <= varianceThreshold).ToList();
+        var validResults = results.Where(x => x.Variance <= varianceThreshold).ToList();
         if (validResults.Count == 0)
         {
             // Same fallback as SelectOptimalResult: when every point exceeds the variance
@@ -216,7 +216,7 @@ public class ExposureScanner
         }
 
         // 过滤掉脏环
-        var validResults = results.Where(x => x.VarianceThreshold <= varianceThreshold).ToList();
+        var validResults = results.Where(x => x.Variance <= varianceThreshold).ToList();
         if (validResults.Count == 0)
         {
             validResults = results;
@@ -233,7 +233,7 @@ public class ExposureScanner
     /// 核心扫描方法 - 多样本版本
     /// 每曝光时间点采集 framesPerPoint 帧进行稳定评估
     /// </summary>
-    private async Task<List<(ImageMetrics Metrics, double VarianceThreshold, long ExposureTime)>> ScanWithMultiSampling(
+    private async Task<List<(ImageMetrics Metrics, double Variance, long ExposureTime)>> ScanWithMultiSampling(
         ICamera camera,
         double targetMean,
         long centerExposure,
@@ -243,7 +243,7 @@ public class ExposureScanner
         int warmupFrames,
         int framesPerPoint)
     {
-        var results = new List<(ImageMetrics Metrics, double VarianceThreshold, long ExposureTime)>();
+        var results = new List<(ImageMetrics Metrics, double Variance, long ExposureTime)>();
 
         // 确定扫描范围：center ± Offset，并限定在相机支持的曝光范围内
         long beginExposure = Math.Max(_exposureTimeMin, centerExposure - offset);
@@ -264,7 +264,7 @@ public class ExposureScanner
             await Task.Delay(200);
 
             // 使用统一的扫描点评估方法（边采边算）
-            var (metrics, varianceThreshold) = await _exposureEvaluator.EvaluateStableAsync(exp, targetMean, _roiPixelSize, warmupFrames, framesPerPoint);
+            var (metrics, variance) = await _exposureEvaluator.EvaluateStableAsync(exp, targetMean, _roiPixelSize, warmupFrames, framesPerPoint);
 
             // Points the evaluator cannot score are skipped, so the list can be shorter than
             // scanPoints or empty.
@@ -272,9 +272,9 @@ public class ExposureScanner
             {
                 Logger.Debug(
                     $"曝光={exp}μs, MeanGray={metrics.MeanGray:F1}, TargetMean={targetMean:F1}, " +
-                    $"ExposureScore={metrics.ExposureScore:F2}, OverallScore={metrics.OverallScore:F2} varianceThreshold:{varianceThreshold}");
+                    $"ExposureScore={metrics.ExposureScore:F2}, OverallScore={metrics.OverallScore:F2} varianceThreshold:{variance}");
 
-                results.Add((metrics, varianceThreshold, exp));
+                results.Add((metrics, variance, exp));
             }
         }
 

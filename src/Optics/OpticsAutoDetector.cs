@@ -136,7 +136,7 @@ public class OpticsAutoDetector
     {
         IAxis axis = _axis;
 
-        var results = new List<(ImageMetrics Metrics, double VarianceThreshold)>();
+        var results = new List<(ImageMetrics Metrics, double Variance)>();
         double pos = _objectDistanceMin;
         // The position is built up by repeated double addition, so the final step may land
         // slightly past the maximum; a millionth of a step of slack keeps it in the scan.
@@ -144,13 +144,13 @@ public class OpticsAutoDetector
         {
             await axis.AbsoluteMove(pos, true, true);
 
-            var (metrics, varianceThreshold) = await _exposureEvaluator.EvaluateStableAsync(exposureTime, targetMean, _roiPixelSize, _warmupFrames, _framesPerPoint);
+            var (metrics, variance) = await _exposureEvaluator.EvaluateStableAsync(exposureTime, targetMean, _roiPixelSize, _warmupFrames, _framesPerPoint);
             if (metrics is not null)
             {
                 // The object distance is recorded on the metrics so that SelectOptimalResult can
                 // sort by it.
                 metrics.ObjectDistance = pos;
-                results.Add((metrics, varianceThreshold));
+                results.Add((metrics, variance));
             }
             pos += _objectDistanceStep;
         }

@@ -34,7 +34,7 @@ namespace ObveTor.Core.Optics
             // 1. 预热帧
             while (i < warmupFrames)
             {
-                var capture = await _imageSource.CaptureWholeAsync();
+                await _imageSource.CaptureWholeAsync();
                 i++;
             }
 

@@ -182,9 +182,7 @@ public class ExposureScanner
         }
 
         // 选择曝光评分最高的作为中心点
-        var selected = validResults.OrderByDescending(x => x.Metrics.ExposureScore).First().Metrics;
-
-        return selected;
+        return validResults.OrderByDescending(x => x.Metrics.ExposureScore).First().Metrics;
     }
 
     // ==================== 精扫方法 ====================
@@ -223,8 +221,7 @@ public class ExposureScanner
         }
 
         // 选择曝光评分最高的作为最终结果
-        var selected = validResults.OrderByDescending(x => x.Metrics.ExposureScore).First();
-        return selected.Metrics;
+        return validResults.OrderByDescending(x => x.Metrics.ExposureScore).First().Metrics;
     }
 
     // ==================== 核心扫描方法 ====================

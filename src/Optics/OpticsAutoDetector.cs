@@ -134,15 +134,13 @@ public class OpticsAutoDetector
     /// <returns>最优物距</returns>
     public async Task<ImageMetrics?> EvaluateByObjectDistance(int cameraId, long exposureTime, double targetMean)
     {
-        IAxis axis = _axis;
-
         var results = new List<(ImageMetrics Metrics, double Variance)>();
         double pos = _objectDistanceMin;
         // The position is built up by repeated double addition, so the final step may land
         // slightly past the maximum; a millionth of a step of slack keeps it in the scan.
         while (pos <= _objectDistanceMax + _objectDistanceStep * 1e-6)
         {
-            await axis.AbsoluteMove(pos, true, true);
+            await _axis.AbsoluteMove(pos, true, true);
 
             var (metrics, variance) = await _exposureEvaluator.EvaluateStableAsync(exposureTime, targetMean, _roiPixelSize, _warmupFrames, _framesPerPoint);
             if (metrics is not null)
@@ -169,7 +167,7 @@ public class OpticsAutoDetector
 
         // Moves back to the chosen distance, because the scan leaves the axis at its last
         // position.
-        await axis.AbsoluteMove(optimal.ObjectDistance, true, true);
+        await _axis.AbsoluteMove(optimal.ObjectDistance, true, true);
 
         return optimal;
     }

@@ -59,8 +59,8 @@ public sealed class DiskMonitor : IDisposable
 
 			// Interval in minutes, e.g. 10 gives 600,000 ms; TickCount64 is monotonic so clock
 			// changes do not shift it.
-			var loops = _settings.Cleanup.IntervalMin * 60_000L;
-			var end = Environment.TickCount64 + loops;
+			var intervalMs = _settings.Cleanup.IntervalMin * 60_000L;
+			var end = Environment.TickCount64 + intervalMs;
 			while (!_stop && Environment.TickCount64 < end)
 			{
 				Thread.Sleep(2000); // 短间隔 sleep 便于停止
@@ -199,11 +199,11 @@ public sealed class DiskMonitor : IDisposable
 					continue; // A29 读-删互斥
 				}
 
-				var ext = Path.GetFileName(f);
+				var fileName = Path.GetFileName(f);
 				// An NG file is recognised by "_d." in its name, matching the "*_d.*" pattern in
 				// DirHasNg, or by the "<name>.txt" YOLO result that SaveWorker writes beside an NG
 				// original only (the result file itself included).
-				var isNg = ext.Contains("_d.", StringComparison.Ordinal) || File.Exists(Path.ChangeExtension(f, ".txt"));
+				var isNg = fileName.Contains("_d.", StringComparison.Ordinal) || File.Exists(Path.ChangeExtension(f, ".txt"));
 				// The low-space pass (okOnly) removes OK/full images still inside their retention.
 				var expired = isNg ? fi.LastWriteTime < ngCutoff : okOnly || fi.LastWriteTime < okCutoff;
 				if (!expired)

@@ -131,24 +131,24 @@ public sealed class ImageSaveBuffer
 		{
 			while (true)
 			{
-				var ng = _ng.First;
-				if (ng != null)
+				var ngNode = _ng.First;
+				if (ngNode != null)
 				{
-					var it = ng.Value;
+					var item = ngNode.Value;
 					_ng.RemoveFirst();
-					_bytes -= it.Bytes;
+					_bytes -= item.Bytes;
 					Stats.CurrentBytes = _bytes;
-					return it;
+					return item;
 				}
 
-				var oth = _others.First;
-				if (oth != null)
+				var otherNode = _others.First;
+				if (otherNode != null)
 				{
-					var it = oth.Value;
+					var item = otherNode.Value;
 					_others.RemoveFirst();
-					_bytes -= it.Bytes;
+					_bytes -= item.Bytes;
 					Stats.CurrentBytes = _bytes;
-					return it;
+					return item;
 				}
 
 				// Each successful enqueue pulses once, waking one waiting consumer.
@@ -165,7 +165,7 @@ public sealed class ImageSaveBuffer
 	{
 		lock (_sync)
 		{
-			var n = 0;
+			var drained = 0;
 			while (true)
 			{
 				var node = _others.First;
@@ -177,10 +177,10 @@ public sealed class ImageSaveBuffer
 				_bytes -= node.Value.Bytes;
 				_others.RemoveFirst();
 				Stats.Evicted[node.Value.Category.Index]++;
-				n++;
+				drained++;
 			}
 
-			return n;
+			return drained;
 		}
 	}
 

@@ -95,24 +95,24 @@ public sealed class SaveWorker : IDisposable
         }
     }
 
-    private void SaveOne(SaveItem it)
+    private void SaveOne(SaveItem item)
     {
         var sw = Stopwatch.StartNew();
-        string path = _pathManager.GetSavingImagePath(it.WorkstationId, it.TrayId, it.WorkpieceIndex, it.SurfaceType, needLabel: false);
-        WriteImageBytes(path, it.Image, it.PixelType, it.Width, it.Height, it.Category, it.MetaData);
+        string path = _pathManager.GetSavingImagePath(item.WorkstationId, item.TrayId, item.WorkpieceIndex, item.SurfaceType, needLabel: false);
+        WriteImageBytes(path, item.Image, item.PixelType, item.Width, item.Height, item.Category, item.MetaData);
 
-        if (it.Category == SaveCategory.Ng && it.Result != null)
+        if (item.Category == SaveCategory.Ng && item.Result != null)
         {
-            string savePath = _pathManager.GetSavingImagePath(it.WorkstationId, it.TrayId, it.WorkpieceIndex, it.SurfaceType, needLabel: true);
+            string labelledPath = _pathManager.GetSavingImagePath(item.WorkstationId, item.TrayId, item.WorkpieceIndex, item.SurfaceType, needLabel: true);
             // 标注图从原始 byte[] 构建
-            using Image<Rgb24> annotated = YoloMarkingUtils.MarkDetections(it.Image, it.PixelType, it.Width, it.Height, it.Result);
-            WriteImageFile(savePath, annotated, it.Category, it.MetaData);
+            using Image<Rgb24> annotated = YoloMarkingUtils.MarkDetections(item.Image, item.PixelType, item.Width, item.Height, item.Result);
+            WriteImageFile(labelledPath, annotated, item.Category, item.MetaData);
             // YOLO 结果按原图路径保存
-            it.Result.Save(path);
+            item.Result.Save(path);
         }
 
         if (sw.ElapsedMilliseconds > 500)
-            Logger.Warning($"[SaveWorker] 单件保存耗时 {sw.ElapsedMilliseconds}ms ({it.Category} {it.TrayId}/{it.WorkpieceIndex})");
+            Logger.Warning($"[SaveWorker] 单件保存耗时 {sw.ElapsedMilliseconds}ms ({item.Category} {item.TrayId}/{item.WorkpieceIndex})");
     }
 
     /// <summary>
@@ -182,31 +182,31 @@ public sealed class SaveWorker : IDisposable
     }
 
     /// <summary>写入相机/镜头相关的 EXIF 标签。</summary>
-    private static void ApplyExif(Image img, CameraMetaData? p)
+    private static void ApplyExif(Image img, CameraMetaData? metaData)
     {
-        if (p == null) return;
+        if (metaData == null) return;
         ExifProfile exif = img.Metadata.ExifProfile ?? new ExifProfile();
-        if (p.ExposureTime > 0)
-            exif.SetValue(ExifTag.ExposureTime, new Rational((uint)p.ExposureTime, 1_000_000));
-        if (p.FocalLength > 0)
-            exif.SetValue(ExifTag.FocalLength, new Rational((uint)(p.FocalLength * 10), 10));
-        if (p.Aperture > 0)
-            exif.SetValue(ExifTag.FNumber, new Rational((uint)(p.Aperture * 10), 10));
-        if (!string.IsNullOrEmpty(p.CameraBrand))
-            exif.SetValue(ExifTag.Make, p.CameraBrand);
-        if (!string.IsNullOrEmpty(p.CameraModel))
-            exif.SetValue(ExifTag.Model, p.CameraModel);
-        if (!string.IsNullOrEmpty(p.LensBrand))
-            exif.SetValue(ExifTag.LensMake, p.LensBrand);
-        if (!string.IsNullOrEmpty(p.LensModel))
-            exif.SetValue(ExifTag.LensModel, p.LensModel);
-        if (!string.IsNullOrEmpty(p.CameraSn))
-            exif.SetValue(ExifTag.SerialNumber, p.CameraSn);
-        if (p.Iso > 0)
-            exif.SetValue(ExifTag.ISOSpeedRatings, new ushort[] { (ushort)p.Iso });
+        if (metaData.ExposureTime > 0)
+            exif.SetValue(ExifTag.ExposureTime, new Rational((uint)metaData.ExposureTime, 1_000_000));
+        if (metaData.FocalLength > 0)
+            exif.SetValue(ExifTag.FocalLength, new Rational((uint)(metaData.FocalLength * 10), 10));
+        if (metaData.Aperture > 0)
+            exif.SetValue(ExifTag.FNumber, new Rational((uint)(metaData.Aperture * 10), 10));
+        if (!string.IsNullOrEmpty(metaData.CameraBrand))
+            exif.SetValue(ExifTag.Make, metaData.CameraBrand);
+        if (!string.IsNullOrEmpty(metaData.CameraModel))
+            exif.SetValue(ExifTag.Model, metaData.CameraModel);
+        if (!string.IsNullOrEmpty(metaData.LensBrand))
+            exif.SetValue(ExifTag.LensMake, metaData.LensBrand);
+        if (!string.IsNullOrEmpty(metaData.LensModel))
+            exif.SetValue(ExifTag.LensModel, metaData.LensModel);
+        if (!string.IsNullOrEmpty(metaData.CameraSn))
+            exif.SetValue(ExifTag.SerialNumber, metaData.CameraSn);
+        if (metaData.Iso > 0)
+            exif.SetValue(ExifTag.ISOSpeedRatings, new ushort[] { (ushort)metaData.Iso });
         // Flash 固定写 1
         exif.SetValue(ExifTag.Flash, (ushort)1);
-        exif.SetValue(ExifTag.UserComment, $"SubjectDistance={p.ObjectDistance}mm");
+        exif.SetValue(ExifTag.UserComment, $"SubjectDistance={metaData.ObjectDistance}mm");
         exif.SetValue(ExifTag.DateTime, DateTime.Now.ToString("yyyy:MM:dd HH:mm:ss"));
         img.Metadata.ExifProfile = exif;
     }

@@ -99,7 +99,7 @@ public sealed class ImageSaveBuffer
 				}
 
 				// Index 0 is NG.
-				Stats.Enqueued[0]++;
+				Stats.Enqueued[SaveCategory.Ng.Index]++;
 				_ng.AddLast(item);
 				_bytes += item.Bytes;
 				Monitor.Pulse(_sync);

@@ -196,7 +196,7 @@ public sealed class DiskMonitor : IDisposable
 				// deleted.
 				if ((fi.Attributes & FileAttributes.ReadOnly) != 0)
 				{
-					continue; // A29 读-删互斥
+					continue; // 读-删互斥
 				}
 
 				var fileName = Path.GetFileName(f);

@@ -26,7 +26,7 @@ public sealed class SaveRouter : IDisposable
     private readonly RecipeManage _recipeManage;
     private readonly SaveSettings _settings;
 
-    // C6：可变配置读快照（热更新 = 原子换引用，读方无锁无渐变）
+    // 可变配置读快照（热更新 = 原子换引用，读方无锁无渐变）
     private volatile SaveBufferConfig _cfg;
 
     private readonly ImageSaveBuffer _buffer;
@@ -49,7 +49,7 @@ public sealed class SaveRouter : IDisposable
     }
 
     /// <summary>
-    /// C6：用户改设置后立即换快照生效。
+    /// 用户改设置后立即换快照生效。
     /// </summary>
     public void ApplySettings()
     {

@@ -92,7 +92,7 @@ public class HikImageGrabber : IImageGrabber
                     var eventArgs = new HikFrameGrabbedEventArgs(args, _currentPurpose);
                     _imageProcessing.OnImageCallBack(sender, eventArgs);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     // Exceptions are swallowed here so that a processing failure never propagates
                     // into the SDK's callback thread.
@@ -133,7 +133,7 @@ public class HikImageGrabber : IImageGrabber
             {
                 _streamGrabber.FrameGrabedEvent -= _grabEventHandler;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // SDK 某些情况下可能抛出异常，记录但不必要崩溃
                 Logger.Warning($"相机 {CameraId} 取消 FrameGrabbedEvent 失败（可忽略）");
@@ -231,7 +231,7 @@ public class HikImageGrabber : IImageGrabber
             // 短暂延时让首次帧到达内部缓冲
             await Task.Delay(20);
         }
-        catch (Exception ex)
+        catch (Exception)
         {
             Logger.Error("StartGrabbing 调用异常");
         }
@@ -302,12 +302,12 @@ public class HikImageGrabber : IImageGrabber
                 await Task.Delay(80);
                 _streamGrabber.ClearImageBuffer();
             }
-            catch (Exception ecb)
+            catch (Exception)
             {
                 Logger.Warning($"相机 {CameraId} 清空图像缓存失败（可接受）");
             }
         }
-        catch (Exception ex)
+        catch (Exception)
         {
             Logger.Error($"相机 {CameraId} 停止抓取错误");
         }
@@ -429,7 +429,7 @@ public class HikImageGrabber : IImageGrabber
                 var eventArgs = new HikImageExceptionEventArgsEx(args);
                 callback.Invoke(sender, eventArgs);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 Logger.Error("在异常回调处理中发生错误");
             }
